@@ -1,0 +1,28 @@
+namespace CalneVo.Interview.Data.Service.EF.Migrations
+{
+    using System.CodeDom.Compiler;
+    using System.Data.Entity.Migrations;
+    using System.Data.Entity.Migrations.Infrastructure;
+    using System.Resources;
+    
+    [GeneratedCode("EntityFramework.Migrations", "6.1.3-40302")]
+    public sealed partial class RecordingRowVersion : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(RecordingRowVersion));
+        
+        string IMigrationMetadata.Id
+        {
+            get { return "201707122242056_RecordingRowVersion"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}

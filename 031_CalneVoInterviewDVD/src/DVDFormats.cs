@@ -1,0 +1,14 @@
+namespace CalneVo.Interview.DVD
+{
+    public enum DVDFormats
+    {
+        /// <summary>
+        /// DVDVideo is the first member, so it is the default value when no format is set.
+        /// </summary>
+        DVDVideo,
+        MovDVD,
+        Mp4DVD,
+        MpgDVD,
+        MkvDVD
+    }
+}

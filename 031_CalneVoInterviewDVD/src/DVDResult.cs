@@ -1,0 +1,25 @@
+namespace CalneVo.Interview.DVD
+{
+    public enum DVDResultCode
+    {
+        Success = 0,
+        Cancel = 1,
+        Error = 2,
+        TimeOut = 3
+    }
+
+    public class DVDResult
+    {
+        /// <summary>
+        /// ErrorMessage stays null unless set separately after construction.
+        /// </summary>
+        public DVDResult(DVDResultCode code)
+        {
+            ResultCode = code;
+        }
+
+        public DVDResultCode ResultCode { get; set; }
+
+        public string ErrorMessage { get; set; }
+    }
+}

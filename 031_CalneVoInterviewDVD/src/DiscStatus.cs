@@ -1,0 +1,13 @@
+namespace CalneVo.Interview.DVD
+{
+    public enum DiscStatus
+    {
+        /// <summary>
+        /// Idle is the first member and the default for a new AuthorStatus.
+        /// </summary>
+        Idle,
+        Waiting,
+        Checking,
+        Running
+    }
+}
