@@ -1,0 +1,104 @@
+// Stand-in for Enterprise Library Logging (Microsoft.Practices.EnterpriseLibrary.Logging), which no
+// registry serves. It holds only the members the project calls and writes each entry as one text
+// line to the file named by the appSetting "Logging.FilePath", or to standard error without one.
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+
+namespace Microsoft.Practices.EnterpriseLibrary.Logging
+{
+    public class LogEntry
+    {
+        public LogEntry()
+        {
+            Categories = new List<string>();
+            Severity = TraceEventType.Information;
+            Priority = -1;
+            TimeStamp = DateTime.UtcNow;
+        }
+
+        public ICollection<string> Categories { get; set; }
+        public TraceEventType Severity { get; set; }
+        public string Message { get; set; }
+        public int Priority { get; set; }
+        public int EventId { get; set; }
+        public DateTime TimeStamp { get; set; }
+    }
+
+    public class LogWriter : IDisposable
+    {
+        private readonly string path;
+        private readonly object sync = new object();
+
+        public LogWriter(string path)
+        {
+            this.path = path;
+        }
+
+        public bool IsLoggingEnabled()
+        {
+            return true;
+        }
+
+        public void Write(LogEntry entry)
+        {
+            string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} [{2}] {3}", entry.TimeStamp.ToLocalTime(),
+                entry.Severity, string.Join(",", entry.Categories), entry.Message);
+            lock (sync)
+            {
+                if (string.IsNullOrEmpty(path))
+                    Console.Error.WriteLine(line);
+                else
+                    File.AppendAllText(path, line + Environment.NewLine);
+            }
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class LogWriterFactory
+    {
+        public LogWriter Create()
+        {
+            return new LogWriter(ConfigurationManager.AppSettings["Logging.FilePath"]);
+        }
+    }
+
+    public static class Logger
+    {
+        private static LogWriter writer;
+
+        public static LogWriter Writer
+        {
+            get { return writer ?? (writer = new LogWriterFactory().Create()); }
+        }
+
+        public static void SetLogWriter(LogWriter logWriter, bool throwIfSet = true)
+        {
+            if (throwIfSet && writer != null)
+                throw new InvalidOperationException("The log writer is already set.");
+            writer = logWriter;
+        }
+
+        public static bool IsLoggingEnabled()
+        {
+            return Writer.IsLoggingEnabled();
+        }
+
+        public static void Write(LogEntry entry)
+        {
+            Writer.Write(entry);
+        }
+
+        public static void Write(object message, string category, int priority, int eventId, TraceEventType severity)
+        {
+            var entry = new LogEntry { Message = Convert.ToString(message), Priority = priority, EventId = eventId, Severity = severity };
+            entry.Categories.Add(category);
+            Writer.Write(entry);
+        }
+    }
+}
