@@ -227,6 +227,7 @@ namespace CalneVo.Interview.FileExporter
                 }
 
                 await Task.WhenAll(taskList);
+                totalOut = totalSize;
 
                 if (progress != null)
                 {
