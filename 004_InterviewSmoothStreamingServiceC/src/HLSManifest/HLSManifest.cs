@@ -132,4 +132,44 @@ namespace Interview.SmoothStreamingServiceClient.HLSManifest
             }
         }
     }
+
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.w3.org/2001/SMIL20/Language")]
+    public class smilBodySwitchVideo
+    {
+
+        private string srcField;
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string src
+        {
+            get
+            {
+                return this.srcField;
+            }
+            set
+            {
+                this.srcField = value;
+            }
+        }
+    }
+
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.w3.org/2001/SMIL20/Language")]
+    public class smilBodySwitchAudio
+    {
+
+        private string srcField;
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string src
+        {
+            get
+            {
+                return this.srcField;
+            }
+            set
+            {
+                this.srcField = value;
+            }
+        }
+    }
 }
