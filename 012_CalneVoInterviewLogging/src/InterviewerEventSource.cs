@@ -1,5 +1,5 @@
 using System;
-using System.Diagnostics.Tracing;
+using Microsoft.Diagnostics.Tracing;
 using System.Security.Principal;
 
 namespace CalneVo.Interview.Logging
