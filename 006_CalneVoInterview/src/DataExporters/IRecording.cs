@@ -15,7 +15,9 @@ namespace CalneVo.Interview.DataExporters {
     /// </summary>
     [Flags]
     public enum ReportOptionsEnum {
+        None = 0x00,
         IncludeNotes = 0x01, 
-        IncludeBookmarks = 0x02
+        IncludeBookmarks = 0x02,
+        Create_PDF_and_Word = 0x04
     };
 }
