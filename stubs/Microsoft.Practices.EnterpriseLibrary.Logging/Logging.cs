@@ -17,6 +17,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
             Severity = TraceEventType.Information;
             Priority = -1;
             TimeStamp = DateTime.UtcNow;
+            Win32ThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId.ToString();
         }
 
         public ICollection<string> Categories { get; set; }
@@ -25,6 +26,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
         public int Priority { get; set; }
         public int EventId { get; set; }
         public DateTime TimeStamp { get; set; }
+        public string Win32ThreadId { get; set; }
     }
 
     public class LogWriter : IDisposable
