@@ -13,7 +13,10 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         Idle,
         Recording,
         Disabled,
-        RecordingStarting
+        RecordingStarting,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        Off = Disabled
     }
     /// <summary>
     /// RecordingStatus enum.
@@ -26,7 +29,14 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         InProgress,
         Completed,
         DeletePending,
-        Deleted
+        Deleted,
+        /// <summary>The recording's files are not found (client only).</summary>
+        Missing = 4,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        Recording = InProgress,
+        Incomplete = InProgress,
+        Complete = Completed
     }
     /// <summary>
     /// RecordingType enum.
@@ -34,7 +44,15 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
     public enum RecordingType
     {
         Local,
-        Imported
+        Imported,
+        AVI = 2,
+        MKV = 3,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        Native = Local,
+        Webcam = Local,
+        WASP = Imported,
+        Unrecognized = Imported
     }
     /// <summary>
     /// ExportMediaType enum.
@@ -47,7 +65,12 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         /// </summary>
         DVD_Video,
         DVD_Data,
-        File
+        File,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        Video = DVD_Video,
+        Data = DVD_Data,
+        None = File
     }
     /// <summary>
     /// StorageStatus enum.
@@ -69,7 +92,14 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
     {
         Normal,
         Low,
-        Critical
+        Critical,
+        /// <summary>No disk space report has come yet (client only).</summary>
+        Unknown = 3,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        OK = Normal,
+        Warning = Low,
+        LessThanSafeMinimum = Critical
     }
     /// <summary>
     /// ExportStatus enum.
@@ -82,7 +112,12 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         Succeeded,
         Failed,
         Cancelled,
-        InProgress
+        InProgress,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        Success = Succeeded,
+        Completed = Succeeded,
+        Fail = Failed
     }
     /// <summary>
     /// ExportFileType enum.
@@ -90,8 +125,8 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
     public enum ExportFileType
     {
         /// <summary>
-        /// Fifteen members valued 0 to 14 in this order. Append new members at the end so existing
-        /// numbers stay the same.
+        /// The first fifteen members are valued 0 to 14 in this order. Append new members at the end
+        /// so existing numbers stay the same.
         /// </summary>
         DVRMS,
         MOV,
@@ -107,7 +142,38 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         VodVideo,
         VodAudio,
         LargeConversion,
-        LargeMP4
+        LargeMP4,
+        OriginalAVI = 15,
+        OriginalMPG = 16,
+        OriginalMOV = 17,
+        MOVLargeUpload = 18,
+        AVI = 19,
+        MP3 = 20,
+        Mp4 = 21,
+        Mpg = 22,
+        SimpleMp4 = 23,
+        TranscodedMP4 = 24,
+        TranscodedMpg = 25,
+        MP4Archive = 26,
+        ArchiveMpg = 27,
+        ArchiveAudio = 28,
+        Mp4AudioOnly = 29,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        Mov = MOV,
+        HTMLReport = HTML,
+        HTMLRecordingReport = HTML,
+        CSVBookmarkReport = CSV,
+        WAVFile = WAV,
+        WMAFile = WMA,
+        AuthoredDVDRecording = DVD,
+        OriginalRecording = OriginalFile,
+        StandardMediaRecording = CompatibleFile,
+        MOVCompatible = CompatibleFile,
+        SmallerRecording = SmallerFile,
+        MOVLargeRecording = LargeConversion,
+        MOVLargeConvert = LargeConversion,
+        MP4LargeRecording = LargeMP4
     }
     /// <summary>
     /// UploadServiceEnum enum.
@@ -121,7 +187,14 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         SharePoint,
         AxonEvidence,
         Obtelio,
-        LanlaFen
+        LanlaFen,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        obtelio = Obtelio,
+        CalneVoLanlaFen = LanlaFen,
+        // The Microsoft Graph upload dialog offers these two; the server takes OneDrive and SharePoint.
+        AzureStorageBlob = OneDrive,
+        AmazonS3 = SharePoint
     }
     /// <summary>
     /// UploadFormatEnum enum.
@@ -134,7 +207,13 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         Original,
         SmallTS,
         AudioOnlyTS,
-        StandardMp4
+        StandardMp4,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        NativeFormatWithReviewersNotes = Original,
+        Mp4 = StandardMp4,
+        MP3 = AudioOnlyTS,
+        Wav = AudioOnlyTS
     }
     /// <summary>
     /// UploadResultEnum enum.
@@ -146,7 +225,16 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         /// </summary>
         success,
         failure,
-        cancelled
+        cancelled,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        Success = success,
+        ok = success,
+        UploadSuccess = success,
+        Error = failure,
+        CompleteFailure = failure,
+        UploadFailed = failure,
+        cancel = cancelled
     }
 
     /// <summary>
@@ -169,6 +257,10 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         /// </summary>
         Disabled,
         Enabled,
-        Demo
+        Demo,
+        // Other names the client uses for the values above; each keeps the value it stands for, so
+        // the number on the wire means the same on the client and the server.
+        None = Disabled,
+        Local = Demo
     }
 }
