@@ -1,5 +1,5 @@
 using ErrorLog;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Shell;
 using CalneVo.Interview.Properties;
 using CalneVo.Interview.Services;

@@ -11,7 +11,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Interop;
 using ErrorLog;
-using Microsoft.Practices.Unity;
+using Unity;
 using CalneVo.Interview.View;
 
 namespace CalneVo.Interview.Services
@@ -26,7 +26,7 @@ namespace CalneVo.Interview.Services
         /// <summary>
         /// A reference to the Unity container
         /// </summary>
-        public static Microsoft.Practices.Unity.IUnityContainer unityContainer;
+        public static Unity.IUnityContainer unityContainer;
 
         /// <summary>
         /// Magic number for no active console session

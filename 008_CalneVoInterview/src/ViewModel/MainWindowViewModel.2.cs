@@ -14,7 +14,7 @@ using TrackableEntities;
 using TrackableEntities.Client;
 
 
-using Microsoft.Practices.Unity;
+using Unity;
 using SingleInstance;
 
 using ErrorLog;

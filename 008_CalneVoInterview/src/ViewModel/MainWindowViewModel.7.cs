@@ -1,5 +1,5 @@
 using ErrorLog;
-using Microsoft.Practices.Unity;
+using Unity;
 using CalneVo.AsynchJobQueue;
 using CalneVo.Interview.Concurrent;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;

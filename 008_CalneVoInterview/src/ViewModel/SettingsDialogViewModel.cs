@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using CalneVo.Interview.MVVM;
 using CalneVo.Interview.Properties;
 using CalneVo.Interview.Services;

@@ -1,5 +1,6 @@
 using System;
 using System.DirectoryServices.ActiveDirectory;
+using Microsoft.Win32.SafeHandles;
 using System.Security;
 using System.Security.Principal;
 using System.Threading.Tasks;
