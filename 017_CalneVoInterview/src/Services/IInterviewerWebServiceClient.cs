@@ -38,6 +38,8 @@ namespace CalneVo.Interview.Services
 
         void DeleteRecording(int recordingID);
 
+        void DeleteRecordings(IEnumerable<int> recordingIDs);
+
         Task DeleteRecordingAsync(int recordingID);
 
         /// <summary>
@@ -145,6 +147,8 @@ namespace CalneVo.Interview.Services
         #region Ownership
 
         Recording TakeOwnershipRecording(int recordingID);
+
+        void TakeOwnershipOfRecordings(IEnumerable<int> recordingIDs);
 
         Recording AssignOwnershipRecording(int recordingID, int newOwnerId);
 
