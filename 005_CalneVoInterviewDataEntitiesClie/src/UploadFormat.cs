@@ -11,7 +11,7 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models {
         /// <summary>
         ///     File format
         /// </summary>
-        public UploadFormatEnum Format { get; set; }
+        public UploadFormatEnum format { get; set; }
 
         /// <summary>
         ///     Format description

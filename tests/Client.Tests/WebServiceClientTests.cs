@@ -34,8 +34,8 @@ namespace Client.Tests
 
         public void Dispose() { listener.Close(); }
 
-        /// <summary>Answers the next request with status and the request's own body (as a PUT of an entity returns it).</summary>
-        private Task Answer(HttpStatusCode status)
+        /// <summary>Answers the next request with status and reply, or else the request's own body (as a PUT of an entity returns it).</summary>
+        private Task Answer(HttpStatusCode status, string reply = null)
         {
             return Task.Run(() =>
             {
@@ -46,7 +46,7 @@ namespace Client.Tests
                 using (var reader = new StreamReader(context.Request.InputStream)) body = reader.ReadToEnd();
                 context.Response.StatusCode = (int)status;
                 context.Response.ContentType = "application/json";
-                var bytes = System.Text.Encoding.UTF8.GetBytes(body.Length > 0 ? body : "{}");
+                var bytes = System.Text.Encoding.UTF8.GetBytes(reply ?? (body.Length > 0 ? body : "{}"));
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             });
@@ -84,6 +84,17 @@ namespace Client.Tests
             var e = Assert.Throws<SimpleHttpRequestException>(() => client.UpdateRecording(new Recording { RecordingID = 3 }));
             await served;
             Assert.Equal(HttpStatusCode.NotFound, e.StatusCode);
+        }
+
+        [Fact]
+        public async Task ServerUploadFormat_IsReadUnderTheClientsNames()
+        {
+            // The server sends UploadFormat.Format AudioOnlyTS (2); 008 looks for format Wav.
+            var client = new InterviewerWebServiceClient("Client.Tests", baseAddress);
+            var served = Answer(HttpStatusCode.OK, "[{\"Format\":2,\"Description\":\"Audio only (TS)\"}]");
+            var formats = await client.GetAsync<System.Collections.Generic.List<UploadFormat>>("Integrations/Common/UploadFormats/5");
+            await served;
+            Assert.Equal(UploadFormatEnum.Wav, formats.Single().format);
         }
 
         [Fact]
