@@ -14,7 +14,10 @@ namespace CalneVo.Interview.StreamBufferSrcInfo
 	public enum AudioEncoding
 	{
 		PCM,
-		LPCM
+		LPCM,
+		PCM_BE,
+		MuAlaw,
+		AAC_LOAS_LATM
 	}
 
 	public struct AudioInfo

@@ -31,6 +31,11 @@ namespace CalneVo.Interview.VideoExport
         {
         }
 
+        public FileCopyExporter(FileHelper fileHelper)
+        {
+            this.fileHelper = fileHelper;
+        }
+
         public async Task ExportVideoAsync(string inputFile, string outputFile, bool hashSourceFile, CancellationToken cancelToken, IProgress<int> progress)
         {
             await ExportVideoAsync(inputFile, outputFile, hashSourceFile, null, cancelToken, progress);

@@ -40,6 +40,14 @@ namespace CalneVo.Interview.VideoExport
         public event EventHandler Completed;
         private bool dumpReports = false;
 
+        /// <summary>
+        /// Not supported, this exporter computes no hash
+        /// </summary>
+        public byte[] Hash
+        {
+            get { throw new NotSupportedException(); }
+        }
+
         #region Construc/Destruc
 
         public MOVVideoExporter(MOVExportMode _mode,ErrorLogger logger, bool createFFMpegReports)

@@ -35,6 +35,7 @@ namespace CalneVo.Interview.VideoExport
     [Flags]
     public enum ChunkedExportFlags
     {
+        None = 0x00,
         CalculateOnly = 0x01,
     }
 

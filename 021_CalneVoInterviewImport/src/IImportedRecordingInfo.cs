@@ -42,5 +42,15 @@ namespace CalneVo.Interview.Import
         ErrorNoDataFiles,
         ErrorCorruptMetatdata,
         ErrorCorruptData,
+        // states of a recording on a portable device (002)
+        New,
+        SavingNotFinished,
+        UploadingNotFinished,
+        InvalidFormat,
+        // the names the import dialog (008) checks
+        Ok = OK,
+        MissingDataFiles = ErrorNoDataFiles,
+        MetadataConversionError = ErrorCorruptMetatdata,
+        DataCorruptionError = ErrorCorruptData,
     }
 }

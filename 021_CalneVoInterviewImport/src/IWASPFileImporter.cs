@@ -31,6 +31,9 @@ namespace CalneVo.Interview.Import
     {
         Joining,
         Transcoding,
-        Recontainering
+        Recontainering,
+        // phases of an import from a portable device (002)
+        Downloading,
+        Merging
     }
 }
