@@ -77,6 +77,32 @@ namespace Client.Tests
         }
 
         [Fact]
+        public async Task ShareRecording_SendsOnlyTheAddedAndRemovedUsers()
+        {
+            var recording = new Recording { RecordingID = 9, Subject = "Kept" };
+            // As MainWindowViewModel.UpdateSharing: the permitted users become just the delta.
+            var tracker = new ChangeTrackingCollection<Recording>(new[] { recording });
+            recording.PermittedUsers = new ChangeTrackingCollection<User>(new[]
+            {
+                new User { Id = 3, TrackingState = TrackingState.Added },
+                new User { Id = 4, TrackingState = TrackingState.Deleted },
+            }, false);
+            recording.PermittedUsers.Tracking = true;
+
+            var client = new InterviewerWebServiceClient("Client.Tests", baseAddress);
+            var served = Answer(HttpStatusCode.OK);
+            var updated = client.ShareRecording(tracker.GetChanges().Single());
+            await served;
+            tracker.MergeChanges(new[] { updated });
+
+            Assert.Equal("/api/v1/Recording/9/Share", path);
+            var json = JObject.Parse(body);
+            Assert.Equal((int)TrackingState.Unchanged, (int)json["TrackingState"]);
+            Assert.Equal(new[] { "3:1", "4:3" }, json["PermittedUsers"].Select(u => $"{u["Id"]}:{u["TrackingState"]}"));
+            Assert.Equal(new[] { 3 }, recording.PermittedUsers.Select(u => u.Id));
+        }
+
+        [Fact]
         public async Task UpdateRecording_ServerRefusal_IsThrownWithItsStatusCode()
         {
             var client = new InterviewerWebServiceClient("Client.Tests", baseAddress);
