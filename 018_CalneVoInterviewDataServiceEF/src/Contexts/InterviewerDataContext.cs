@@ -257,12 +257,12 @@ namespace CalneVo.Interview.Data.Service.EF.Contexts
                     {
                         CreatedByID = anonymousUser.Id,
                         CreatedOn = recording.DateRecorded,
-                        MediaFileType = MediaFileType.Video,
+                        MediaFileType = MediaFileType.Recording,
                         Recording = recording,
                         FileURI = new Uri(recording.VideoFile).ToString()
                     });
                     // Only original recordings get a second entry for the original video file.
-                    if (recording.RecordingType == RecordingType.Original)
+                    if (recording.RecordingType == RecordingType.Edited)
                     {
                         recording.MediaFiles.Add(new MediaFile()
                         {

@@ -1,5 +1,5 @@
 using System;
-using System.Data.Entity.MappingViews;
+using System.Data.Entity.Infrastructure.MappingViews;
 using System.Linq;
 using System.Data.Entity;
 

@@ -11,7 +11,7 @@ using TrackableEntities.Patterns.EF6;
 namespace CalneVo.Interview.Data.Service.EF.Repositories
 {
     /// <summary>
-    /// Repository for recordings; most lists return only Open or Closing recordings and are loaded
+    /// Repository for recordings; most lists return only InProgress or Completed recordings and are loaded
     /// without change tracking.
     /// </summary>
     public class RecordingRepository : Repository<Recording>, IRecordingRepository
@@ -33,8 +33,8 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
         /// </summary>
         public IEnumerable<Recording> GetAllRecordings()
         {
-            // Open or Closing only; recordings in other states are left out.
-            return _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Closing || r.RecordingStatus == RecordingStatus.Open).AsNoTracking().ToList();
+            // InProgress or Completed only; recordings in other states are left out.
+            return _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Completed || r.RecordingStatus == RecordingStatus.InProgress).AsNoTracking().ToList();
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
         /// </summary>
         public async Task<IEnumerable<Recording>> GetAllRecordingsAsync()
         {
-            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Closing || r.RecordingStatus == RecordingStatus.Open).AsNoTracking().ToListAsync();
+            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Completed || r.RecordingStatus == RecordingStatus.InProgress).AsNoTracking().ToListAsync();
         }
 
         /// <summary>
@@ -50,7 +50,7 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
         /// </summary>
         public async Task<IEnumerable<Recording>> GetAllRecordingsWithPermittedUsersAsync()
         {
-            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Closing || r.RecordingStatus == RecordingStatus.Open).Include(r => r.PermittedUsers).AsNoTracking().ToListAsync();
+            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Completed || r.RecordingStatus == RecordingStatus.InProgress).Include(r => r.PermittedUsers).AsNoTracking().ToListAsync();
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
         /// </summary>
         public async Task<IEnumerable<Recording>> GetRecordings(string SID)
         {
-            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Closing || r.RecordingStatus == RecordingStatus.Open).Where(o => o.Owner.SID == SID).AsNoTracking().ToListAsync();
+            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Completed || r.RecordingStatus == RecordingStatus.InProgress).Where(o => o.Owner.SID == SID).AsNoTracking().ToListAsync();
         }
 
         public async Task<IEnumerable<Recording>> GetExpiredRecordings(int ageInDays)
@@ -70,7 +70,7 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
             // Age counts from the end of the recording: DateRecorded plus Duration ticks turned to
             // whole seconds; 36000000000 ticks is 3600 seconds.
             return await _context.Recordings
-                .Where(r => r.RecordingStatus == RecordingStatus.Closing &&
+                .Where(r => r.RecordingStatus == RecordingStatus.Completed &&
                     r.Duration != null &&
                     DbFunctions.DiffDays(DbFunctions.AddSeconds(r.DateRecorded, (int)(r.Duration / TimeSpan.TicksPerSecond)), now) >= ageInDays).AsNoTracking().ToListAsync();
         }
@@ -80,7 +80,7 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
         /// </summary>
         public async Task<IEnumerable<Recording>> GetUnownedRecordings(int anonymousUserId)
         {
-            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Closing || r.RecordingStatus == RecordingStatus.Open).Where(o => o.Owner.SID == null || o.Owner.Id == anonymousUserId).AsNoTracking().ToListAsync();
+            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Completed || r.RecordingStatus == RecordingStatus.InProgress).Where(o => o.Owner.SID == null || o.Owner.Id == anonymousUserId).AsNoTracking().ToListAsync();
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
         public async Task<IEnumerable<Recording>> GetRecordingsMarkedForDeletionAsync(int minSecondsSinceStopped)
         {
             return await _context.Recordings
-                .Where(o => o.RecordingStatus == RecordingStatus.ClosingComplete &&
+                .Where(o => o.RecordingStatus == RecordingStatus.DeletePending &&
                     o.Duration != null &&
                     DbFunctions.AddSeconds(o.DateRecorded, (int)(o.Duration / 1e7)) < DbFunctions.AddSeconds(DateTime.Now, -1 * minSecondsSinceStopped))
                 .Include(r => r.MediaFiles).AsNoTracking().ToListAsync();
@@ -99,7 +99,7 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
         public IEnumerable<Recording> GetRecordingsMarkedForDeletion(int minSecondsSinceStopped)
         {
             return _context.Recordings
-                .Where(o => o.RecordingStatus == RecordingStatus.ClosingComplete &&
+                .Where(o => o.RecordingStatus == RecordingStatus.DeletePending &&
                     o.Duration != null &&
                     DbFunctions.AddSeconds(o.DateRecorded, (int)(o.Duration / 1e7)) < DbFunctions.AddSeconds(DateTime.Now, -1 * minSecondsSinceStopped))
                 .Include(r => r.MediaFiles).AsNoTracking().ToList();
@@ -107,12 +107,12 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
 
         public Recording GetRecording_(int id)
         {
-            return _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Closing || r.RecordingStatus == RecordingStatus.Open).AsNoTracking().SingleOrDefault(t => t.RecordingID == id);
+            return _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Completed || r.RecordingStatus == RecordingStatus.InProgress).AsNoTracking().SingleOrDefault(t => t.RecordingID == id);
         }
 
         public async Task<Recording> GetRecording(int id)
         {
-            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Closing || r.RecordingStatus == RecordingStatus.Open).AsNoTracking().SingleOrDefaultAsync(t => t.RecordingID == id);
+            return await _context.Recordings.Where(r => r.RecordingStatus == RecordingStatus.Completed || r.RecordingStatus == RecordingStatus.InProgress).AsNoTracking().SingleOrDefaultAsync(t => t.RecordingID == id);
         }
 
         public bool GetIsShared(int id)

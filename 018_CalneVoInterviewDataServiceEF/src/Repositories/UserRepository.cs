@@ -149,9 +149,9 @@ namespace CalneVo.Interview.Data.Service.EF.Repositories
             if (user != null)
             {
                 user.Recordings =
-                    user.Recordings.Where(r => r.RecordingStatus != RecordingStatus.Deleted &&  r.RecordingStatus != RecordingStatus.PendingDelete).ToList();
+                    user.Recordings.Where(r => r.RecordingStatus != RecordingStatus.Deleted &&  r.RecordingStatus != RecordingStatus.DeletePending).ToList();
                 user.SharedRecordings =
-                    user.SharedRecordings.Where(r => r.RecordingStatus != RecordingStatus.Deleted && r.RecordingStatus != RecordingStatus.PendingDelete).ToList();
+                    user.SharedRecordings.Where(r => r.RecordingStatus != RecordingStatus.Deleted && r.RecordingStatus != RecordingStatus.DeletePending).ToList();
             }
             return user;
         }
