@@ -39,7 +39,7 @@ namespace CalneVo.Interview.Import
         /// </summary>
         public static bool IsWASPMediaCard(DriveInfo di)
         {
-            return Directory.Exists(Path.Combine(Path.Combine(di.RootDirectory.Root.Name, recordingsDir), metadataDir));
+            return Directory.Exists(Path.Combine(Path.Combine(di.RootDirectory.FullName, recordingsDir), metadataDir));
         }
 
         private static string GetFullRecordingPath(string rootDir, string recordingFile)
