@@ -9,6 +9,12 @@ namespace CalneVo.Interview.DVD
         MovDVD,
         Mp4DVD,
         MpgDVD,
-        MkvDVD
+        MkvDVD,
+
+        // The names the client (008) uses, on the values they stand for.
+        dvdStandard = DVDVideo,
+        dvdSpanningMOV = MovDVD,
+        dvdSpanningMP4 = Mp4DVD,
+        dvdSpanningMKV = MkvDVD
     }
 }

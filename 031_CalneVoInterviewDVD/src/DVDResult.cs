@@ -5,7 +5,11 @@ namespace CalneVo.Interview.DVD
         Success = 0,
         Cancel = 1,
         Error = 2,
-        TimeOut = 3
+        TimeOut = 3,
+
+        // The names the client (008) uses, on the values they stand for.
+        Cancelled = Cancel,
+        Failure = Error
     }
 
     public class DVDResult

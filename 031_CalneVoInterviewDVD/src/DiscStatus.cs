@@ -8,6 +8,11 @@ namespace CalneVo.Interview.DVD
         Idle,
         Waiting,
         Checking,
-        Running
+        Running,
+
+        // The names the client (008) uses, on the values they stand for.
+        WaitingForRetry = Waiting,
+        CheckingMedia = Checking,
+        Writing = Running
     }
 }

@@ -107,21 +107,21 @@ namespace CalneVo.Interview.DVD
                                     drive.MediaStatus = MediaReadyResult.Ready;
                                     break;
                                 default:
-                                    drive.MediaStatus = MediaReadyResult.UnsupportedMedia;
+                                    drive.MediaStatus = MediaReadyResult.MediaNotSupported;
                                     break;
                             }
                         }
                         catch (COMException)
                         {
-                            drive.MediaStatus = MediaReadyResult.Unknown;
+                            drive.MediaStatus = MediaReadyResult.NotDetected;
                         }
-                        Marshal.ReleaseComObject(discFormatData);
+                        ReleaseComObject(discFormatData);
                         discFormatData = null;
                     }
                     drives.Add(drive);
                     LogInfo("Found burner: Volume {0}, DeviceName = {1}", drive.VolumePath, drive.DeviceName);
 
-                    Marshal.ReleaseComObject(discRecorder);
+                    ReleaseComObject(discRecorder);
                     discRecorder = null;
                 }
             }
@@ -129,15 +129,15 @@ namespace CalneVo.Interview.DVD
             {
                 if (discFormatData != null)
                 {
-                    Marshal.ReleaseComObject(discFormatData);
+                    ReleaseComObject(discFormatData);
                 }
                 if (discRecorder != null)
                 {
-                    Marshal.ReleaseComObject(discRecorder);
+                    ReleaseComObject(discRecorder);
                 }
                 if (discMaster != null)
                 {
-                    Marshal.ReleaseComObject(discMaster);
+                    ReleaseComObject(discMaster);
                 }
             }
 
@@ -194,7 +194,7 @@ namespace CalneVo.Interview.DVD
                 finally {
                     if (discRecorder != null)
                     {
-                        Marshal.ReleaseComObject(discRecorder);
+                        ReleaseComObject(discRecorder);
                     }
                 }
             }
@@ -213,7 +213,7 @@ namespace CalneVo.Interview.DVD
             finally {
                 if (discRecorder != null)
                 {
-                    Marshal.ReleaseComObject(discRecorder);
+                    ReleaseComObject(discRecorder);
                 }
             }
         }
@@ -251,10 +251,10 @@ namespace CalneVo.Interview.DVD
                 {
                     if (result != null)
                     {
-                        Marshal.ReleaseComObject(result);
+                        ReleaseComObject(result);
                     }
                     if (image != null) {
-                        Marshal.ReleaseComObject(image);
+                        ReleaseComObject(image);
                     }
                 }
             }
@@ -300,7 +300,7 @@ namespace CalneVo.Interview.DVD
             // If caller specified that we need to notify first, do it now:
             if (forceNotReady)
             {
-                OnMediaNotReady(MediaReadyResult.NotReady);
+                OnMediaNotReady(MediaReadyResult.InitialCheck);
                 continueBurnEvent.WaitOne();
                 if (cancel.IsCancellationRequested || skipNext)
                 {
@@ -311,7 +311,7 @@ namespace CalneVo.Interview.DVD
             {
                 do
                 {
-                    OnMediaNotReady(MediaReadyResult.CheckingMedia);
+                    OnMediaNotReady(MediaReadyResult.Checking);
                     MediaReadyResult ready = CheckMediaReady();
                     if (cancel.IsCancellationRequested)
                     {
@@ -385,7 +385,7 @@ namespace CalneVo.Interview.DVD
                         outFile = System.IO.Path.GetFileName(inFile);
                     }
                     fileItem = isoImage.CreateFileItem(outFile);
-                    Marshal.ReleaseComObject(fileItem);
+                    ReleaseComObject(fileItem);
                     fileItem = null;
                     isoImage.Root.AddFile(outFile, CreateStreamOnFile(inFile));
                     LogDebug("Adding: {0}", outFile);
@@ -413,23 +413,23 @@ namespace CalneVo.Interview.DVD
             {
                 if (discFormatter != null)
                 {
-                    Marshal.ReleaseComObject(discFormatter);
+                    ReleaseComObject(discFormatter);
                 }
                 if (discRecorder != null)
                 {
-                    Marshal.ReleaseComObject(discRecorder);
+                    ReleaseComObject(discRecorder);
                 }
                 if (fileItem != null)
                 {
-                    Marshal.ReleaseComObject(fileItem);
+                    ReleaseComObject(fileItem);
                 }
                 if (resultImage != null)
                 {
-                    Marshal.ReleaseComObject(resultImage);
+                    ReleaseComObject(resultImage);
                 }
                 if (isoImage != null)
                 {
-                    Marshal.ReleaseComObject(isoImage);
+                    ReleaseComObject(isoImage);
                 }
             }
         }
@@ -548,27 +548,27 @@ namespace CalneVo.Interview.DVD
             {
                 if (discFormatter != null)
                 {
-                    Marshal.ReleaseComObject(discFormatter);
+                    ReleaseComObject(discFormatter);
                 }
                 if (discRecorder != null)
                 {
-                    Marshal.ReleaseComObject(discRecorder);
+                    ReleaseComObject(discRecorder);
                 }
                 if (dirItem != null)
                 {
-                    Marshal.ReleaseComObject(dirItem);
+                    ReleaseComObject(dirItem);
                 }
                 if (resultImageStream != null)
                 {
-                    Marshal.ReleaseComObject(resultImageStream);
+                    ReleaseComObject(resultImageStream);
                 }
                 if (resultImage != null)
                 {
-                    Marshal.ReleaseComObject(resultImage);
+                    ReleaseComObject(resultImage);
                 }
                 if (isoImage != null)
                 {
-                    Marshal.ReleaseComObject(isoImage);
+                    ReleaseComObject(isoImage);
                 }
             }
         }
@@ -617,23 +617,23 @@ namespace CalneVo.Interview.DVD
             {
                 if (discFormatter != null)
                 {
-                    Marshal.ReleaseComObject(discFormatter);
+                    ReleaseComObject(discFormatter);
                 }
                 if (discRecorder != null)
                 {
-                    Marshal.ReleaseComObject(discRecorder);
+                    ReleaseComObject(discRecorder);
                 }
                 if (resultImageStream != null)
                 {
-                    Marshal.ReleaseComObject(resultImageStream);
+                    ReleaseComObject(resultImageStream);
                 }
                 if (imageManager != null && imageManager.Stream != null)
                 {
-                    Marshal.ReleaseComObject(imageManager.Stream);
+                    ReleaseComObject(imageManager.Stream);
                 }
                 if (imageManager != null)
                 {
-                    Marshal.ReleaseComObject(imageManager);
+                    ReleaseComObject(imageManager);
                 }
             }
         }
@@ -842,7 +842,7 @@ namespace CalneVo.Interview.DVD
                     }
                     finally
                     {
-                        Marshal.ReleaseComObject(outImageStream);
+                        ReleaseComObject(outImageStream);
                         Marshal.FreeHGlobal(pcbReadPtr);
                         Marshal.FreeHGlobal(pcbWritePtr);
                     }
@@ -876,11 +876,11 @@ namespace CalneVo.Interview.DVD
             {
                 if (discFormatter != null)
                 {
-                    Marshal.ReleaseComObject(discFormatter);
+                    ReleaseComObject(discFormatter);
                 }
                 if (discRecorder != null)
                 {
-                    Marshal.ReleaseComObject(discRecorder);
+                    ReleaseComObject(discRecorder);
                 }
             }
         }
@@ -896,26 +896,26 @@ namespace CalneVo.Interview.DVD
                 switch (temp)
                 {
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_UNKNOWN:
-                        return MediaReadyResult.Unknown;
+                        return MediaReadyResult.NotDetected;
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_DVDROM:
-                        return MediaReadyResult.NonblankMedia;
+                        return MediaReadyResult.NotBlank;
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_DVDPLUSR:
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_DVDPLUSRW:
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_DVDDASHR:
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_DVDDASHRW:
                         break;
                     default:
-                        return MediaReadyResult.UnsupportedMediaType;
+                        return MediaReadyResult.NotSingleLayerDVD;
                 }
             }
             catch (COMException e)
             {
                 LogError("IMAPI Error: {0} - {1}", e.ErrorCode, e.Message);
-                return MediaReadyResult.Unknown;
+                return MediaReadyResult.NotDetected;
             }
             catch
             {
-                return MediaReadyResult.Unknown;
+                return MediaReadyResult.NotDetected;
             }
             // And that's the right type of media:
             bool isSupported = false;
@@ -941,7 +941,7 @@ namespace CalneVo.Interview.DVD
             catch { }
             if (!isSupported)
             {
-                return MediaReadyResult.UnsupportedProfile;
+                return MediaReadyResult.NotInCurrentProfile;
             }
 
             isSupported = false;
@@ -956,7 +956,7 @@ namespace CalneVo.Interview.DVD
             catch { }
             if (!isSupported)
             {
-                return MediaReadyResult.UnsupportedRecorder;
+                return MediaReadyResult.RecorderNotSupported;
             }
 
             isSupported = false;
@@ -971,12 +971,12 @@ namespace CalneVo.Interview.DVD
             catch { }
             if (!isSupported)
             {
-                return MediaReadyResult.UnsupportedMedia;
+                return MediaReadyResult.MediaNotSupported;
             }
 
             if (!discFormatter.MediaHeuristicallyBlank)
             {
-                return MediaReadyResult.NonblankMedia;
+                return MediaReadyResult.NotBlank;
             }
 
             // Some drives and media lie about the blank nature of the media. 
@@ -993,7 +993,7 @@ namespace CalneVo.Interview.DVD
             catch { }
             if (!isSupported)
             {
-                return MediaReadyResult.MediaNotBlank;
+                return MediaReadyResult.UnexpectedCapacity;
             }
 
             return MediaReadyResult.Ready;
@@ -1012,6 +1012,18 @@ namespace CalneVo.Interview.DVD
         private DiscBurnerInfo drive;
         protected IMAPI_MEDIA_PHYSICAL_TYPE lastMediaPhysicalType;
         private bool skipNext = false;
+
+        /// <summary>
+        /// Releases an IMAPI2 object: a COM object through Marshal, a managed one (as the IMAPI2
+        /// stand-in hands out where COM is not available) by disposing it.
+        /// </summary>
+        private static void ReleaseComObject(object o)
+        {
+            if (Marshal.IsComObject(o))
+                Marshal.ReleaseComObject(o);
+            else
+                (o as IDisposable)?.Dispose();
+        }
 
         private IStream CreateStreamOnFile(string file)
         {
@@ -1081,11 +1093,11 @@ namespace CalneVo.Interview.DVD
             {
                 if (discFormatter != null)
                 {
-                    Marshal.ReleaseComObject(discFormatter);
+                    ReleaseComObject(discFormatter);
                 }
                 if (discRecorder != null)
                 {
-                    Marshal.ReleaseComObject(discRecorder);
+                    ReleaseComObject(discRecorder);
                 }
             }
             return speedList;

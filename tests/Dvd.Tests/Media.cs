@@ -1,0 +1,47 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace Dvd.Tests
+{
+    /// <summary>Small media made with ffmpeg's test sources, and the listing and contents of an ISO image read with isoinfo.</summary>
+    internal static class Media
+    {
+        public static string Run(string exe, string args)
+        {
+            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
+            {
+                var err = p.StandardError.ReadToEndAsync();
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0)
+                    throw new InvalidOperationException(exe + " " + args + " failed: " + err.Result);
+                return output;
+            }
+        }
+
+        /// <summary>A test picture with a tone, seconds long, encoded with the given ffmpeg output options.</summary>
+        public static string Make(string path, int seconds, string outputOptions)
+        {
+            Run("ffmpeg", $"-v error -f lavfi -i testsrc=size=320x240:rate=25 -f lavfi -i sine=frequency=440 -t {seconds} {outputOptions} -y \"{path}\"");
+            return path;
+        }
+
+        public static string[] IsoFiles(string iso) =>
+            Run("isoinfo", $"-R -f -i \"{iso}\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+
+        public static byte[] IsoFile(string iso, string pathInIso)
+        {
+            var psi = new ProcessStartInfo("isoinfo", $"-R -i \"{iso}\" -x \"{pathInIso}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(psi))
+            using (var m = new MemoryStream())
+            {
+                p.StandardOutput.BaseStream.CopyTo(m);
+                p.WaitForExit();
+                return m.ToArray();
+            }
+        }
+    }
+}
