@@ -1,4 +1,5 @@
 using ErrorLog;
+using Interview.Data;
 using MediaDevices;
 using System;
 using System.Collections.Generic;

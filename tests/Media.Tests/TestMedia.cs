@@ -19,7 +19,7 @@ namespace Media.Tests
         public static string Wtv => Path.Combine(Dir, "src.wtv");
         /// <summary>H.264 and big-endian PCM in Matroska, as a WASP recorder writes, 4 s.</summary>
         public static string WaspMkv => Path.Combine(Dir, "wasp.mkv");
-        /// <summary>H.264 and AAC in MP4, 2 s, as a portable device records.</summary>
+        /// <summary>H.264 and AAC in MP4, 1 s, a chunk as a portable device records it.</summary>
         public static string Mp4 => Path.Combine(Dir, "src.mp4");
 
         public static string NewDir()
@@ -36,7 +36,7 @@ namespace Media.Tests
             Ffmpeg($"{av} -t 6 -c:v libx264 -preset ultrafast -c:a pcm_s16le \"{Path.Combine(d, "src.mkv")}\"");
             Ffmpeg($"{av} -t 4 -c:v mpeg2video -b:v 2M -c:a pcm_s16le \"{Path.Combine(d, "src.wtv")}\"");
             Ffmpeg($"{av} -t 4 -c:v libx264 -preset ultrafast -c:a pcm_s16be \"{Path.Combine(d, "wasp.mkv")}\"");
-            Ffmpeg($"{av} -t 2 -c:v libx264 -preset ultrafast -c:a aac \"{Path.Combine(d, "src.mp4")}\"");
+            Ffmpeg($"{av} -t 1 -c:v libx264 -preset ultrafast -c:a aac \"{Path.Combine(d, "src.mp4")}\"");
             return d;
         }
 
