@@ -178,7 +178,7 @@ namespace CalneVo.Interview.DVD
 
             EventHandler<DataDiscCreator.MediaNotReadyEventArgs> OnMediaNotReady = (sender, e) => 
             {
-                status.discStatus = (e.Reason == MediaReadyResult.Ready) ? DiscStatus.Ready : DiscStatus.Waiting;
+                status.discStatus = (e.Reason == MediaReadyResult.Ready) ? DiscStatus.Idle : DiscStatus.Waiting;
                 OnProgressChanged(0);
                 HandleMediaNotReady(e.Reason);
             };
@@ -276,7 +276,7 @@ namespace CalneVo.Interview.DVD
                                 throw new OperationCanceledException();
                             }
 
-                            status.discStatus = DiscStatus.Writing;
+                            status.discStatus = DiscStatus.Running;
                             LogStart("Burn disc " + status.currDisc);
 
                             var burnStartTime = DateTime.Now;
@@ -318,7 +318,7 @@ namespace CalneVo.Interview.DVD
 							if (TaskCancelled(linkedCts.Token))
 								throw new OperationCanceledException();
                             
-							status.discStatus = DiscStatus.Writing;
+							status.discStatus = DiscStatus.Running;
 
                             status.canSkip = false;
 
@@ -360,11 +360,11 @@ namespace CalneVo.Interview.DVD
             }
             catch (OperationCanceledException)
             {
-                result.ResultCode = DVDResultCode.Canceled;
+                result.ResultCode = DVDResultCode.Cancel;
             }
 			catch (TimeoutException ex1)
 			{
-				result.ResultCode = DVDResultCode.TimedOut;
+				result.ResultCode = DVDResultCode.TimeOut;
                 logger.WriteException(ex1);
 			}
             catch (Exception ex1)
@@ -394,23 +394,23 @@ namespace CalneVo.Interview.DVD
 		{
 			switch (dvdFormat)
 			{
-				case DVDFormats.DvdVideo:
+				case DVDFormats.DVDVideo:
 					var dvdVolumeCreator = new DvdVideoVolumeCreator(logger, volumeOverlapSec, volumeCalcTimeoutSec,
 							authorTitleTimeoutSec, authorTOCTimeoutSec, dumpReports);
 					return dvdVolumeCreator;
 
-				case DVDFormats.DvdVideoWithMovAndThumbs:
-                case DVDFormats.DvdVideoWithMovOnly:
+				case DVDFormats.Mp4DVD:
+                case DVDFormats.MovDVD:
 					var dvdMovVolumeCreator = new MovDvdVolumeCreator(dvdFormat, logger, volumeOverlapSec, volumeCalcTimeoutSec,
 					        authorTitleTimeoutSec, authorTOCTimeoutSec, dumpReports);
 					return dvdMovVolumeCreator;
 
-				case DVDFormats.DvdVideoWithMpgOnly:
+				case DVDFormats.MpgDVD:
 					var mpgVolumeCreator = new MpgDvdVolumeCreator(logger, volumeOverlapSec, volumeCalcTimeoutSec,
 						authorTitleTimeoutSec, authorTOCTimeoutSec, dumpReports);
 				        return mpgVolumeCreator;
 
-				case DVDFormats.DvdVideoWithMkvOnly:
+				case DVDFormats.MkvDVD:
 					 var mkvVolumeCreator = new MkvDvdVolumeCreator(logger, volumeOverlapSec, volumeCalcTimeoutSec,
 					        authorTitleTimeoutSec, authorTOCTimeoutSec, dumpReports);
 				        return mkvVolumeCreator;

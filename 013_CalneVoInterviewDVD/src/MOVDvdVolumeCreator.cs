@@ -1,6 +1,6 @@
 using ErrorLog;
 using IMAPI2Interop;
-using StreamBufferSrcInfo;
+using CalneVo.Interview.StreamBufferSrcInfo;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -26,7 +26,7 @@ namespace CalneVo.Interview.DVD
         int volumeCalcTimeoutSec=300;
         int authorTitleTimeoutSec=1800;
         int authorTOCTimeoutSec=300;
-        DVDFormats dvdFormat = DVDFormats.DVD_ROM_NTSC;
+        DVDFormats dvdFormat = DVDFormats.MovDVD;
 
         public event ProgressChangedEventHandler ProgressChanged;
 
@@ -66,9 +66,9 @@ namespace CalneVo.Interview.DVD
             // The two-digit volume suffix keeps names distinct per disc, e.g. "show" volume 3
             // becomes "show_03".
             targetFilename += string.Format("_{0:D2}", vol.VolumeNumber);
-            // NTSC DVD-ROM output is a .mov file; every other format that gets this far is written
+            // MovDVD output is a .mov file; every other format that gets this far is written
             // as .mp4.
-            targetFilename = Path.ChangeExtension(targetFilename, dvdFormat==DVDFormats.DVD_ROM_NTSC?"mov":"mp4");
+            targetFilename = Path.ChangeExtension(targetFilename, dvdFormat==DVDFormats.MovDVD?"mov":"mp4");
             var targetDir = dvddir;
             var targetFile = Path.Combine(targetDir, targetFilename);
             Directory.CreateDirectory(targetDir);
@@ -89,7 +89,7 @@ namespace CalneVo.Interview.DVD
         {
             switch (targetDVDFormat)
             {
-                case DVDFormats.DVD_ROM_NTSC:
+                case DVDFormats.MovDVD:
                     switch (sourceExtension)
                     {
                         case ".dvr-ms":
@@ -103,7 +103,7 @@ namespace CalneVo.Interview.DVD
                             throw new ArgumentException("Unexpected source extension");
                     }
                     break;
-                case DVDFormats.DVD_VIDEO_NTSC:
+                case DVDFormats.Mp4DVD:
                     switch (sourceExtension)
                     {
                         case ".dvr-ms":

@@ -1,6 +1,6 @@
 using ErrorLog;
 using IMAPI2Interop;
-using StreamBufferSrcInfo;
+using CalneVo.Interview.StreamBufferSrcInfo;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -29,8 +29,9 @@ namespace Dvd.Tests
             return path;
         }
 
+        /// <summary>The paths in the image (Rock Ridge names where it has them, else ISO 9660 names without ";1").</summary>
         public static string[] IsoFiles(string iso) =>
-            Run("isoinfo", $"-R -f -i \"{iso}\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            Run("isoinfo", $"-R -f -i \"{iso}\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(f => f.Split(';')[0]).ToArray();
 
         public static byte[] IsoFile(string iso, string pathInIso)
         {
