@@ -14,10 +14,12 @@ namespace Media.Tests
     /// The exports the client (008), the server (009) and the DVD part (013) run, each through the
     /// exporter class they create.
     /// </summary>
-    public class ExportTests
+    public class ExportTests : IDisposable
     {
         readonly ErrorLogger logger = ErrorLogger.GetLogger();
         readonly string outDir = TestMedia.NewDir();
+
+        public void Dispose() => Directory.Delete(outDir, true);
 
         class Reports : IProgress<int>
         {
@@ -77,7 +79,15 @@ namespace Media.Tests
 
                 Assert.Equal(chunk.SizeKb, measured.SizeKb);
                 Assert.False(File.Exists(calculateOnly));
+                Assert.False(File.Exists("NUL"));
             }
+        }
+
+        [Fact]
+        public async Task MpgChunkedExport_RefusesAChunkUnderAMinute()
+        {
+            using (var exporter = new MPGVideoExporter(logger, false))
+                await Assert.ThrowsAsync<ChunkTooSmallException>(() => exporter.ExportVideoChunkAsync(TestMedia.Wtv, 0, 1, Path.Combine(outDir, "chunk.mpg"), 4000, CancellationToken.None, null));
         }
 
         [Fact]

@@ -14,10 +14,16 @@ namespace Media.Tests
     /// Import of WASP recordings from a card folder, as the client (008) runs it: find them,
     /// queue a job on RecordingImporter, get a .mkv and a .vob; and the checks on the way.
     /// </summary>
-    public class ImportTests
+    public class ImportTests : IDisposable
     {
         readonly string card = TestMedia.NewDir();
         readonly string repository = TestMedia.NewDir();
+
+        public void Dispose()
+        {
+            Directory.Delete(card, true);
+            Directory.Delete(repository, true);
+        }
 
         string Recordings => Path.Combine(card, "recordings");
 

@@ -31,7 +31,9 @@ namespace Media.Tests
 
         static string Make()
         {
-            var d = NewDir();
+            // made again on every run, in the test's own folder
+            var d = Path.GetFullPath("test-media");
+            Directory.CreateDirectory(d);
             const string av = "-f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -ac 2";
             Ffmpeg($"{av} -t 6 -c:v libx264 -preset ultrafast -c:a pcm_s16le \"{Path.Combine(d, "src.mkv")}\"");
             Ffmpeg($"{av} -t 4 -c:v mpeg2video -b:v 2M -c:a pcm_s16le \"{Path.Combine(d, "src.wtv")}\"");
