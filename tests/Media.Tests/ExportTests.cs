@@ -32,7 +32,8 @@ namespace Media.Tests
         {
             var output = Path.Combine(outDir, "out.mp4");
             var progress = new Reports();
-            using (var exporter = new MOVVideoExporter(MOVExportMode.Standard, logger, false))
+            // made as the server (009) makes it, without a logger
+            using (var exporter = new MOVVideoExporter(MOVExportMode.Standard, null, false))
                 await exporter.ExportVideoAsync(TestMedia.Mkv, output, false, TestMedia.SourceDurationMS, CancellationToken.None, progress);
 
             Assert.InRange(TestMedia.DurationMS(output), TestMedia.SourceDurationMS - 200, TestMedia.SourceDurationMS + 200);
