@@ -16,7 +16,7 @@ namespace CalneVo.Interview.Services
         /// <summary>
         /// The full overload sets the buttons, the icon and the result picked by default.
         /// </summary>
-        MessageBoxResult ShowMessageBox(string message, string caption, MessageBoxButton buttons, MessageBoxImage image, MessageBoxResult defaultResult);
+        MessageBoxResult ShowMessageBox(string message, string caption, MessageBoxButton buttons, MessageBoxImage image, MessageBoxResult defaultResult = MessageBoxResult.None);
         bool? ShowSettingsDialog();
         /// <summary>
         /// Returns the chosen path. The dialog title and the starting path are passed in.

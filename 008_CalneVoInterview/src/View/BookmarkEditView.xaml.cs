@@ -1,4 +1,3 @@
-using CalneVo.WPFToolkitExtensions;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;

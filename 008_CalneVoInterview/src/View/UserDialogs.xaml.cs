@@ -1,5 +1,4 @@
 using System.Windows;
-using Interview.Data.Entities;
 
 namespace CalneVo.Interview.View
 {

@@ -2,8 +2,6 @@ using Microsoft.Win32;
 using CalneVo.Interview.DVD;
 using CalneVo.Interview.MVVM;
 using CalneVo.Interview.MVVM.Async;
-using CalneVo.Interview.ViewModel.DesignTime;
-using CalneVo.Interview.Views;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

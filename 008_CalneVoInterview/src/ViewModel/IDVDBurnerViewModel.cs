@@ -15,7 +15,7 @@ namespace CalneVo.Interview.ViewModel
         Running,    // Files are being burned to the disc.
         Cancelling  // In the process of cancellation.
     }
-    public interface IDVDBurnerViewModel : System.IDisposable
+    public interface IDVDBurnerViewModel : System.IDisposable, System.ComponentModel.INotifyPropertyChanged
     {
         ICommand BurnRecordingToDVDCommand { get; }
         ICommand ResumeBurnDVDCommand { get; }

@@ -74,7 +74,11 @@ namespace CalneVo.Interview.ViewModel
             /// <summary>
             /// Playback using an existing archive file.
             /// </summary>
-            File
+            File,
+            /// <summary>
+            /// Playback of the live monitor stub (recorder connected, not recording).
+            /// </summary>
+            LiveStub
         }
 
         #endregion

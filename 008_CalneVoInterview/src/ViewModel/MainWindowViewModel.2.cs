@@ -15,11 +15,9 @@ using TrackableEntities.Client;
 
 
 using Unity;
-using SingleInstance;
 
 using ErrorLog;
 
-using Xceed.Wpf.Toolkit;
 
 using CalneVo.AsynchJobQueue;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
@@ -137,7 +135,7 @@ namespace CalneVo.Interview.ViewModel
 
 			var fileHelper = new FileHelper();//copy file and get hash
 
-            var getExportStatus = await RecordingViewModel.CanExportOriginalMPGToMPG(errorLog, client);
+            var getExportStatus = await SelectedRecording.CanExportOriginalMPGToMPG(errorLog, client);
             var exportSource = getExportStatus.CanExportOriginalMPG ? getExportStatus.OriginalRecording : SelectedRecording.VideoFile;
 
             var detectEncrption = !(targetFileType == ExportFileType.Mp4 || targetFileType == ExportFileType.TranscodedMP4 || targetFileType == ExportFileType.TranscodedMpg);          
@@ -255,7 +253,7 @@ namespace CalneVo.Interview.ViewModel
 					{
 						var message = $"{filename} is too large for this export type.\n\nPlease either select Show MP4/MPG Transcode Export Options or use Export Audio Instead option.";
 						dialogService.ShowMessageBox(message, "Export Failed");
-						errorLog.WriteErrorMessage("Export failed", $"{filename} is too large for this export type.");
+						errorLog.WriteErrorMessage($"Export failed: {filename} is too large for this export type.");
 					}
 					else if (state != ExportStateEnum.Cancelled && state == ExportStateEnum.Error)
 					{
@@ -545,7 +543,7 @@ namespace CalneVo.Interview.ViewModel
 					{
 						var message = $"{fileName} is too large for this export type.\n\nPlease either select Show MP4/MPG Transcode Export Options or use Export Audio Instead option.";
 						dialogService.ShowMessageBox(message, "Export Failed");
-						errorLog.WriteErrorMessage("Export failed", $"{fileName} is too large for this export type.");
+						errorLog.WriteErrorMessage($"Export failed: {fileName} is too large for this export type.");
 					}
 					else if (state != ExportStateEnum.Cancelled && state == ExportStateEnum.Error)
 					{

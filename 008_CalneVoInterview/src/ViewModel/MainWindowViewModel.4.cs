@@ -3,30 +3,19 @@ using ErrorLog;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Win32;
 
-using SingleInstance;
 
-using CalneVo.CommonConstructs;
 using CalneVo.Interview;
-using CalneVo.Interview.AuthenticationCode;
-using CalneVo.Interview.Data.Entities.Client.CannedVideos;
 using CalneVo.Interview.Data.Entities.Client.Portable;
-using CalneVo.Interview.Data.Entities.Client.Portable.Caseware;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
 using CalneVo.Interview.DataExporters;
 using CalneVo.Interview.FileExporter;
 using CalneVo.Interview.Import;
-using CalneVo.Interview.Import.Lorvatra.Export.Media.Video;
 using CalneVo.Interview.MediaInfo;
 using CalneVo.Interview.MVVM;
 using CalneVo.Interview.Services;
 using CalneVo.Interview.Services.Security;
 using CalneVo.Interview.Utility;
 using CalneVo.Interview.WebClient;
-using CalneVo.Interviewer.Import;
-using CalneVo.Interviewer.Import.CalneVo;
-using CalneVo.Interviewer.Import.Xml;
-using CalneVo.USB;
-using CalneVo.USB.Shared;
 
 using System;
 using System.Collections.Concurrent;
@@ -48,7 +37,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 
-using Xceed.Wpf.Toolkit;
 
 using MessageBox = System.Windows.MessageBox;
 

@@ -1,11 +1,9 @@
 using Unity;
 using Microsoft.Win32;
 using CalneVo.AsynchJobQueue;
-using CalneVo.Interview.Client.Support;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
 using CalneVo.Interview.MediaInfo;
 using CalneVo.Interview.MVVM;
-using CalneVo.Interview.UIControls;
 using System.Diagnostics.CodeAnalysis;
 using CalneVo.Interview.WebClient;
 using CalneVo.Interview.WebClient.Exceptions;
@@ -31,12 +29,9 @@ using TrackableEntities.Client;
 using System.Windows.Threading;
 using System.Windows.Resources;
 using ErrorLog;
-using CalneVo.Interview.WebClient.Contracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.AspNet.SignalR.Client;
-using CalneVo.AsynchJobQueue.Portable;
-using CalneVo.Interview.WebClient.SignalRMessages;
 
 namespace CalneVo.Interview.ViewModel
 {
@@ -660,7 +655,7 @@ namespace CalneVo.Interview.ViewModel
             // Only the first owner group is examined. Sharing is enabled only when every
             // selectable recording in that group can be shared and no popup is open.
             var selection = RecordingsInternal
-                .Where(r => r.IsSelectable)
+                .Where(r => r.IsChecked)
                 .GroupBy(r => r.OwnerID)
                 .Select(g => new { 
                     CanCount = g.Count(x => x.CanShare),

@@ -1,17 +1,10 @@
 using ErrorLog;
 using Unity;
 using CalneVo.AsynchJobQueue;
-using CalneVo.Interview.Concurrent;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
-using CalneVo.Interview.Data.Entities.Contracts.Search;
-using CalneVo.Interview.Data.Entities.Exceptions;
 using CalneVo.Interview.DataExporters;
 using CalneVo.Interview.MVVM;
-using CalneVo.Interview.Support;
-using CalneVo.Interview.ViewModel.Utils;
-using CalneVo.Interview.Views;
 using CalneVo.Interview.WebClient;
-using SignalRUtils;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -22,17 +15,12 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Windows;
 using System.Xml.Serialization;
-using CalneVo.Interview.WebClient.Reporting;
-using Interview.AuthenticationCode;
 using CalneVo.Interview.Integrations;
-using CalneVo.Interview.Config;
 using static CalneVo.Interview.MVVM.ObservableObject;
 using System.Reflection;
+using TrackableEntities;
 using TrackableEntities.Client;
 using TrackableEntities.Common;
-using CalneVo.Interview.Data.Entities.Client.Portable.Search.Models;
-using Interview.DVD.Common.MenuCreator.Enums;
-using Interview.DVD.Common;
 
 namespace CalneVo.Interview.ViewModel
 {
@@ -373,10 +361,10 @@ namespace CalneVo.Interview.ViewModel
         }
         #endregion
 
-        private void WriteExceptionAndShowMessageBox(Exception ex, string message)
+        private void WriteExceptionAndShowMessageBox(Exception ex, string message = null)
         {
             errorLog.WriteException(ex);
-            this.dialogService.ShowMessageBox(string.Format("An application error occurred.  See log for more details:\n\n   {0}", message), "Exception handled", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
+            this.dialogService.ShowMessageBox(string.Format("An application error occurred.  See log for more details:\n\n   {0}", message ?? ex.Message), "Exception handled", MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
         }
 
         #region View the recording

@@ -93,14 +93,6 @@ namespace CalneVo.Interview.ViewModel
         private BookmarkViewModel bookmarkBeingEdited;
         private bool isMicrophoneMuted;
         private bool canMuteMicrophones;
-        private bool isAutoStopWarn;
-        private bool recordStopWarn;
-        private bool recordStartWarn;
-        private string loggedInUserName;
-        private string recordingInProgressText;
-        private string diskSpaceWarningText;
-        private string autoStopWarningText;
-        private string recordingOwnerText;
         private Dispatcher uiDispatcher;
         private InactivityMonitor inactivityMonitor;
         private object popupViewModel;
@@ -845,6 +837,45 @@ namespace CalneVo.Interview.ViewModel
 
             // Null is returned for any file type that no branch handles.
             return exporter;
+        }
+
+        /// <summary>
+        /// The name an export of the selected recording is offered under, as "Interview 42
+        /// (2024-03-05T140709)".
+        /// </summary>
+        public string CurrentSuggestedBaseName
+        {
+            get { return "Interview " + SelectedRecording.RecordingID + " (" + SelectedRecording.DateRecordedLocal.ToString("s").Replace(":", "") + ")"; }
+        }
+
+        /// <summary>
+        /// False, after telling the user, when ffprobe found the source unreadable (corrupt) or
+        /// encrypted and the export type has to decode it.
+        /// </summary>
+        private bool SupportsExportFormat(MKVFileInfo fileInfo, ExportFileType targetFileType, bool detectEncryption, bool detectCorrupt)
+        {
+            string problem = detectCorrupt && fileInfo.Status == -1 ? "could not be read (it may be damaged)"
+                : detectEncryption && fileInfo.Status == -2 ? "is encrypted" : null;
+            if (problem == null)
+                return true;
+            dialogService.ShowMessageBox($"The recording {problem} and cannot be exported as {targetFileType}.", "Export Failed", MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
+        }
+        #endregion
+
+        #region Checked recordings
+        private bool ConfirmDeleteChecked()
+        {
+            int count = RecordingsInternal.Count(r => r.IsChecked);
+            return dialogService.ShowMessageBox($"Delete the {count} checked recording(s)? This cannot be undone.", "Delete recordings",
+                MessageBoxButton.YesNo, MessageBoxImage.Exclamation, MessageBoxResult.No) == MessageBoxResult.Yes;
+        }
+
+        private bool ConfirmTakeOwnershipChecked()
+        {
+            int count = RecordingsInternal.Count(r => r.IsChecked);
+            return dialogService.ShowMessageBox($"Take ownership of the {count} checked recording(s)?", "Take ownership",
+                MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes;
         }
         #endregion
     }

@@ -37,7 +37,7 @@ namespace CalneVo.Interview.ViewModel
 			return canceller == null;
 		}
 
-		BurnOpState burnOpStatus = BurnOpState.Initializaing;
+		BurnOpState burnOpStatus = BurnOpState.Idle;
 		public BurnOpState BurnOpStatus
 		{
 			get { return burnOpStatus; }

@@ -11,8 +11,6 @@ using TrackableEntities.Client;
 
 using CalneVo.Interview.MVVM;
 using CalneVo.Interview.Services;
-using CalneVo.Interview.Data.Messages.Request;
-using CalneVo.Interview.Data.Messages.Response;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
 
 using Trace = CalneVo.Interview.Data.Entities.Client.Portable.Models.Trace;

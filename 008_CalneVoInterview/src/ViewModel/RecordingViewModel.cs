@@ -559,6 +559,22 @@ namespace CalneVo.Interview.ViewModel
 
         public NotifyTaskCompletion<bool> CanExportOriginalMPG { get; private set; }
 
+        /// <summary>The main window's view model, which this recording is listed in.</summary>
+        public MainWindowViewModel RecordingVMParent
+        {
+            get { return MainVM; }
+        }
+
+        /// <summary>
+        /// Whether the original MPEG recording can be exported as it is, and its path: only when
+        /// the recording allows it and the original file is there.
+        /// </summary>
+        public async Task<(bool CanExportOriginalMPG, string OriginalRecording)> CanExportOriginalMPGToMPG(ErrorLog.ErrorLogger errorLog, CalneVo.Interview.Services.IInterviewerWebServiceClient client)
+        {
+            bool canExport = await GetCanExportOriginalMPGAsync() && !string.IsNullOrEmpty(OriginalRecording) && File.Exists(OriginalRecording);
+            return (canExport, OriginalRecording);
+        }
+
         #endregion
         #region "Bookmark Operations"
 

@@ -188,7 +188,7 @@ namespace CalneVo.Interview.Integrations.AxonEvidence
         private bool CanUploadToAxonEvidence()
         {
             // The command is disabled only in UIDisableOperations mode.
-            return (IntegrationMode != IntegrationModeEnum.UIDisableOperations);
+            return (IntegrationMode != IntegrationMode.Disabled);
         }
     }
 

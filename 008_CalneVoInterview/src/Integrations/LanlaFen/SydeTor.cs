@@ -12,7 +12,7 @@ namespace CalneVo.Interview.Integrations.LanlaFen
   /// Integration provider that exports the selected recording to the cloud evidence service after
   /// an e-mail one-time-code sign-in.
   /// </summary>
-  internal class SydeTor : IntegrationProviderBase
+  internal class LanlaFenIntegration : IntegrationProviderBase
     {
         #region Private Fields
         private MainWindowViewModel mainVm;
@@ -26,7 +26,7 @@ namespace CalneVo.Interview.Integrations.LanlaFen
         /// <summary>
         /// Constructor
         /// </summary>
-        public SydeTor(MainWindowViewModel mainVm, IInterviewerWebServiceClient apiClient, IDialogService dialogService, ErrorLogger errorLog, IntegrationInfo integrationInfo)
+        public LanlaFenIntegration(MainWindowViewModel mainVm, IInterviewerWebServiceClient apiClient, IDialogService dialogService, ErrorLogger errorLog, IntegrationInfo integrationInfo)
             : base(apiClient)
         {
             this.Name = "LanlaFen";

@@ -4,7 +4,6 @@ using CalneVo.Interview.Data.Entities.Client.Portable.Models;
 using CalneVo.Interview.MVVM;
 using CalneVo.Interview.Services;
 using CalneVo.Interview.ViewModel;
-using CalneVo.Interview.ViewModel.Integrations;
 using System;
 using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;

@@ -1,4 +1,3 @@
-using SignalRUtils;
 using System;
 using System.ComponentModel;
 using System.Windows.Input;

@@ -15,7 +15,7 @@ namespace CalneVo.Interview.Integrations.Obtelio
     /// with a code from a mobile device, then the selected recording is uploaded with the subject
     /// and case details from the dialog.
     /// </summary>
-    class PelleTra
+    class ObtelioIntegration
         : IntegrationProviderBase
     {
         #region Fields
@@ -31,7 +31,7 @@ namespace CalneVo.Interview.Integrations.Obtelio
 
         #region Construction
 
-        public PelleTra(MainWindowViewModel mainVM,
+        public ObtelioIntegration(MainWindowViewModel mainVM,
                                      IInterviewerWebServiceClient apiClient,
                                      IDialogService dialogService,
                                      ErrorLogger errorLog,
