@@ -151,7 +151,26 @@ namespace CalneVo.Interview.Data.Service.EF.Contexts
 
             CreateOrUpdatePermissionsAndRoles();
 
+            CreateAnonymousAndSystemUsers();
+
             UpdateMediaFilesAndBookmarks();
+        }
+
+        /// <summary>
+        /// The anonymous user owns what the system account records, and LocalSystem (S-1-5-18)
+        /// signs in as the system account; both are found by their flag, so each is added once.
+        /// </summary>
+        private void CreateAnonymousAndSystemUsers()
+        {
+            if (Users.FirstOrDefault(u => u.AnonymousUser) == null)
+            {
+                Users.Add(new User() { UserName = "Anonymous", AnonymousUser = true });
+            }
+            if (Users.FirstOrDefault(u => u.SystemAccount) == null)
+            {
+                Users.Add(new User() { UserName = "SYSTEM", DomainName = "NT AUTHORITY", SID = "S-1-5-18", SystemAccount = true });
+            }
+            SaveChanges();
         }
 
         private void LogInfoFormat(string fmt, params object[] args)

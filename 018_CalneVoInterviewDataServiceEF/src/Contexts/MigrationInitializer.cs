@@ -32,6 +32,14 @@ namespace CalneVo.Interview.Data.Service.EF.Contexts
             get { return (initialCatalog ?? "").Replace("]", "]]"); }
         }
 
+        /// <summary>
+        /// The history fix-ups are T-SQL, run only against a SQL Server database.
+        /// </summary>
+        internal static bool IsSqlServer(DbContext context)
+        {
+            return context.Database.Connection is System.Data.SqlClient.SqlConnection;
+        }
+
         public override void InitializeDatabase(InterviewerDataContext context)
         {
             Logger = context.GetLogger();
@@ -71,6 +79,7 @@ namespace CalneVo.Interview.Data.Service.EF.Contexts
         /// </summary>
         private bool IsPre1_3Database(InterviewerDataContext context)
         {
+            if (!IsSqlServer(context)) return false;
             var is_pre_1_3 = context.Database.SqlQuery<int?>(@"IF EXISTS (SELECT * FROM sys.tables WHERE name = 'EdmMetadata') 
                                                                                     SELECT 1
                                                                                     ELSE
@@ -92,6 +101,7 @@ namespace CalneVo.Interview.Data.Service.EF.Contexts
         /// </summary>
         private void ResequenceInitialCreateMigration(InterviewerDataContext context)
         {
+            if (!IsSqlServer(context)) return;
             context.Database.ExecuteSqlCommand("UPDATE [" + QuotedCatalog + "].[dbo].[__MigrationHistory]" +
                     "   SET [MigrationId] = '201408201936450_InitialCreate'" +
                     " WHERE [MigrationId] like '%" + initialCreateMigrationID.Substring(initialCreateMigrationID.IndexOf('_')) + "'");
@@ -102,6 +112,7 @@ namespace CalneVo.Interview.Data.Service.EF.Contexts
         /// </summary>
         private void AddCreatedOnColumn(InterviewerDataContext context)
         {
+            if (!IsSqlServer(context)) return;
             try
             {
                 context.Database.ExecuteSqlCommand("ALTER TABLE [" + QuotedCatalog + "].[dbo].[__MigrationHistory] add CreatedOn datetime not null default getdate()");

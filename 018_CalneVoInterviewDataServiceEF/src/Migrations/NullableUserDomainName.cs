@@ -83,6 +83,8 @@ namespace CalneVo.Interview.Data.Service.EF.Migrations
 
         private void SeedInternal(InterviewerDataContext context)
         {
+            // Local Windows accounts (WMI) and T-SQL: SQL Server on Windows only.
+            if (!MigrationInitializer.IsSqlServer(context)) return;
             context.SaveChanges();
 
             // Lists the Windows accounts local to this machine; each is matched to stored users by
