@@ -4,7 +4,7 @@
 // AttachDBFilename, else <data folder>/<Initial Catalog>.mdf). The provider lacks creating a
 // database and a schema: the provider services wrapper creates the file and the migration SQL
 // generator writes SQLite DDL for the migrations Entity Framework runs. A rowversion column becomes
-// a blob that triggers renew on every insert and update. T-SQL written by the project (Sql(...) in
+// a blob that triggers renew on every insert and update; datetimeoffset is read from its text. T-SQL written by the project (Sql(...) in
 // migrations) is not run here: it is meant for a real SQL Server.
 using System;
 using System.Data.Common;
@@ -54,8 +54,23 @@ namespace SqlServerOnSQLite
 
         public SqlServerStyleConnectionFactory(string dataFolder) { this.dataFolder = dataFolder; }
 
-        public DbConnection CreateConnection(string nameOrConnectionString) =>
-            new SQLiteConnection(ToSQLite(nameOrConnectionString, dataFolder));
+        public DbConnection CreateConnection(string nameOrConnectionString)
+        {
+            var connection = new SQLiteConnection(ToSQLite(nameOrConnectionString, dataFolder));
+            connection.Flags |= SQLiteConnectionFlags.UseConnectionReadValueCallbacks;
+            connection.SetTypeCallbacks("datetimeoffset", SQLiteTypeCallbacks.Create(null, ReadDateTimeOffset, null, null));
+            return connection;
+        }
+
+        /// <summary>A datetimeoffset column holds text; Entity Framework reads it as a DateTimeOffset.</summary>
+        private static void ReadDateTimeOffset(SQLiteConvert convert, SQLiteDataReader reader, SQLiteConnectionFlags flags,
+            SQLiteReadEventArgs e, string typeName, int index, object userData, out bool complete)
+        {
+            complete = false;
+            if (!(e is SQLiteReadValueEventArgs args) || args.MethodName != "GetValue" || reader.IsDBNull(index)) return;
+            args.Value.Value = DateTimeOffset.Parse(reader.GetString(index), System.Globalization.CultureInfo.InvariantCulture);
+            complete = true;
+        }
 
         /// <summary>The SQLite connection string for a SQL Server one (or for a bare catalog name).</summary>
         public static string ToSQLite(string nameOrConnectionString, string dataFolder)

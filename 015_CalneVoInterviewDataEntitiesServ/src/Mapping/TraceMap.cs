@@ -30,7 +30,7 @@ namespace CalneVo.Interview.Data.Entities.Service.Net45.Models.Mapping
             this.Property(t => t.Level).HasColumnName("Level");
             this.Property(t => t.Opcode).HasColumnName("Opcode");
             this.Property(t => t.Task).HasColumnName("Task");
-            this.Ignore(t => t.Timestamp);
+            this.Property(t => t.Timestamp).HasColumnName("Timestamp");
             this.Property(t => t.Version).HasColumnName("Version");
             this.Property(t => t.FormattedMessage).HasColumnName("FormattedMessage");
             this.Property(t => t.Payload).HasColumnName("Payload");
