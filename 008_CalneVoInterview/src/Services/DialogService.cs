@@ -389,7 +389,7 @@ namespace CalneVo.Interview.Services
             si.lpDesktop = "winsta0\\default";
 
             // The path is wrapped in quotes, so it must not contain a quote character.
-            string cmdLine = "\"" + Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "InterviewerFileDialog.exe") + "\"" + " /path \"" + path + "\"";
+            string cmdLine = "\"" + Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "InterviewerFileDialog.exe") + "\"" + " /path \"" + path + "\"" + " /title \"" + dlgTitle + "\"";
             if (browseForFolder)
             {
 	            cmdLine += " /folder";

@@ -355,7 +355,16 @@ namespace CalneVo.Interview.ViewModel
 					}
 					return extension;
 				case ExportFileType.Mov:
+				case ExportFileType.MOVLargeConvert:
+				case ExportFileType.MOVLargeUpload:
+				case ExportFileType.MOVCompatible:
 					return ".mov";
+				case ExportFileType.OriginalAVI:
+					return ".avi";
+				case ExportFileType.OriginalMPG:
+					return ".mpg";
+				case ExportFileType.OriginalMOV:
+					return Path.GetExtension(selectedRecording.VideoFile).ToLower();
 				case ExportFileType.ArchiveMpg:
 					if (SelectedRecording.RecordingType != RecordingType.Native) return ".mov";
 					if (!SelectedRecording.CanExportOriginalMPG.Result) return ".mov";

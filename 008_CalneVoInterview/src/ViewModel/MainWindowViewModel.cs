@@ -629,13 +629,13 @@ namespace CalneVo.Interview.ViewModel
                      selectedExportMode == ExportFileType.MOVLargeUpload ||
                      selectedExportMode == ExportFileType.MOVCompatible)
                 {
-                    exportTask = DoExportVideoExecuteAsync(this.SelectedExportMode.Value, MainWindowViewModel.ChunkMBSizes[SelectedChunkMode]);
+                    exportTask = DoExport(this.SelectedExportMode.Value, MainWindowViewModel.ChunkMBSizes[SelectedChunkMode]);
                 }
 
                 else if (selectedExportMode == ExportFileType.WAV ||
                          selectedExportMode == ExportFileType.MP3)
                 {
-                    exportTask = DoExportAudioExecuteAsync(this.SelectedExportMode.Value);
+                    exportTask = DoAudioExport(this.SelectedExportMode.Value);
                 }
 
                 else if (selectedExportMode == ExportFileType.HTMLRecordingReport)
