@@ -30,7 +30,6 @@ using CalneVo.Interview.Data.Service.EF.Repositories;
 using CalneVo.Interview.Data.Service.EF.UnitsOfWork;
 using CalneVo.Interview.Data.Service.Persistence.Repositories;
 using CalneVo.Interview.Data.Service.Persistence.UnitsOfWork;
-using CalneVo.Interview.Data.Service.Persistence.Utilities;
 using CalneVo.Interview.Data.WebApi.Controllers;
 using CalneVo.Interview.Data.WebApi.Models;
 using CalneVo.Interview.Data.WebApi.Models.Extensions;
@@ -39,6 +38,8 @@ using CalneVo.Interview.Data.WebApi.WindowsServices;
 using CalneVo.Interview.Security;
 using CalneVo.Interview.Security.Interface;
 using TrackableEntities;
+
+[assembly: PreApplicationStartMethod(typeof(CalneVo.Interview.Data.WebApi.SimpleInjectorWebApiInitializer), "PreStart")]
 
 namespace CalneVo.Interview.Data.WebApi {
     /// <summary>
@@ -180,15 +181,21 @@ namespace CalneVo.Interview.Data.WebApi {
         private static void InitRecordingDirectory(string recordingFileDir) {
             // Remove inheritance on recording dir
             logger.Debug("   Disabling inheritance");
-            var security = Directory.GetAccessControl(recordingFileDir);
-            // The first argument (true) blocks inheritance from the parent folder. The second
-            // (false) discards the inherited rules instead of copying them, so only rules set
-            // directly on the folder remain.
-            security.SetAccessRuleProtection(true, false);
+            // The folder is made first: its access rules can only be read once it exists.
             if (!Directory.Exists(recordingFileDir))
-                Directory.CreateDirectory(recordingFileDir, security);
-            else
+                Directory.CreateDirectory(recordingFileDir);
+            try {
+                var security = Directory.GetAccessControl(recordingFileDir);
+                // The first argument (true) blocks inheritance from the parent folder. The second
+                // (false) discards the inherited rules instead of copying them, so only rules set
+                // directly on the folder remain.
+                security.SetAccessRuleProtection(true, false);
                 Directory.SetAccessControl(recordingFileDir, security);
+            }
+            catch (PlatformNotSupportedException) {
+                // Folders on Unix (Mono) have no access rules; the folder keeps its file modes.
+                logger.Debug("   Access rules not supported on this platform");
+            }
 
             logger.Debug("   Unhiding recording files");
             // Only files directly in the recording folder are checked, not subfolders. Files with
@@ -209,15 +216,18 @@ namespace CalneVo.Interview.Data.WebApi {
 
         private static void InitDatabaseDirectory(string dbDataFolder) {
             // Remove inheritance on database dir
-            var security = Directory.GetAccessControl(dbDataFolder);
-            // This is the same inheritance rule as for the recording folder: inherited access
-            // rules are dropped and only explicit ones are kept.
-            security.SetAccessRuleProtection(true, false);
-
             if (!Directory.Exists(dbDataFolder))
-                Directory.CreateDirectory(dbDataFolder, security);
-            else
+                Directory.CreateDirectory(dbDataFolder);
+            try {
+                var security = Directory.GetAccessControl(dbDataFolder);
+                // This is the same inheritance rule as for the recording folder: inherited access
+                // rules are dropped and only explicit ones are kept.
+                security.SetAccessRuleProtection(true, false);
                 Directory.SetAccessControl(dbDataFolder, security);
+            }
+            catch (PlatformNotSupportedException) {
+                logger.Debug("   Access rules not supported on this platform");
+            }
         }
         #endregion
 
@@ -302,6 +312,22 @@ namespace CalneVo.Interview.Data.WebApi {
             TimeSpan timeOfDayToRecycle = TimeSpan.Parse("4:00:00");
             int recycleOnceEveryDays = 10;
             bool recycleTest = false;
+
+            IJobDetail job = JobBuilder.Create<RecycleRecorderJob>()
+                .WithIdentity("RecycleRecorderJob")
+                .Build();
+
+            // The first run is at the next timeOfDayToRecycle, then one every recycleOnceEveryDays
+            // days; recycleTest runs it a minute from now and then every minute.
+            TimeSpan delayStartTime = recycleTest ? TimeSpan.FromMinutes(1) : timeOfDayToRecycle - DateTime.Now.TimeOfDay;
+            if (delayStartTime < TimeSpan.Zero)
+                delayStartTime += new TimeSpan(24, 0, 0);
+            ITrigger trigger = TriggerBuilder.Create()
+                .WithIdentity("RecycleRecorderTrigger")
+                .StartAt(DateBuilder.FutureDate((int) delayStartTime.TotalSeconds, IntervalUnit.Second))
+                .WithSimpleSchedule(b => (recycleTest ? b.WithIntervalInMinutes(1) : b.WithIntervalInHours(24 * recycleOnceEveryDays)).RepeatForever())
+                .Build();
+            scheduler.ScheduleJob(job, trigger);
         }
 
         static void ScheduleDiskSpaceMonitorJob(IScheduler scheduler) {

@@ -1,6 +1,3 @@
-using ChannelAdam.Wcf.Client.Faults;
-using ChannelAdam.Wcf.Extensions;
-using CalneVo.Interview.Data.Entities.Service.Net45.Common;
 using CalneVo.Interview.Data.Entities.Service.Net45.Models;
 using CalneVo.Interview.Data.Service.Persistence.Exceptions;
 using CalneVo.Interview.Data.Service.Persistence.UnitsOfWork;
@@ -94,7 +91,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         [ResponseType(typeof(Bookmark))]
         public async Task<IHttpActionResult> GetBookmark(int recid, int bkmkid)
         {
-            return await _GetBookmark(recid, bkmkid, systemBookmark: false);
+            return await _GetBookmark(recid, bkmkid, withRecording: false);
         }
 
         /// <summary>
@@ -265,7 +262,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         public async Task<IHttpActionResult> DeleteBookmark(int recid, int bkmkid)
         {
             // SuRec 1251 - nonsys can delete bookmarks on any recording
-            IHttpActionResult res = await _GetBookmark(recid, bkmkid, systemBookmark: true);
+            IHttpActionResult res = await _GetBookmark(recid, bkmkid, withRecording: true);
 
             OkNegotiatedContentResult<Bookmark> convertedResult = res as OkNegotiatedContentResult<Bookmark>;
 

@@ -1,4 +1,3 @@
-using ChannelAdam.Wcf.Client.Faults;
 using CalneVo.Interview.Data.Entities.Service.Net45.Models;
 using CalneVo.Interview.Data.Service.Persistence.UnitsOfWork;
 using CalneVo.Interview.Data.WebApi.Attributes.Authorization;

@@ -7,27 +7,20 @@ using System.Web.Http.Description;
 using System.Web.Http.ModelBinding;
 using System.Web.SessionState;
 using Microsoft.AspNet.SignalR;
-using CalneVo.Interview.Data.Entities.Service.Net45.Infrastructure;
 using CalneVo.Interview.Data.Entities.Service.Net45.Models;
 using CalneVo.Interview.Data.Service.Persistence.Exceptions;
 using CalneVo.Interview.Data.Service.Persistence.UnitsOfWork;
-using CalneVo.Interview.Data.Service.Persistence.ViewModels;
 using CalneVo.Interview.Data.WebApi.Attributes.Authorization;
-using CalneVo.Interview.Data.WebApi.Extensions;
 using CalneVo.Interview.Data.WebApi.Hubs;
 using CalneVo.Interview.Data.WebApi.Models;
 using CalneVo.Interview.Data.WebApi.Models.Extensions;
 using CalneVo.Interview.Data.WebApi.WindowsServices;
-using CalneVo.Interview.Data.WebApi.WindowsServices.Extensions;
 using CalneVo.Interview.Logging;
 using CalneVo.Interview.Security;
 using CalneVo.Interview.Security.Interface;
-using CalneVo.Interview.SmoothStreamingServiceClient.Production;
-using CalneVo.Interview.SmoothStreamingServiceClient.Production.Abstract;
 using CalneVo.Interview.VideoExport;
 using TrackableEntities;
 using Recorder = CalneVo.Interview.Data.WebApi.Models.Recorder;
-using CalneVo.Interview.Data.Service.Persistence.ModelExtensions;
 using CalneVo.Interview.MediaInfo;
 
 namespace CalneVo.Interview.Data.WebApi.Controllers

@@ -19,18 +19,17 @@ using CalneVo.Interview.Security;
 using CalneVo.Interview.Data.Entities.Service.Net45;
 using CalneVo.Interview.Data.Entities.Service.Net45.Models;
 using CalneVo.Interview.Data.WebApi.Attributes.Authorization;
-using CalneVo.Interview.Data.WebApi.Extensions.System;
 using CalneVo.Interview.Data.WebApi.Models.Extensions;
 using CalneVo.Interview.Data.WebApi.Hubs;
 using CalneVo.Interview.Security.Interface;
 using CalneVo.Interview.Data.Service.Persistence.Exceptions;
 using CalneVo.Interview.Data.Service.Persistence.UnitsOfWork;
 using TrackableEntities;
+using TrackableEntities.Common;
 using CalneVo.Interview.Data.WebApi.WindowsServices;
 using CalneVo.Interview.MediaInfo;
 using System.IO;
 using System.Web.UI;
-using CalneVo.Interview.Data.WebApi.Platform.Web.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Runtime.InteropServices;
@@ -115,7 +114,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         [Route("{recid}")]
         public async Task<IHttpActionResult> GetRecording(int recid)
         {
-            return await Task.Run(() =>
+            return await Task.Run<IHttpActionResult>(() =>
             {
                 Recording recording = this.GetAuthorizationEntity<Recording>();
                 if (recording == null)
@@ -167,7 +166,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         [Route("{recid}/PermittedUsers")]
         public async Task<IHttpActionResult> GetRecordingPermittedUsers(int recid)
         {
-            return await Task.Run(() =>
+            return await Task.Run<IHttpActionResult>(() =>
             {
                 Recording recording = this.GetAuthorizationEntity<Recording>();
                 if (recording == null)
@@ -188,7 +187,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         [Route("{recid}/MediaFiles")]
         public async Task<IHttpActionResult> GetRecordingMediaFiles(int recid)
         {
-            return await Task.Run(() =>
+            return await Task.Run<IHttpActionResult>(() =>
             {
                 Recording recording = this.GetAuthorizationEntity<Recording>();
                 if (recording == null)
@@ -206,7 +205,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         [Route("{recid}/PlaybackFile")]
         public async Task<IHttpActionResult> GetRecordingPlaybackFile(int recid, [FromUri] string op = "")
         {
-            return await Task.Run(() =>
+            return await Task.Run<IHttpActionResult>(() =>
             {
                 MediaFileType mft = MediaFileType.VXeyeVideoFile;
 

@@ -395,7 +395,7 @@ namespace CalneVo.Interview.Security
             SplitIdentityName(principal.Identity.Name, out domainName, out userName);
 
             User localUser = null;
-            string sid = ((WindowsIdentity)principal.Identity).User.ToString();
+            string sid = Utility.ActiveDirectoryHelper.GetSid((WindowsIdentity)principal.Identity);
 
             // Local accounts are stored with a null domain, so the lookup must pass null for them
             // to match how records are saved.
@@ -444,7 +444,7 @@ namespace CalneVo.Interview.Security
             List<Role> roles;
             User user = null;
 
-            string sid = ((WindowsIdentity)principal.Identity).User.ToString();
+            string sid = Utility.ActiveDirectoryHelper.GetSid((WindowsIdentity)principal.Identity);
 
             user = await unitOfWork.UserRepository.GetUserPermissions(sid, isLocal(domainName) ? null : domainName);
             // An existing user's stored roles are the starting point. The loop below adds or marks

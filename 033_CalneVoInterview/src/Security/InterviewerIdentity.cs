@@ -61,7 +61,7 @@ namespace CalneVo.Interview.Security
         {
             get
             {
-                return WindowsIdentity.User.ToString();
+                return Utility.ActiveDirectoryHelper.GetSid(WindowsIdentity);
             }
         }
 

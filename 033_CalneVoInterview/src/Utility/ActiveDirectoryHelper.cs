@@ -94,6 +94,24 @@ namespace CalneVo.Interview.Utility
             return sb.ToString();
         }
 
+        /// <summary>
+        /// The identity's SID. Where the runtime has no SIDs (Mono throws NotImplementedException),
+        /// the SID of the local account of the identity's name.
+        /// </summary>
+        public static string GetSid(WindowsIdentity identity)
+        {
+            try
+            {
+                return identity.User.ToString();
+            }
+            catch (NotImplementedException)
+            {
+                using (var context = new PrincipalContext(ContextType.Machine))
+                using (var user = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, identity.Name))
+                    return user.Sid.ToString();
+            }
+        }
+
         public static Guid? GetObjectGuidFromIdentity(WindowsIdentity identity)
         {
             var domain = identity.Name.Split('\\')[0];

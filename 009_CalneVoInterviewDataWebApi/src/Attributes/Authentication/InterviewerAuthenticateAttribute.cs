@@ -7,12 +7,9 @@ using System.Web.Http;
 using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
 using Common.Logging;
-using CalneVo.Interview.Common.Utilities;
-using CalneVo.Interview.Common.Utilities.Interface;
 using CalneVo.Interview.Data.WebApi.Controllers;
 using CalneVo.Interview.Security;
 using CalneVo.Interview.Security.Interface;
-using CalneVo.Interview.Security.Service;
 
 namespace CalneVo.Interview.Data.WebApi.Attributes.Authentication
 {	

@@ -10,7 +10,6 @@ using CalneVo.Interview.Data.Entities.Service.Net45.Models;
 using CalneVo.Interview.Data.Service.Persistence;
 using CalneVo.Interview.Data.WebApi.Controllers;
 using CalneVo.Interview.Security;
-using CalneVo.Interview.Security.Service;
 
 namespace CalneVo.Interview.Data.WebApi.Attributes.Authorization
 {	

@@ -1,23 +1,16 @@
 namespace CalneVo.Interview.Data.WebApi.Controllers.Integrations.AxonEvidence
 {
-    using ChannelAdam.AspnetWebApi2Helpers.Serialization;
     using Common.Logging;
     using Interview.Data.Entities.Service.Net45.Models;
-    using Interview.Data.Entities.Service.Net45.Models.Identity;
     using Interview.Data.Service.Persistence.UnitsOfWork;
     using Interview.Data.WebApi.Attributes.Authorization;
     using Interview.Data.WebApi.Controllers;
-    using Interview.Data.WebApi.Exceptions;
     using Interview.Data.WebApi.Hubs;
     using Interview.Data.WebApi.Models;
     using Interview.Data.WebApi.Models.Extensions;
-    using Interview.Data.WebApi.Notifications;
     using Interview.Logging;
     using Interview.Security.Interface;
     using Microsoft.AspNet.SignalR;
-    using Services.Notifications;
-    using CalneVo.Interview.Security.Service.Constants;
-    using CalneVo.Interview.Security.Service.Identity;
     using System;
     using System.Collections.Generic;
     using System.Configuration;
@@ -95,7 +88,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers.Integrations.AxonEvidence
             }
         }
 
-        [AnyAuthorize(allowApiKeyAuth: true)]
+        [AnyAuthorize(true)]
         [Route("Users")]
         [HttpGet]
         [ResponseType(typeof(IEnumerable<Models.AxonUser>))]

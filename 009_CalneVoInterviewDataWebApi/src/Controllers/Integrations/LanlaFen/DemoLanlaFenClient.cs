@@ -1,5 +1,5 @@
 using SydeTor;
-using SydeTor.Responses.CFGetUploadCredentialsResponse;
+using static SydeTor.Responses.CFGetUploadCredentialsResponse;
 using Common.Logging;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,8 @@
 using SydeTor;
-using SydeTor.Responses.CFGetUploadCredentialsResponse;
+using static SydeTor.Responses.CFGetUploadCredentialsResponse;
 using CalneVo.Interview.Data.Entities.Service.Net45.Models;
 using CalneVo.Interview.Data.Service.Persistence.UnitsOfWork;
 using CalneVo.Interview.Data.WebApi.Attributes.Authorization;
-using CalneVo.Interview.Data.WebApi.Extensions;
 using CalneVo.Interview.Data.WebApi.Models;
 using CalneVo.Interview.Logging;
 using CalneVo.Interview.Security.Interface;
@@ -15,7 +14,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
-using SydeTor.Responses.CFUploadCompletedResponse;
 using Common.Logging;
 
 namespace CalneVo.Interview.Data.WebApi.Controllers.Integrations.LanlaFen

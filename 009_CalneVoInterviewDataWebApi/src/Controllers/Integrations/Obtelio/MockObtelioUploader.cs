@@ -1,4 +1,3 @@
-using ChannelAdam.Logging;
 using Common.Logging;
 using System;
 using System.Net.Http.Headers;

@@ -1,16 +1,12 @@
 using Common.Logging;
 using Microsoft.AspNet.SignalR;
-using CalneVo.Interview.Core.Contracts.Constants.Security;
-using CalneVo.Interview.Core.Extensions;
 using CalneVo.Interview.Data.Entities.Service.Net45.Models;
 using CalneVo.Interview.Data.Service.Persistence.UnitsOfWork;
-using CalneVo.Interview.Data.WebApi.CustomActionResults;
 using CalneVo.Interview.Data.WebApi.Hubs;
 using CalneVo.Interview.Data.WebApi.Models;
 using CalneVo.Interview.Data.WebApi.Models.Extensions;
 using CalneVo.Interview.Logging;
 using CalneVo.Interview.VideoExport;
-using CalneVo.Interview.WebApi.Models.Streaming;
 using System;
 using System.Configuration;
 using System.IO;

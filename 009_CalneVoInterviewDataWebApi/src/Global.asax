@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="CalneVo.Interview.Data.WebApi.WebApiApplication" Language="C#" %>
