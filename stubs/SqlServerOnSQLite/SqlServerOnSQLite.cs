@@ -4,7 +4,8 @@
 // AttachDBFilename, else <data folder>/<Initial Catalog>.mdf). The provider lacks creating a
 // database and a schema: the provider services wrapper creates the file and the migration SQL
 // generator writes SQLite DDL for the migrations Entity Framework runs. A rowversion column becomes
-// a blob that triggers renew on every insert and update; datetimeoffset is read from its text. T-SQL written by the project (Sql(...) in
+// a blob given a new random value on every insert and update; datetimeoffset is read from its text; the
+// date functions SQLite lacks are added. T-SQL written by the project (Sql(...) in
 // migrations) is not run here: it is meant for a real SQL Server.
 using System;
 using System.Data.Common;
@@ -38,6 +39,7 @@ namespace SqlServerOnSQLite
             SetProviderFactoryResolver(new FactoryResolver());
             SetDefaultConnectionFactory(new SqlServerStyleConnectionFactory(dataFolder));
             SetMigrationSqlGenerator(ProviderName, () => new SQLiteMigrationSqlGenerator());
+            SQLiteDateFunctions.Register();
         }
 
         private class FactoryResolver : IDbProviderFactoryResolver

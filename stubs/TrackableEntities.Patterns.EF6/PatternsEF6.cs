@@ -46,7 +46,7 @@ namespace TrackableEntities.Patterns.EF6
         }
     }
 
-    public class UnitOfWork : IUnitOfWorkAsync
+    public class UnitOfWork : IUnitOfWorkAsync, System.IDisposable
     {
         protected DbContext Context { get; }
 
@@ -57,5 +57,7 @@ namespace TrackableEntities.Patterns.EF6
         public virtual Task<int> SaveChangesAsync() => Context.SaveChangesAsync();
 
         public virtual Task<int> SaveChangesAsync(CancellationToken cancellationToken) => Context.SaveChangesAsync(cancellationToken);
+
+        public void Dispose() => Context.Dispose();
     }
 }
