@@ -58,13 +58,14 @@ namespace CalneVo.Interview.ViewModel
         public ICommand SaveSettingsCommand { get; private set; }
 
         /// <summary>
-        /// Only sets DialogResult so the view can close; the settings entries are changed directly
-        /// by the property setters.
+        /// Saves the settings entries, which the property setters change directly, then sets
+        /// DialogResult so the view can close.
         /// </summary>
         public void SaveSettingsExecute()
         {
             var ds = unityContainer.Resolve<IDialogService>();
 
+            settings.Save();
             DialogResult = true;
         }
     }
