@@ -141,6 +141,7 @@ namespace TrackableEntities.EF6
         private readonly List<Node> _nodes = new List<Node>();
         private readonly HashSet<object> _visited = new HashSet<object>(ReferenceEqualityComparer.Instance);
         private readonly Dictionary<string, ITrackable> _byKey = new Dictionary<string, ITrackable>();
+        private readonly HashSet<object> _tracked = new HashSet<object>(ReferenceEqualityComparer.Instance);
 
         public ChangeApplier(DbContext context)
         {
@@ -208,6 +209,7 @@ namespace TrackableEntities.EF6
                     canonical = (_model.Tracked(e, key) as ITrackable) ?? e;
                     if (!ReferenceEquals(canonical, e))
                     {
+                        if (parent != null) _tracked.Add(canonical);
                         if (parent == null) _model.ObjectContext.Detach(canonical);
                         else
                         {
@@ -228,7 +230,8 @@ namespace TrackableEntities.EF6
             }
             var first = _visited.Add(e);
             _nodes.Add(new Node { Entity = e, Parent = parent, Nav = nav, First = first });
-            if (!first) return;
+            // A tracked entity's own graph is the context's already.
+            if (!first || _tracked.Contains(e)) return;
             foreach (var n in _model.Navigations(e))
             {
                 var value = _model.Value(e, n);

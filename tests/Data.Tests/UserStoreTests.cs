@@ -58,5 +58,44 @@ namespace Data.Tests
                 Assert.NotEmpty(interviewer.Permissions);
             }
         }
+
+        [Fact]
+        public async Task DeletedRoleTakesOnlyItsLinksWithIt()
+        {
+            int roleId, userId;
+            using (var uow = DatabaseFixture.NewUnitOfWork())
+            {
+                // Role administration: a new role linked to two existing permissions, then a user in it.
+                var permissions = (await uow.PermissionRepository.GetPermissions()).Take(2).ToList();
+                permissions.ForEach(p => p.TrackingState = TrackingState.Added);
+                var role = new Role { Name = "Reviewer", Permissions = permissions };
+                uow.RoleRepository.Insert(role);
+                await uow.SaveChangesAsync();
+                roleId = role.Id;
+
+                var stored = await uow.RoleRepository.GetRole(roleId);
+                stored.TrackingState = TrackingState.Added;
+                var user = new User { UserName = "bob", SID = "S-1-5-21-7", Roles = new List<Role> { stored } };
+                uow.UserRepository.Insert(user);
+                await uow.SaveChangesAsync();
+                userId = user.Id;
+            }
+
+            using (var uow = DatabaseFixture.NewUnitOfWork())
+            {
+                var role = await uow.RoleRepository.GetRole(roleId);
+                Assert.Equal(2, role.Permissions.Count);
+                Assert.Equal(userId, Assert.Single(role.Users).Id);
+                Assert.True(await uow.RoleRepository.DeleteRole(roleId));
+                await uow.SaveChangesAsync();
+            }
+
+            using (var uow = DatabaseFixture.NewUnitOfWork())
+            {
+                Assert.Null(await uow.RoleRepository.GetRole(roleId));
+                Assert.Equal(16, (await uow.PermissionRepository.GetPermissions()).Count());
+                Assert.Empty((await uow.UserRepository.GetUserPermissions(userId)).Roles);
+            }
+        }
     }
 }
