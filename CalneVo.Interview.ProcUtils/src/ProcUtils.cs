@@ -113,6 +113,7 @@ namespace CalneVo.Interview.ProcUtils
                     if (timedOut || cancel.IsCancellationRequested)
                     {
                         Kill(process);
+                        await Task.WhenAny(exited, Task.Delay(5000));
                         break;
                     }
                 }
