@@ -4,16 +4,20 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
 using CalneVo.Interview.DataExporters;
 using CalneVo.Interview.DVD;
+using CalneVo.Interview.VideoExport;
+using ErrorLog;
 using Xunit;
 
 namespace Dvd.Tests
 {
     /// <summary>
     /// Data discs (034 DataDiscCreator) written to the "Image file (ISO)" writer, with the files
-    /// the client's data-disc burn adds: the original recording, the HTML report, the CSV bookmarks.
+    /// the client's data-disc burn adds: the original recording, the HTML report, the CSV bookmarks
+    /// and a copy converted to MP4.
     /// </summary>
     public class DataDiscTests : IDisposable
     {
@@ -32,11 +36,11 @@ namespace Dvd.Tests
         }
 
         [Fact]
-        public void DataDisc_IsoFileHoldsOriginalReportAndBookmarks()
+        public async Task DataDisc_IsoFileHoldsOriginalReportBookmarksAndConvertedMp4()
         {
             var recording = new Recording { RecordingID = 7, CaseNumber = "C-1", Subject = "Witness", Duration = TimeSpan.FromSeconds(2).Ticks };
             recording.Bookmarks.Add(new Bookmark { MediaTime = TimeSpan.FromSeconds(1).Ticks, Description = "Start" });
-            string original = Media.Make(Path.Combine(dir, "rec.mkv"), 2, "-c:v libx264 -c:a aac");
+            string original = Media.Make(Path.Combine(dir, "rec.mkv"), 2, "-c:v libx264 -c:a pcm_s16le");
             string html = WriteAscii("Interview 7.HTML", new HTMLRecordingReport { ReportOptions = ReportOptionsEnum.IncludeBookmarks }.Generate(recording));
             string csv = WriteAscii("Interview 7.CSV", new CSVBookmarkListFormatter().FormatBookmarks(recording.Bookmarks.ToList()));
 
@@ -45,10 +49,18 @@ namespace Dvd.Tests
             creator.AddFile(original, "Interview 7.MKV");
             creator.AddFile(html);
             creator.AddFile(csv);
+            string mp4 = Path.Combine(dir, "Interview 7.MP4");
+            using (var exporter = new MOVVideoExporter(MOVExportMode.MP4, ErrorLogger.GetLogger(), false))
+            {
+                await exporter.ExportVideoAsync(original, mp4, true, recording.Duration / 10000d, CancellationToken.None, new SyncProgress<int>(p => { }));
+                Assert.True(await exporter.ValidateExportAsync(mp4, CancellationToken.None, new SyncProgress<int>(p => { })));
+            }
+            creator.AddFile(mp4);
             var reports = new List<DataDiscCreatorProgressArgs>();
             creator.CreateDisc(new SyncProgress<DataDiscCreatorProgressArgs>(p => reports.Add(new DataDiscCreatorProgressArgs { Phase = p.Phase, ProgressPercentage = p.ProgressPercentage })), CancellationToken.None);
 
-            Assert.Equal(new[] { "/Interview 7.CSV", "/Interview 7.HTML", "/Interview 7.MKV" }, Media.IsoFiles(creator.IsoPath).OrderBy(f => f));
+            Assert.Equal(new[] { "/Interview 7.CSV", "/Interview 7.HTML", "/Interview 7.MKV", "/Interview 7.MP4" }, Media.IsoFiles(creator.IsoPath).OrderBy(f => f));
+            Assert.Equal(File.ReadAllBytes(mp4), Media.IsoFile(creator.IsoPath, "/Interview 7.MP4"));
             Assert.Equal(File.ReadAllBytes(original), Media.IsoFile(creator.IsoPath, "/Interview 7.MKV"));
             Assert.Equal(File.ReadAllBytes(csv), Media.IsoFile(creator.IsoPath, "/Interview 7.CSV"));
             Assert.Equal("Writing ISO file", reports.Last().Phase);

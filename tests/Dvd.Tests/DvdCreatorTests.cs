@@ -41,7 +41,10 @@ namespace Dvd.Tests
             var title = new DVDTitle("Case #1: Witness");
             title.Chapters.Add(new DVDChapter(source, TimeSpan.FromSeconds(seconds).Ticks));
             Directory.CreateDirectory(Path.Combine(dir, "iso"));
-            return creator.AuthorAndBurnAsync(title, Path.Combine(dir, "job"), creator.Writer.IsIsoWriter, 0, false, cancel);
+            // a run that does not end in two minutes is cancelled rather than left hanging
+            var limit = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+            limit.CancelAfter(TimeSpan.FromMinutes(2));
+            return creator.AuthorAndBurnAsync(title, Path.Combine(dir, "job"), creator.Writer.IsIsoWriter, 0, false, limit.Token);
         }
 
         private string[] Isos() => Directory.GetFiles(Path.Combine(dir, "iso"), "*.iso").Select(Path.GetFileName).OrderBy(f => f).ToArray();
@@ -72,6 +75,56 @@ namespace Dvd.Tests
             Assert.Equal(0, starts[0]);
             // the second disc starts the configured overlap before the first one ends
             Assert.Equal(OverlapSec, (ends[0] - starts[1]) / 1e7, 2);
+        }
+
+        [Fact]
+        public async Task SpannedMov_TooLongForOneDisc_EachVolumeIsAnIsoWithItsMovPart()
+        {
+            var creator = Creator(DVDFormats.MovDVD, 1048576);
+            string source = Media.Make(Path.Combine(dir, "rec.mkv"), 12, "-c:v libx264 -c:a pcm_s16le -ar 48000 -ac 2");
+
+            var result = await Burn(creator, source, 12, CancellationToken.None);
+
+            Assert.True(result.ResultCode == DVDResultCode.Success, result.ErrorMessage);
+            Assert.Equal(new[] { "Interview 1_disc-1.iso", "Interview 1_disc-2.iso" }, Isos());
+            Assert.Equal(new[] { "/rec_01.mov" }, Media.IsoFiles(Path.Combine(dir, "iso", "Interview 1_disc-1.iso")));
+            Assert.Equal(new[] { "/rec_02.mov" }, Media.IsoFiles(Path.Combine(dir, "iso", "Interview 1_disc-2.iso")));
+            Assert.NotEmpty(Media.IsoFile(Path.Combine(dir, "iso", "Interview 1_disc-2.iso"), "/rec_02.mov"));
+        }
+
+        [Fact]
+        public async Task DvdVideo_SkipWhileAuthoringFirstDisc_OnlySecondDiscIsWritten()
+        {
+            var creator = Creator(DVDFormats.DVDVideo, 1000000);
+            creator.ProgressChanged += (o, e) =>
+            {
+                var s = (AuthorStatus)e.UserState;
+                if (s.currDisc == 1 && s.statusDesc == "Authoring" && s.canSkip)
+                    creator.SkipDisc();
+            };
+
+            var result = await Burn(creator, Vob(6), 6, CancellationToken.None);
+
+            Assert.True(result.ResultCode == DVDResultCode.Success, result.ErrorMessage);
+            Assert.Equal(new[] { "Interview 1_disc-2.iso" }, Isos());
+        }
+
+        [Fact]
+        public async Task DvdVideo_CancelWhileAuthoringSecondDisc_EndsCancelledAfterFirstDisc()
+        {
+            var creator = Creator(DVDFormats.DVDVideo, 1000000);
+            var cancel = new CancellationTokenSource();
+            creator.ProgressChanged += (o, e) =>
+            {
+                var s = (AuthorStatus)e.UserState;
+                if (s.currDisc == 2 && s.statusDesc == "Authoring")
+                    cancel.Cancel();
+            };
+
+            var result = await Burn(creator, Vob(6), 6, cancel.Token);
+
+            Assert.Equal(DVDResultCode.Cancel, result.ResultCode);
+            Assert.Equal(new[] { "Interview 1_disc-1.iso" }, Isos());
         }
     }
 
