@@ -93,6 +93,21 @@ namespace Dvd.Tests
         }
 
         [Fact]
+        public async Task SpannedMkv_TooLongForOneDisc_EachVolumeIsAnIsoWithItsMkvPart()
+        {
+            // Matroska is written in clusters of a few seconds, so the disc holds several of them
+            var creator = Creator(DVDFormats.MkvDVD, 4 * 1048576);
+            string source = Media.Make(Path.Combine(dir, "rec.mkv"), 30, "-c:v libx264 -c:a pcm_s16le -ar 48000 -ac 2");
+
+            var result = await Burn(creator, source, 30, CancellationToken.None);
+
+            Assert.True(result.ResultCode == DVDResultCode.Success, result.ErrorMessage);
+            Assert.Equal(new[] { "Interview 1_disc-1.iso", "Interview 1_disc-2.iso" }, Isos());
+            Assert.Equal(new[] { "/rec_01.mkv" }, Media.IsoFiles(Path.Combine(dir, "iso", "Interview 1_disc-1.iso")));
+            Assert.Equal(new[] { "/rec_02.mkv" }, Media.IsoFiles(Path.Combine(dir, "iso", "Interview 1_disc-2.iso")));
+        }
+
+        [Fact]
         public async Task DvdVideo_SkipWhileAuthoringFirstDisc_OnlySecondDiscIsWritten()
         {
             var creator = Creator(DVDFormats.DVDVideo, 1000000);
