@@ -50,7 +50,7 @@ namespace Dvd.Tests
         private string[] Isos() => Directory.GetFiles(Path.Combine(dir, "iso"), "*.iso").Select(Path.GetFileName).OrderBy(f => f).ToArray();
 
         [Fact]
-        public async Task DvdVideo_TooLongForOneDisc_EachVolumeIsAnIsoWithVideoTs()
+        public async Task DvdVideo_ImportedVobTooLongForOneDisc_VolumesOverlapAndEachIsAnIsoWithVideoTs()
         {
             var creator = Creator(DVDFormats.DVDVideo, 1000000);
             var starts = new List<long>();
@@ -75,6 +75,20 @@ namespace Dvd.Tests
             Assert.Equal(0, starts[0]);
             // the second disc starts the configured overlap before the first one ends
             Assert.Equal(OverlapSec, (ends[0] - starts[1]) / 1e7, 2);
+        }
+
+        [Fact]
+        public async Task DvdVideo_NativeWtvRecording_EachVolumeIsAnIsoWithVideoTs()
+        {
+            var creator = Creator(DVDFormats.DVDVideo, 1000000);
+            string source = Media.Make(Path.Combine(dir, "rec.wtv"), 6, "-c:v mpeg2video -s 720x480 -r 30000/1001 -b:v 2M -c:a pcm_s16le -ar 48000 -ac 2 -f wtv");
+
+            var result = await Burn(creator, source, 6, CancellationToken.None);
+
+            Assert.True(result.ResultCode == DVDResultCode.Success, result.ErrorMessage);
+            Assert.True(Isos().Length > 1);
+            foreach (var iso in Isos())
+                Assert.Contains("/VIDEO_TS/VTS_01_1.VOB", Media.IsoFiles(Path.Combine(dir, "iso", iso)));
         }
 
         [Fact]
