@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
+using System.Text;
 
 namespace IMAPI2Interop
 {
@@ -92,7 +93,23 @@ namespace IMAPI2Interop
 
         public void Dispose() => root.DeleteCopies();
 
-        static string Quote(string a) => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        /// <summary>Quotes an argument the way the process start splits it again: backslashes are doubled only before a quote.</summary>
+        static string Quote(string a)
+        {
+            var quoted = new StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in a)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+                quoted.Append('\\', c == '"' ? 2 * backslashes + 1 : backslashes).Append(c);
+                backslashes = 0;
+            }
+            return quoted.Append('\\', 2 * backslashes).Append('"').ToString();
+        }
     }
 
     public class FsiFileItem : IFsiFileItem
