@@ -91,7 +91,8 @@ namespace TrackableEntities.EF6
         {
             var t = ObjectContext.GetObjectType(clrType);
             _workspace.LoadFromAssembly(t.Assembly);
-            return _workspace.TryGetItem(t.FullName, DataSpace.OSpace, out EntityType et) ? et : null;
+            // The conceptual type: it knows the foreign keys of its navigations.
+            return _workspace.TryGetItem(t.FullName, DataSpace.OSpace, out EntityType et) ? (EntityType)_workspace.GetEdmSpaceType(et) : null;
         }
 
         public IEnumerable<NavigationProperty> Navigations(object e) =>
@@ -166,16 +167,20 @@ namespace TrackableEntities.EF6
             }
             foreach (var n in first.Where(IsDeleted))
                 _context.Entry(n.Entity).State = EntityState.Deleted;
-            foreach (var n in _nodes.Where(n => n.ManyToMany))
-            {
-                var parentState = _context.Entry(n.Parent).State;
-                var childState = _context.Entry(n.Entity).State;
-                var state = n.Entity.TrackingState == TrackingState.Deleted || parentState == EntityState.Deleted || childState == EntityState.Deleted
-                    ? EntityState.Deleted
-                    : n.Entity.TrackingState == TrackingState.Added || parentState == EntityState.Added || childState == EntityState.Added
-                        ? EntityState.Added : EntityState.Unchanged;
-                _model.ObjectContext.ObjectStateManager.ChangeRelationshipState(n.Parent, n.Entity, n.Nav.Name, state);
-            }
+            // A link can be reached from both of its ends: Added outranks Unchanged, Deleted both.
+            var links = _nodes.Where(n => n.ManyToMany).Select(n => new { n, state = LinkState(n) }).OrderBy(l => l.state == EntityState.Unchanged ? 0 : l.state == EntityState.Added ? 1 : 2);
+            foreach (var l in links.ToList())
+                _model.ObjectContext.ObjectStateManager.ChangeRelationshipState(l.n.Parent, l.n.Entity, l.n.Nav.Name, l.state);
+        }
+
+        private EntityState LinkState(Node n)
+        {
+            var parentState = _context.Entry(n.Parent).State;
+            var childState = _context.Entry(n.Entity).State;
+            return n.Entity.TrackingState == TrackingState.Deleted || parentState == EntityState.Deleted || childState == EntityState.Deleted
+                ? EntityState.Deleted
+                : n.Entity.TrackingState == TrackingState.Added || parentState == EntityState.Added || childState == EntityState.Added
+                    ? EntityState.Added : EntityState.Unchanged;
         }
 
         /// <summary>An Added entity is inserted, except an existing one newly linked many-to-many.</summary>

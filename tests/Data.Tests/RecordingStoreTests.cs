@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using CalneVo.Interview.Data.Entities.Service.Net45.Models;
 using CalneVo.Interview.Data.Service.Persistence.Exceptions;
 using TrackableEntities;
+using TrackableEntities.Common;
 using Xunit;
 
 namespace Data.Tests
@@ -14,7 +15,7 @@ namespace Data.Tests
     public class RecordingStoreTests
     {
         /// <summary>Starts a recording as the recorders controller does: owner, media files, then a bookmark.</summary>
-        private static async Task<int> CreateRecording(string subject)
+        private static async Task<Recording> CreateRecording(string subject)
         {
             using (var uow = DatabaseFixture.NewUnitOfWork())
             {
@@ -34,9 +35,13 @@ namespace Data.Tests
                 uow.RecordingRepository.Insert(recording);
                 await uow.SaveChangesAsync();
 
+                // As the controller answers: the graph with its references, marked unchanged.
+                await uow.RecordingRepository.LoadRelatedEntitiesAsync(recording);
+                recording.AcceptChanges();
+
                 uow.BookmarkRepository.Insert(new Bookmark { RecordingID = recording.RecordingID, CreatedByID = owner.Id, CreatedOn = DateTime.Now, MediaTime = 42, Description = "start" });
                 await uow.SaveChangesAsync();
-                return recording.RecordingID;
+                return recording;
             }
         }
 
@@ -49,7 +54,10 @@ namespace Data.Tests
         [Fact]
         public async Task CreatedRecordingIsReadBackWithItsMediaFilesAndBookmarks()
         {
-            var id = await CreateRecording("create");
+            var created = await CreateRecording("create");
+            var id = created.RecordingID;
+            Assert.True(created.Owner.AnonymousUser);
+            Assert.All(created.MediaFiles, m => Assert.Equal(TrackingState.Unchanged, m.TrackingState));
 
             using (var uow = DatabaseFixture.NewUnitOfWork())
             {
@@ -67,7 +75,7 @@ namespace Data.Tests
         [Fact]
         public async Task UpdateWritesOnlyTheModifiedPropertiesAndRenewsTheRowVersion()
         {
-            var id = await CreateRecording("update");
+            var id = (await CreateRecording("update")).RecordingID;
             byte[] before;
             using (var uow = DatabaseFixture.NewUnitOfWork())
             {
@@ -92,7 +100,7 @@ namespace Data.Tests
         [Fact]
         public async Task SoftDeletedRecordingIsHiddenAndQueuedForPurge()
         {
-            var id = await CreateRecording("delete");
+            var id = (await CreateRecording("delete")).RecordingID;
             using (var uow = DatabaseFixture.NewUnitOfWork())
             {
                 Assert.Contains(await uow.RecordingRepository.GetExpiredRecordings(0), r => r.RecordingID == id);
@@ -115,7 +123,7 @@ namespace Data.Tests
         [Fact]
         public async Task StaleUpdateRaisesUpdateConcurrencyException()
         {
-            var id = await CreateRecording("stale");
+            var id = (await CreateRecording("stale")).RecordingID;
             using (var first = DatabaseFixture.NewUnitOfWork())
             using (var second = DatabaseFixture.NewUnitOfWork())
             {
@@ -131,6 +139,37 @@ namespace Data.Tests
                 SetModified(theirs, nameof(Recording.Notes));
                 second.RecordingRepository.Update(theirs);
                 await Assert.ThrowsAsync<UpdateConcurrencyException>(() => second.SaveChangesAsync());
+            }
+        }
+
+        [Fact]
+        public async Task SharingLinksAndUnlinksPermittedUsersOnly()
+        {
+            var id = (await CreateRecording("share")).RecordingID;
+            using (var uow = DatabaseFixture.NewUnitOfWork())
+            {
+                var carol = new User { UserName = "carol", SID = "S-1-5-21-9" };
+                uow.UserRepository.Insert(carol);
+                await uow.SaveChangesAsync();
+
+                var recording = (await uow.RecordingRepository.GetAllRecordingsWithPermittedUsersAsync()).Single(r => r.RecordingID == id);
+                carol.TrackingState = TrackingState.Added;
+                recording.PermittedUsers.Add(carol);
+                uow.RecordingRepository.Update(recording);
+                await uow.SaveChangesAsync();
+                Assert.True(uow.RecordingRepository.GetIsShared(id));
+            }
+
+            using (var uow = DatabaseFixture.NewUnitOfWork())
+            {
+                // Read with both ends of the link loaded; the Deleted user unlinks, and stays a user.
+                var recording = (await uow.RecordingRepository.GetAllRecordingsWithPermittedUsersAsync()).Single(r => r.RecordingID == id);
+                Assert.Equal("carol", Assert.Single(recording.PermittedUsers).UserName);
+                recording.PermittedUsers[0].TrackingState = TrackingState.Deleted;
+                uow.RecordingRepository.Update(recording);
+                await uow.SaveChangesAsync();
+                Assert.False(uow.RecordingRepository.GetIsShared(id));
+                Assert.Single(await uow.UserRepository.GetUsers(), u => u.UserName == "carol");
             }
         }
     }
