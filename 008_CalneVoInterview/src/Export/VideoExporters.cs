@@ -9,26 +9,29 @@ using ErrorLog;
 namespace CalneVo.Interview.VideoExport
 {
     /// <summary>
-    /// The client's ffmpeg exporters: each writes the recording with its own ffmpeg output
-    /// options, optionally hashing the source first.
+    /// The client's exporters of a recording file, optionally hashing the source first. Where
+    /// 020 has an exporter for the conversion, it does the work; the others run ffmpeg with their
+    /// own output options.
     /// </summary>
     public abstract class FFmpegExporterBase : IVideoExporter
     {
         private readonly FileHelper fileHelper;
+        private readonly IVideoExporter served;
 
-        protected FFmpegExporterBase(FileHelper fileHelper)
+        protected FFmpegExporterBase(FileHelper fileHelper, IVideoExporter served = null)
         {
             this.fileHelper = fileHelper ?? new FileHelper();
+            this.served = served;
         }
 
-        /// <summary>Encode with the graphics card's H.264 encoder (NVENC).</summary>
+        /// <summary>Whether the graphics card's H.264 encoder may be used; 020's exporters and the MPEG-2 encoder choose their own.</summary>
         public bool CanUseHWAccel { get; set; }
 
         public byte[] Hash { get; private set; }
 
         public event EventHandler Completed;
 
-        protected abstract string OutputOptions { get; }
+        protected virtual string OutputOptions { get { return null; } }
 
         public Task ExportVideoAsync(string videoFile, string outputFile, bool hashSourceFile, CancellationToken cancel, IProgress<int> progress)
         {
@@ -39,21 +42,24 @@ namespace CalneVo.Interview.VideoExport
         {
             if (hashSourceFile)
                 Hash = await fileHelper.HashFileAsync(videoFile, cancel, null);
-            await FFmpegTool.RunAsync($"-i \"{videoFile}\" {OutputOptions} \"{outputFile}\"", false, cancel, progress, null);
+            if (served != null)
+                await served.ExportVideoAsync(videoFile, outputFile, false, duration, cancel, progress);
+            else
+                await FFmpegTool.RunAsync($"-i \"{videoFile}\" {OutputOptions} \"{outputFile}\"", false, cancel, progress, null);
             Completed?.Invoke(this, EventArgs.Empty);
         }
 
         public Task<bool> ValidateExportAsync(string outputFile, CancellationToken cancel, IProgress<int> progress)
         {
+            if (served != null)
+                return served.ValidateExportAsync(outputFile, cancel, progress);
             return Task.FromResult(System.IO.File.Exists(outputFile) && new System.IO.FileInfo(outputFile).Length > 0);
         }
 
-        protected string H264Encoder
+        public void Dispose()
         {
-            get { return CanUseHWAccel ? "h264_nvenc" : "libx264"; }
+            served?.Dispose();
         }
-
-        public void Dispose() { }
     }
 
     /// <summary>MPEG-2 program stream, streams copied.</summary>
@@ -72,28 +78,22 @@ namespace CalneVo.Interview.VideoExport
         protected override string OutputOptions { get { return "-c:v mpeg2video -q:v 2 -c:a mp2 -f vob"; } }
     }
 
-    /// <summary>MP4 with the streams copied into the new container.</summary>
+    /// <summary>MP4 with the video copied into the new container (020's MOV exporter, MP4 mode).</summary>
     public class FFmpegMP4ContainerOnlyConversionExporter : FFmpegExporterBase
     {
-        public FFmpegMP4ContainerOnlyConversionExporter(FileHelper fileHelper) : base(fileHelper) { }
-
-        protected override string OutputOptions { get { return "-c copy -movflags +faststart"; } }
+        public FFmpegMP4ContainerOnlyConversionExporter(FileHelper fileHelper) : base(fileHelper, new MOVVideoExporter(MOVExportMode.MP4, null, false)) { }
     }
 
-    /// <summary>MP4 re-encoded as H.264 and AAC.</summary>
+    /// <summary>MP4 as H.264 and AAC (020's MOV exporter, standard mode).</summary>
     public class FFmpegMP4TranscodeExporter : FFmpegExporterBase
     {
-        public FFmpegMP4TranscodeExporter(FileHelper fileHelper) : base(fileHelper) { }
-
-        protected override string OutputOptions { get { return $"-c:v {H264Encoder} -c:a aac -movflags +faststart"; } }
+        public FFmpegMP4TranscodeExporter(FileHelper fileHelper) : base(fileHelper, new MOVVideoExporter(MOVExportMode.Standard, null, false)) { }
     }
 
-    /// <summary>QuickTime movie (H.264 and AAC) for editing programs.</summary>
+    /// <summary>QuickTime movie keeping the recording's streams (020's MOV exporter, original video settings).</summary>
     public class MovieKitExporter : FFmpegExporterBase
     {
-        public MovieKitExporter(FileHelper fileHelper, ErrorLogger logger) : base(fileHelper) { }
-
-        protected override string OutputOptions { get { return $"-c:v {H264Encoder} -c:a aac -f mov"; } }
+        public MovieKitExporter(FileHelper fileHelper, ErrorLogger logger) : base(fileHelper, new MOVVideoExporter(MOVExportMode.OriginalVideoSettings, logger, false)) { }
     }
 
     /// <summary>What ffprobe tells of a recording file. Status: 0 readable, -1 unreadable (corrupt), -2 encrypted.</summary>
