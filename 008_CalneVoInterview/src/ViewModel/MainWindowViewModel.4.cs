@@ -1216,9 +1216,10 @@ namespace CalneVo.Interview.ViewModel
 
                     proxy.On("recordingServiceError", OnRecordingServiceError);
 
-                    proxy.On<int, int>("recordingUploadProgress", (recId, progress) =>
+                    // read as a number of any form: Microsoft Graph's upload sends its percentage as a double
+                    proxy.On<int, double>("recordingUploadProgress", (recId, progress) =>
                     {
-                        this.OnRecordingUploadProgress(recId, progress);
+                        this.OnRecordingUploadProgress(recId, (int)progress);
                     });
 
                     proxy.On<int>("recordingUploadStarted", (recId) =>
