@@ -349,8 +349,9 @@ namespace CalneVo.Interview.Services
 
         public async Task<Login> LoginAsync(User user) 
         {
-            var login = new Login() { UserID = user.Id };
-            return await PostAsync<Login>(login, "Logins");
+            // The server's Logins action takes the user and answers with the user it logged in.
+            var loggedIn = await PostAsync<User>(user, "Logins");
+            return new Login() { UserID = loggedIn.Id, User = loggedIn };
         }
         public async Task LogoutAsync(int userId) => await DeleteAsync($"Logins/{userId}");
 
