@@ -317,9 +317,10 @@ namespace CalneVo.Interview.ViewModel
         {
             try
             {
-                // Where is deferred, so the checked set is evaluated inside DeleteRecordings, and
-                // DeleteRecordings materialises it with Count.
-                var dealt = RecordingsInternal.Where(r => r.IsChecked);
+                // The popup is shown for the selected recording (DeleteRecordingCommand) or for the
+                // checked ones; selecting a recording clears the checks. Where is deferred, so the
+                // checked set is evaluated inside DeleteRecordings, which materialises it with Count.
+                var dealt = SelectedRecording != null ? new[] { SelectedRecording } : RecordingsInternal.Where(r => r.IsChecked);
                 DeleteRecordings(dealt);
             }
             catch(Exception e)
