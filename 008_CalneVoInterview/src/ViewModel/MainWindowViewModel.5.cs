@@ -580,8 +580,8 @@ namespace CalneVo.Interview.ViewModel
                         {
                             try
                             {
-                                var ids = RecordingsInternal.Where(r => r.IsChecked).Select(r => r.RecordingID).ToArray();
-                                client.DeleteRecordings(ids);
+                                // skips recordings in use and takes the deleted ones off the list
+                                DeleteRecordings(RecordingsInternal.Where(r => r.IsChecked));
                             }
                             catch (Exception ex)
                             {
@@ -604,8 +604,8 @@ namespace CalneVo.Interview.ViewModel
                         {
                             try
                             {
-                                var ids = RecordingsInternal.Where(r => r.IsChecked).Select(r => r.RecordingID).ToArray();
-                                client.TakeOwnershipOfRecordings(ids);
+                                // merges the server's answer into each recording shown
+                                TakeOwnership(RecordingsInternal.Where(r => r.IsChecked));
                             }
                             catch (Exception ex)
                             {
