@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace Integrations.Tests
+{
+    /// <summary>
+    /// Starts the partner-service stand-in (stubs/PartnerServices) and an S3 server (moto_server)
+    /// on free loopback ports for the tests, and stops them afterwards. The S3 endpoint reaches the
+    /// AWS SDK, in the stand-in and in this process, through AWS_ENDPOINT_URL_S3.
+    /// </summary>
+    public sealed class PartnerServicesFixture : IDisposable
+    {
+        readonly List<Process> processes = new List<Process>();
+        readonly List<string> errors = new List<string>();
+        readonly KeyValueConfigurationCollection settings;
+
+        public string Address { get; }
+        public string S3Endpoint { get; }
+        public string DataDir { get; }
+
+        public PartnerServicesFixture()
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var exe = Path.Combine(bin, "PartnerServices.exe");
+            settings = ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = exe + ".config" }, ConfigurationUserLevel.None).AppSettings.Settings;
+            DataDir = Path.Combine(Path.GetTempPath(), "partners-" + Guid.NewGuid().ToString("N"));
+
+            int s3Port = FreePort();
+            S3Endpoint = "http://127.0.0.1:" + s3Port;
+            try
+            {
+                Start("moto_server", $"-H 127.0.0.1 -p {s3Port}");
+            }
+            catch (Win32Exception)
+            {
+                Start("python3", $"-m moto.server -H 127.0.0.1 -p {s3Port}");
+            }
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", S3Endpoint);
+
+            int port = FreePort();
+            Address = "http://127.0.0.1:" + port;
+            Start("mono", $"\"{exe}\" {Address}/ \"{DataDir}\"");
+            WaitForPort(port);
+        }
+
+        public string Setting(string key) => settings[key].Value;
+
+        /// <summary>The one-time code the stand-in "mailed" to a user.</summary>
+        public string Mailed(string service, string email) =>
+            File.ReadAllText(Path.Combine(DataDir, "outbox", service + "-" + email + ".txt")).Trim();
+
+        /// <summary>An object as the S3 server holds it.</summary>
+        public byte[] S3Object(string bucket, string key)
+        {
+            using (var s3 = new Amazon.S3.AmazonS3Client("reader", "reader", Amazon.RegionEndpoint.GetBySystemName(Setting("S3.Region"))))
+            using (var o = s3.GetObjectAsync(bucket, key).Result)
+            using (var ms = new MemoryStream())
+            {
+                o.ResponseStream.CopyTo(ms);
+                return ms.ToArray();
+            }
+        }
+
+        public static string NewRecording(long size)
+        {
+            var path = Path.Combine(Path.GetTempPath(), "rec-" + Guid.NewGuid().ToString("N") + ".mkv");
+            var bytes = new byte[size];
+            new Random(7).NextBytes(bytes);
+            File.WriteAllBytes(path, bytes);
+            return path;
+        }
+
+        void Start(string file, string args)
+        {
+            var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (errors) errors.Add(file + ": " + e.Data); };
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (errors) errors.Add(file + ": " + e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            processes.Add(p);
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        void WaitForPort(int port)
+        {
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (true)
+            {
+                try
+                {
+                    using (var c = new TcpClient()) { c.Connect(IPAddress.Loopback, port); return; }
+                }
+                catch (SocketException e)
+                {
+                    if (DateTime.UtcNow > until || processes.Any(p => p.HasExited))
+                    {
+                        Thread.Sleep(500);
+                        var exited = string.Join(", ", processes.Where(p => p.HasExited).Select(p => p.StartInfo.FileName + " exited with " + p.ExitCode));
+                        Dispose();
+                        lock (errors) errors.Insert(0, exited);
+                        lock (errors) throw new InvalidOperationException("the stand-ins did not start: " + string.Join("\n", errors), e);
+                    }
+                    Thread.Sleep(200);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var p in processes)
+            {
+                try { if (!p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch (InvalidOperationException) { }
+                p.Dispose();
+            }
+            try { Directory.Delete(DataDir, true); } catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition("partner services")]
+    public class PartnerServicesCollection : ICollectionFixture<PartnerServicesFixture> { }
+
+    /// <summary>Progress reports as a hub client receives them, in order.</summary>
+    public class Reports<T> : IProgress<T>
+    {
+        public readonly List<T> Values = new List<T>();
+        public void Report(T value) { lock (Values) Values.Add(value); }
+    }
+}
