@@ -21,12 +21,12 @@ namespace CalneVo.Interview.Data.WebApi
                 throw new ArgumentNullException("response");
             }
 
-            // Only 200 responses to a request whose path contains "download" are streamed. The
-            // match is case-sensitive. Any other status or path, or a response with no request,
-            // gets the default buffering decision.
+            // Only 200 responses to a request whose path contains "download" (in any case, as in
+            // the route "{recid}/Download") are streamed. Any other status or path, or a response
+            // with no request, gets the default buffering decision.
             if ((response.StatusCode == System.Net.HttpStatusCode.OK) &&
                 (response.RequestMessage != null) &&
-                response.RequestMessage.RequestUri.LocalPath.Contains("download"))
+                response.RequestMessage.RequestUri.LocalPath.ToLowerInvariant().Contains("download"))
             {
                 return false;
             }

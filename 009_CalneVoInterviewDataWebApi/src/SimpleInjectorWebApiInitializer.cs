@@ -122,6 +122,8 @@ namespace CalneVo.Interview.Data.WebApi {
                 var autoStopWarningPeriodMinutes = int.Parse(ConfigurationManager.AppSettings["AutoStopWarningPeriodMinutes"]);
 
                 logger.Debug("Initializing database");
+                // SQL Server's place is taken by a SQLite file in the database folder (stubs/SqlServerOnSQLite).
+                System.Data.Entity.DbConfiguration.SetConfiguration(new SqlServerOnSQLite.SqlServerOnSQLiteConfiguration(dbDirectoryPath));
                 InterviewerDataContext.Logger = logger;
                 // This must run before InitializeContainer, because the SecurityLogger
                 // registration reads InterviewerDataContext.EffectiveConnectionString.

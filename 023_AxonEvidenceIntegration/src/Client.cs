@@ -378,10 +378,15 @@ namespace AxonEvidenceIntegration
         }
 
         /// <summary>
-        /// Only the logger-based constructor reads this, and it reads it before any caller can set
-        /// it. Changing it afterwards does not move an HttpClient that already exists.
+        /// The logger-based constructor builds its HttpClient on this address; setting it later
+        /// (as an object initializer does) moves that client to the new address.
         /// </summary>
-        public string BaseAddress { get; set; } = "https://api.evidence.com/api";
+        public string BaseAddress
+        {
+            get { return baseAddress; }
+            set { baseAddress = value; if (httpClient != null) httpClient.BaseAddress = new Uri(value); }
+        }
+        private string baseAddress = "https://api.evidence.com/api";
 
         public AxonClient(ILog logger = null)
         {

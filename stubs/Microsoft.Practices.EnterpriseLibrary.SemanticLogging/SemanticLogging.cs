@@ -1,10 +1,14 @@
 // Stand-in for Enterprise Library Semantic Logging (Microsoft.Practices.EnterpriseLibrary.SemanticLogging)
 // and its database sink, which no registry serves. An ObservableEventListener turns the events of
 // the sources it enables into EventEntry values for its subscribers; LogToSqlDatabase subscribes a
-// sink that inserts each entry as one row of the given table in the replacement database (SQLite).
+// sink that inserts each entry as one row of the given table. The sink opens the connection string
+// through Entity Framework's configured connection factory, so it writes to the same database the
+// data layer uses (the SQLite file standing in for SQL Server).
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
+using System.Data.Common;
+using System.Data.Entity;
+using System.Data.Entity.Infrastructure;
 using System.Diagnostics;
 using Microsoft.Diagnostics.Tracing;
 using System.Globalization;
@@ -178,13 +182,14 @@ namespace Microsoft.Practices.EnterpriseLibrary.SemanticLogging
                 return;
             try
             {
-                using (var conn = new SQLiteConnection(connectionString))
+                var factory = (IDbConnectionFactory)DbConfiguration.DependencyResolver.GetService(typeof(IDbConnectionFactory), null);
+                using (var conn = factory.CreateConnection(connectionString))
                 {
                     conn.Open();
                     using (var tx = conn.BeginTransaction())
                     {
                         foreach (var e in entries)
-                            Insert(conn, e);
+                            Insert(conn, tx, e);
                         tx.Commit();
                     }
                 }
@@ -195,32 +200,41 @@ namespace Microsoft.Practices.EnterpriseLibrary.SemanticLogging
             }
         }
 
-        private void Insert(SQLiteConnection conn, EventEntry e)
+        private void Insert(DbConnection conn, DbTransaction tx, EventEntry e)
         {
             using (var cmd = conn.CreateCommand())
             {
+                cmd.Transaction = tx;
                 cmd.CommandText = "INSERT INTO [" + tableName.Replace("]", "]]") + "] (InstanceName, ProviderId, ProviderName, EventId, " +
                     "EventKeywords, Level, Opcode, Task, Timestamp, Version, FormattedMessage, Payload, ActivityId, RelatedActivityId, " +
                     "ProcessId, ThreadId) VALUES (@InstanceName, @ProviderId, @ProviderName, @EventId, @EventKeywords, @Level, @Opcode, " +
                     "@Task, @Timestamp, @Version, @FormattedMessage, @Payload, @ActivityId, @RelatedActivityId, @ProcessId, @ThreadId)";
-                cmd.Parameters.AddWithValue("@InstanceName", instanceName);
-                cmd.Parameters.AddWithValue("@ProviderId", e.ProviderId);
-                cmd.Parameters.AddWithValue("@ProviderName", e.ProviderName);
-                cmd.Parameters.AddWithValue("@EventId", e.EventId);
-                cmd.Parameters.AddWithValue("@EventKeywords", e.Keywords);
-                cmd.Parameters.AddWithValue("@Level", e.Level);
-                cmd.Parameters.AddWithValue("@Opcode", e.Opcode);
-                cmd.Parameters.AddWithValue("@Task", e.Task);
-                cmd.Parameters.AddWithValue("@Timestamp", e.Timestamp);
-                cmd.Parameters.AddWithValue("@Version", e.Version);
-                cmd.Parameters.AddWithValue("@FormattedMessage", (object)e.FormattedMessage ?? DBNull.Value);
-                cmd.Parameters.AddWithValue("@Payload", PayloadJson(e));
-                cmd.Parameters.AddWithValue("@ActivityId", e.ActivityId);
-                cmd.Parameters.AddWithValue("@RelatedActivityId", e.RelatedActivityId);
-                cmd.Parameters.AddWithValue("@ProcessId", e.ProcessId);
-                cmd.Parameters.AddWithValue("@ThreadId", e.ThreadId);
+                Add(cmd, "@InstanceName", instanceName);
+                Add(cmd, "@ProviderId", e.ProviderId);
+                Add(cmd, "@ProviderName", e.ProviderName);
+                Add(cmd, "@EventId", e.EventId);
+                Add(cmd, "@EventKeywords", e.Keywords);
+                Add(cmd, "@Level", e.Level);
+                Add(cmd, "@Opcode", e.Opcode);
+                Add(cmd, "@Task", e.Task);
+                Add(cmd, "@Timestamp", e.Timestamp.ToString("o", CultureInfo.InvariantCulture));
+                Add(cmd, "@Version", e.Version);
+                Add(cmd, "@FormattedMessage", e.FormattedMessage);
+                Add(cmd, "@Payload", PayloadJson(e));
+                Add(cmd, "@ActivityId", e.ActivityId);
+                Add(cmd, "@RelatedActivityId", e.RelatedActivityId);
+                Add(cmd, "@ProcessId", e.ProcessId);
+                Add(cmd, "@ThreadId", e.ThreadId);
                 cmd.ExecuteNonQuery();
             }
+        }
+
+        private static void Add(DbCommand cmd, string name, object value)
+        {
+            var p = cmd.CreateParameter();
+            p.ParameterName = name;
+            p.Value = value ?? DBNull.Value;
+            cmd.Parameters.Add(p);
         }
 
         private static string PayloadJson(EventEntry e)

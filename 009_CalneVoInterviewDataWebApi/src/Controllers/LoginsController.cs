@@ -37,7 +37,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
             }
             usernew.SetUnmappedProperties();
             logger.Login(string.Format("{0}{1}", usernew.UserName, (usernew.SystemAccount ? " (System)" : "")));
-            return await Task.FromResult(Ok(user));
+            return await Task.FromResult(Ok(usernew));
         }
 
         /// <summary>

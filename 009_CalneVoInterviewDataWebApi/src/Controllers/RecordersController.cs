@@ -377,7 +377,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
             recording.AuthenticationCode = authcode;
             var fileName = now.ToString(format).Replace(":",""); // Strange characters like colon in the name break ffmpeg.
             var filePath = Path.Combine(recordingDir, fileName);
-            return await recorder.StartRecordingAsync(recording,filePath, recorderManager.AutoStopAfterDurationMinutes, recorderManager.AutoStopAfterDurationMinutes);
+            return await recorder.StartRecordingAsync(recording,filePath, recorderManager.AutoStopAfterDurationMinutes, recorderManager.AutoStopWarningPeriodMinutes);
         }
 
         private async Task StopRecordingAsync(Recording recording, Recorder recorder)
