@@ -441,14 +441,14 @@ namespace CalneVo.Interview.VideoExport
                 // and decodes audio to 16-bit little-endian PCM in NUT on stdout; the second reads
                 // stdin, writes the progress file and applies the final audio and video settings.
                 // Only the second process gets the -progress argument, so progress tracks the
-                // final encode.
-                cmdstr = String.Format("\"{0}\" {1} -y -loglevel quiet {3} -acodec pcm_s16le -vcodec copy -f nut - | \"{0}\" -y -loglevel quiet {2} {5} -i - {4} ",
+                // final encode. The piped input is read from its start without a seek (-ss): a
+                // seek on the pipe skips to a later syncpoint and loses the first seconds.
+                cmdstr = String.Format("\"{0}\" {1} -y -loglevel quiet {3} -acodec pcm_s16le -vcodec copy -f nut - | \"{0}\" -y -loglevel quiet {2} -i - {4} ",
                                             ffmpegExe,
                                             (dumpReports == true ? "-report " : " "),
                                             progParam,
                                             readsrc,
-                                            destString,
-                                            outType == "mp4" ? "-ss 0" : ""
+                                            destString
                                             );
             }
             else
