@@ -38,8 +38,6 @@ namespace CalneVo.Interview.Services
 
         void DeleteRecording(int recordingID);
 
-        void DeleteRecordings(IEnumerable<int> recordingIDs);
-
         Task DeleteRecordingAsync(int recordingID);
 
         /// <summary>
@@ -147,8 +145,6 @@ namespace CalneVo.Interview.Services
         #region Ownership
 
         Recording TakeOwnershipRecording(int recordingID);
-
-        void TakeOwnershipOfRecordings(IEnumerable<int> recordingIDs);
 
         Recording AssignOwnershipRecording(int recordingID, int newOwnerId);
 

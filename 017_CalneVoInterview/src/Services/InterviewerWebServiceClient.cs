@@ -289,15 +289,6 @@ namespace CalneVo.Interview.Services
         public Recording AssignOwnershipRecording(int recordingID, int newOwnerId) => Put<Recording>($"Recording/{recordingID}/AssignOwnership?newOwnerID={newOwnerId}");
 
         public void DeleteRecording(int recordingID) => Delete($"Recording/{recordingID}");
-        /// <summary>The server takes one recording a request, so each is deleted in turn.</summary>
-        public void DeleteRecordings(IEnumerable<int> recordingIDs)
-        {
-            foreach (var id in recordingIDs) DeleteRecording(id);
-        }
-        public void TakeOwnershipOfRecordings(IEnumerable<int> recordingIDs)
-        {
-            foreach (var id in recordingIDs) TakeOwnershipRecording(id);
-        }
         public async Task DeleteRecordingAsync(int recordingID) => await DeleteAsync($"Recording/{recordingID}");
 
 
