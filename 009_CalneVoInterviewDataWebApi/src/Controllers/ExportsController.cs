@@ -131,13 +131,16 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         }
 
         /// <summary>
-        /// This is here just so CreateAtRoute won't throw an exception.
+        /// The export identified by exportId, where CreatedAtRoute points.
         /// </summary>
         [RecordingExportAuthorize]
         [Route("{recid:int}/Exports/{exportId:int}", Name = "GetExport")]
-        public Task<IHttpActionResult> GetExport(int recid, int exportId)
+        public async Task<IHttpActionResult> GetExport(int recid, int exportId)
         {
-            return Task.FromResult(NotFound() as IHttpActionResult);
+            var export = await _unitOfWork.ExportRepository.GetExport(exportId);
+            if (export == null || export.RecordingID != recid)
+                return NotFound();
+            return Ok(export);
         }
 
         /// <summary>

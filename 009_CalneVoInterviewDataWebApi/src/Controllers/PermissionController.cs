@@ -7,6 +7,7 @@ using System.Web.Http.Description;
 using CalneVo.Interview.Data.Service.Persistence.UnitsOfWork;
 using CalneVo.Interview.Data.WebApi.Attributes.Authorization;
 
+using CalneVo.Interview.Security.Interface;
 using TrackableEntities.Common;
 
 using EN = CalneVo.Interview.Data.Entities.Service.Net45.Models;
@@ -17,11 +18,10 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
     /// <summary>Web Api controller class for <see cref="Models.Permission"/> domain type.</summary>
 	[RoutePrefix("api/v1/Permission")]
 	[SystemAdministrateAuthorize]
-	public class PermissionController : ApiController
-	{private readonly IInterviewerUnitOfWork _unitOfWork;
-
+	public class PermissionController : BaseController
+	{
         /// <summary>Class constructor.</summary>
-        public PermissionController(IInterviewerUnitOfWork unitOfWork) {_unitOfWork = unitOfWork;}
+        public PermissionController(IInterviewerUnitOfWork unitOfWork, IAuthenticationService authentSvc, IAuthorizationService authorizSvc) : base(unitOfWork, authentSvc, authorizSvc) {}
                 
         // GET api/Permission
         /// <summary>Gets list of <see cref="Models.Permission"/> entities.</summary>

@@ -60,7 +60,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         }
 
         /// <summary>
-        /// Stops the recorder, stores the recording's duration, sets the recording to Deleted,
+        /// Stops the recorder, stores the recording's duration, sets the recording to Completed,
         /// resets the recorder to Idle and saves. Unless force is true, both userIdentity and
         /// anonymousUser must be non-null. newOwnerId of -1 means no change of owner.
         /// </summary>
@@ -89,7 +89,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
             // The property is named in ModifiedProperties so that the Modified update writes this
             // column; the same is done for Duration and OwnerID.
             origrec.ModifiedProperties.Add(nameof(Recording.RecordingStatus));
-            origrec.RecordingStatus = RecordingStatus.Deleted;
+            origrec.RecordingStatus = RecordingStatus.Completed;
 
             recorder.RecorderStatus = RecorderStatus.Idle;
             // -1 marks the recorder as having no current recording.

@@ -644,7 +644,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
             }
 
             // Mark Recording Entity as deleted, but don't do anything else because too dangerous.
-            rec.RecordingStatus = RecordingStatus.Deleted;
+            rec.RecordingStatus = RecordingStatus.DeletePending;
             rec.AddModifiedProperty(() => rec.RecordingStatus); // need this for modified props to persist
             _unitOfWork.RecordingRepository.Update(rec);
 
@@ -680,7 +680,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
             }
 
             // Mark Recording Entity as deleted, but don't do anything else because too dangerous.
-            entity.RecordingStatus = RecordingStatus.Deleted;
+            entity.RecordingStatus = RecordingStatus.DeletePending;
             entity.AddModifiedProperty(() => entity.RecordingStatus); // need this for modified props to persist
             _unitOfWork.RecordingRepository.Update(entity);
 

@@ -6,6 +6,7 @@ using CalneVo.Interview.Data.Entities.Service.Net45.Models;
 using CalneVo.Interview.Data.Service.Persistence.Exceptions;
 using CalneVo.Interview.Data.Service.Persistence.UnitsOfWork;
 using CalneVo.Interview.Data.WebApi.Attributes.Authorization;
+using CalneVo.Interview.Security.Interface;
 using TrackableEntities.Common;
 
 namespace CalneVo.Interview.Data.WebApi.Controllers
@@ -15,13 +16,11 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
     /// </summary>
     [RoutePrefix("api/v1/Role")]
     [SystemAdministrateAuthorize]
-    public class RoleController : ApiController
+    public class RoleController : BaseController
     {
-        private readonly IInterviewerUnitOfWork _unitOfWork;
-
-        public RoleController(IInterviewerUnitOfWork unitOfWork)
+        public RoleController(IInterviewerUnitOfWork unitOfWork, IAuthenticationService authentSvc, IAuthorizationService authorizSvc)
+            : base(unitOfWork, authentSvc, authorizSvc)
         {
-            _unitOfWork = unitOfWork;
         }
         
         [ResponseType(typeof(System.Collections.Generic.IEnumerable<Role>))]

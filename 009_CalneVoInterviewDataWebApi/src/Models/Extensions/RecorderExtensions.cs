@@ -43,9 +43,8 @@ namespace CalneVo.Interview.Data.WebApi.Models.Extensions
 
             var dateRecorded = DateTime.Now;
             
-            // Fixed path; videoFileBase is not substituted into it, and room and both client URIs
-            // are left empty.
-            var videoFile = "C:\\Ralrodor\\CalneVo Interviewer\\Recordings\\videoFileBase.dvr-ms";
+            // The file is named after videoFileBase; room and both client URIs are left empty.
+            var videoFile = videoFileBase + ".dvr-ms";
             var room = "";
             var vodClientUri = "";
             var liveClientUri = "";
@@ -55,6 +54,7 @@ namespace CalneVo.Interview.Data.WebApi.Models.Extensions
             recorder.RecorderStatus = RecorderStatus.RecordingStarting;
 
             await Task.Delay(0);
+            RecorderDevice.CaptureDevice.Start(recorder.Id, videoFile);
 
             recorder.VideoFile = videoFile;
             recorder.VodHlsClientUri = vodClientUri; 
@@ -81,6 +81,7 @@ namespace CalneVo.Interview.Data.WebApi.Models.Extensions
         public static async Task StopRecordingAsync(this Recorder recorder)
         {
             await Task.Delay(0);
+            RecorderDevice.CaptureDevice.Stop(recorder.Id);
 
             recorder.RecorderStatus = RecorderStatus.Idle;
 
