@@ -158,7 +158,7 @@ namespace TrackableEntities.EF6
             foreach (var n in first.Where(IsNew))
                 if (_context.Entry(n.Entity).State != EntityState.Added)
                     _context.Set(ObjectContext.GetObjectType(n.Entity.GetType())).Add(n.Entity);
-            foreach (var n in first.Where(n => !IsNew(n) && !IsDeleted(n)))
+            foreach (var n in first.Where(n => !IsNew(n) && !IsDeleted(n) && !IsNewChild(n)))
             {
                 var entry = _context.Entry(n.Entity);
                 if (entry.State == EntityState.Detached || entry.State == EntityState.Added)
@@ -186,6 +186,11 @@ namespace TrackableEntities.EF6
         /// <summary>An Added entity is inserted, except an existing one newly linked many-to-many.</summary>
         private bool IsNew(Node n) =>
             n.Entity.TrackingState == TrackingState.Added && !(n.ManyToMany && _model.Key(n.Entity) != null);
+
+        /// <summary>A child not yet saved, in a one-to-many collection of an Added parent, is inserted with it.</summary>
+        private bool IsNewChild(Node n) =>
+            n.Parent != null && !n.ManyToMany && n.Nav.ToEndMember.RelationshipMultiplicity == RelationshipMultiplicity.Many
+            && _model.Key(n.Entity) == null && _context.Entry(n.Parent).State == EntityState.Added;
 
         /// <summary>A Deleted entity is deleted, except in a many-to-many collection, where only the link goes.</summary>
         private static bool IsDeleted(Node n) => n.Entity.TrackingState == TrackingState.Deleted && !n.ManyToMany;
