@@ -27,6 +27,10 @@ namespace Integrations.Tests
         public string S3Endpoint { get; }
         public string DataDir { get; }
 
+        /// <summary>The Web API server, started for the first test that uploads through it.</summary>
+        public UploadServer Server => server.Value;
+        readonly Lazy<UploadServer> server;
+
         public PartnerServicesFixture()
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -51,6 +55,7 @@ namespace Integrations.Tests
             Address = "http://127.0.0.1:" + port;
             Start("mono", $"\"{exe}\" {Address}/ \"{DataDir}\"");
             WaitForPort(port);
+            server = new Lazy<UploadServer>(() => new UploadServer(this));
         }
 
         public string Setting(string key) => settings[key].Value;
@@ -68,6 +73,15 @@ namespace Integrations.Tests
             {
                 o.ResponseStream.CopyTo(ms);
                 return ms.ToArray();
+            }
+        }
+
+        /// <summary>The keys the S3 server holds in a bucket.</summary>
+        public string[] S3Keys(string bucket)
+        {
+            using (var s3 = new Amazon.S3.AmazonS3Client("reader", "reader", Amazon.RegionEndpoint.GetBySystemName(Setting("S3.Region"))))
+            {
+                return s3.ListObjectsV2Async(new Amazon.S3.Model.ListObjectsV2Request { BucketName = bucket }).Result.S3Objects.Select(o => o.Key).ToArray();
             }
         }
 
@@ -90,7 +104,7 @@ namespace Integrations.Tests
             processes.Add(p);
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -125,6 +139,7 @@ namespace Integrations.Tests
 
         public void Dispose()
         {
+            if (server != null && server.IsValueCreated) server.Value.Dispose();
             foreach (var p in processes)
             {
                 try { if (!p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch (InvalidOperationException) { }

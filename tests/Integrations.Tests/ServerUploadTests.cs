@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using Xunit;
+
+namespace Integrations.Tests
+{
+    /// <summary>
+    /// The uploads as the client asks the server for them (client job 17, server jobs 12 to 14):
+    /// each ends with the file held by the partner service's stand-in, the Export row with its
+    /// final status, and the progress messages sent to the client's hub connection.
+    /// </summary>
+    [Collection("partner services")]
+    public class ServerUploadTests
+    {
+        const int Succeeded = 0;
+        readonly PartnerServicesFixture partners;
+
+        public ServerUploadTests(PartnerServicesFixture partners) => this.partners = partners;
+
+        /// <summary>Posts the upload and checks what the client and the server's database are told.</summary>
+        void Upload(UploadServer server, int recid, string route, object uploadInfo, string service, string target)
+        {
+            server.HubMessages();
+            var result = server.Send(HttpMethod.Post, $"Integrations/{route}/{recid}?clientid={server.ConnectionId}", uploadInfo);
+            Assert.Equal(0 /* success */, result.GetProperty("status").GetInt32());
+
+            Assert.Equal((Succeeded, service + "/" + target), server.LastExport(recid));
+            var messages = server.HubMessages();
+            for (int i = 0; i < 20 && !messages.Any(m => m.method == "recordingUploadProgress"); i++)
+            {
+                Thread.Sleep(250); // progress reports are posted to the request's context
+                messages.AddRange(server.HubMessages());
+            }
+            var upload = messages.Where(m => m.method.StartsWith("recordingUpload")).ToList();
+            Assert.Equal("recordingUploadStarted", upload.First().method);
+            Assert.Contains(upload, m => m.method == "recordingUploadComplete" && m.args[0].GetInt32() == recid);
+            Assert.All(upload.Where(m => m.method == "recordingUploadProgress"), m => Assert.InRange(m.args[1].GetDouble(), 0, 100));
+            Assert.Contains(upload, m => m.method == "recordingUploadProgress");
+        }
+
+        [Fact]
+        public void LanlaFen_UploadThroughTheServer()
+        {
+            const string email = "analyst@example.org";
+            var server = partners.Server;
+            int recid = server.AddRecording("lanlafen.mkv", "CASE-L");
+
+            Assert.Equal(0, server.Get($"Integrations/LanlaFen/request_otp?emailAddress={email}").GetProperty("result").GetProperty("status").GetInt32());
+            var login = server.Get($"Integrations/LanlaFen/validate_otp?emailAddress={email}&otp={partners.Mailed("lanlafen", email)}");
+            var userToken = login.GetProperty("userToken").GetString();
+            Upload(server, recid, "LanlaFen/upload_recording", new { uploadService = 4, uploadFormat = 0, userToken, emailAddress = email, targetFilename = "Case L" },
+                "LanlaFen", "Case L.mkv");
+
+            var key = partners.S3Keys(partners.Setting("LanlaFen.Bucket")).Single(k => k.StartsWith(email + "/") && k.EndsWith("/Case L.mkv"));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(server.RecordingsDir, "lanlafen.mkv")), partners.S3Object(partners.Setting("LanlaFen.Bucket"), key));
+        }
+
+        [Fact]
+        public void Obtelio_UploadThroughTheServer()
+        {
+            const string email = "advocate@example.org";
+            var server = partners.Server;
+            int recid = server.AddRecording("obtelio.mkv", "CASE-O");
+
+            var login = server.Get($"Integrations/Obtelio/login?emailAddress={email}");
+            var info = new
+            {
+                uploadService = 3, uploadFormat = 0, targetFilename = "Case O",
+                PartnerToken = login.GetProperty("PartnerToken").GetString(),
+                UserId = login.GetProperty("UserId").GetString(),
+                EmailAddress = email,
+                SubjectFirstName = "Alex", SubjectLastName = "Ray",
+                UserToken = (string)null,
+            };
+            var validated = server.Send(HttpMethod.Post, $"Integrations/Obtelio/validate_mfa?mfaCode={partners.Mailed("obtelio", email)}", info);
+            Assert.Equal(0, validated.GetProperty("result").GetProperty("status").GetInt32());
+            Upload(server, recid, "Obtelio/upload_recording", new
+            {
+                info.uploadService, info.uploadFormat, info.targetFilename, info.PartnerToken, info.UserId, info.EmailAddress, info.SubjectFirstName, info.SubjectLastName,
+                UserToken = validated.GetProperty("UserToken").GetString(),
+            }, "Obtelio", "Case O");
+
+            var key = partners.S3Keys(partners.Setting("Obtelio.Bucket")).Single(k => k.EndsWith("/Case O.mkv"));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(server.RecordingsDir, "obtelio.mkv")), partners.S3Object(partners.Setting("Obtelio.Bucket"), key));
+        }
+
+        [Fact]
+        public void Axon_UploadThroughTheServer()
+        {
+            var server = partners.Server;
+            int recid = server.AddRecording("axon.mkv", "CASE-A");
+
+            var owner = UploadServer.Items(server.Get("Integrations/AxonEvidence/Users")).Single(u => u.GetProperty("UserName").GetString() == "jsmith");
+            Upload(server, recid, "AxonEvidence/Upload", new { uploadService = 2, uploadFormat = 0, targetFilename = "Case A", userId = owner.GetProperty("Id").GetString() },
+                "AxonEvidence", "Case A.mkv");
+
+            var stored = Directory.GetFiles(Path.Combine(partners.DataDir, "axon"), "axon.mkv", SearchOption.AllDirectories).Single();
+            Assert.Equal(File.ReadAllBytes(Path.Combine(server.RecordingsDir, "axon.mkv")), File.ReadAllBytes(stored));
+        }
+    }
+}
