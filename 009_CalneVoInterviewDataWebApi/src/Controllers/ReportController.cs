@@ -5,7 +5,7 @@ using CalneVo.Interview.Data.WebApi.Attributes.Authorization;
 using CalneVo.Interview.Logging;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Tracing;
+using Microsoft.Diagnostics.Tracing;
 using System.IO;
 using System.Linq;
 using System.Net;
