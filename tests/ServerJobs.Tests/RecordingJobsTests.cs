@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using CalneVo.Interview.Data.Entities.Client.Portable.Models;
+using CalneVo.Interview.WebClient.Exceptions;
+using Xunit;
+
+namespace ServerJobs.Tests
+{
+    [Collection("Server")]
+    public class RecordingJobsTests
+    {
+        readonly ServerFixture server;
+        public RecordingJobsTests(ServerFixture server) { this.server = server; }
+
+        static HttpStatusCode StatusOf(Action call)
+        {
+            var e = Assert.ThrowsAny<Exception>(call);
+            var http = (e as AggregateException)?.InnerExceptions.OfType<SimpleHttpRequestException>().FirstOrDefault() ?? e as SimpleHttpRequestException;
+            Assert.NotNull(http);
+            return http.StatusCode;
+        }
+
+        [Fact]
+        public void SignInAndOut()
+        {
+            var client = server.SignIn(ServerFixture.Interviewer);
+            var user = client.GetCurrentUserFromServer().Result;
+            Assert.Equal(ServerFixture.Interviewer, user.UserName);
+            Assert.True(user.CanStartStopWebRecording);
+            Assert.False(user.CanAdministrateSystem);
+            var login = client.LoginAsync(user).Result;
+            Assert.Equal(user.Id, login.UserID);
+            Assert.Equal(ServerFixture.Interviewer, login.User.UserName);
+            client.LogoutAsync(user.Id).Wait();
+            // A wrong password is not signed in.
+            Assert.Equal(HttpStatusCode.Unauthorized, StatusOf(() => server.SignIn(ServerFixture.Interviewer, "wrong")));
+        }
+
+        [Fact]
+        public void StartAndStopRecording()
+        {
+            var client = server.SignIn(ServerFixture.Interviewer);
+            var me = client.GetCurrentUserFromServer().Result;
+            var started = client.StartRecording();
+            Assert.Equal(RecordingStatus.InProgress, started.RecordingStatus);
+            Assert.StartsWith(server.RecordingsDir, started.VideoFile);
+            var recorder = client.GetRecorder();
+            Assert.Equal(started.RecordingID, recorder.RecordingId);
+            // A second start while recording, and a stop too soon after the start, are refused.
+            Assert.Equal(HttpStatusCode.Forbidden, StatusOf(() => client.StartRecording()));
+            Assert.Equal((HttpStatusCode)429, StatusOf(() => client.StopRecording(-1)));
+            Thread.Sleep(3000);
+            var stopped = client.StopRecording(-1);
+            Assert.Equal(started.RecordingID, stopped.RecordingID);
+            Assert.Equal(RecordingStatus.Completed, stopped.RecordingStatus);
+            Assert.InRange(stopped.Duration.Value, TimeSpan.FromSeconds(2.5).Ticks, TimeSpan.FromSeconds(15).Ticks);
+            var listed = client.GetRecordings().Single(r => r.RecordingID == started.RecordingID);
+            Assert.Equal(me.Id, listed.OwnerID);
+            Assert.Equal(RecordingStatus.Completed, listed.RecordingStatus);
+            Assert.Equal(stopped.Duration, listed.Duration);
+            // Nothing is recording now: nothing to stop.
+            Assert.Equal(HttpStatusCode.NotFound, StatusOf(() => client.StopRecording(-1)));
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using CalneVo.Interview.Data.Entities.Client.Portable.Models;
+using CalneVo.Interview.Services;
+using Xunit;
+
+namespace ServerJobs.Tests
+{
+    /// <summary>
+    /// The Web API server started by server/start.sh on a free port, with local accounts: an
+    /// interviewer (group users: the Interviewer role), a second interviewer, and an administrator
+    /// (group Administrators).
+    /// </summary>
+    public sealed class ServerFixture : IDisposable
+    {
+        public const string Interviewer = "ivjobs", Other = "ivjother", Admin = "ivjadmin", Password = "J0bs-pass";
+        readonly string repo, dir;
+        public string Url { get; }
+        public string RecordingsDir => Path.Combine(dir, "Recordings");
+
+        public ServerFixture()
+        {
+            repo = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "server", "start.sh"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+            dir = Path.Combine(Path.GetTempPath(), "serverjobs-" + Guid.NewGuid().ToString("N"));
+            if (Run("getent", "group Administrators") != 0) Run("groupadd", "Administrators");
+            AddAccount(Interviewer, "users");
+            AddAccount(Other, "users");
+            AddAccount(Admin, "users,Administrators");
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Url = $"http://127.0.0.1:{port}/";
+            Assert.True(Run("bash", $"\"{repo}/server/start.sh\" -d \"{dir}\" {port}") == 0, "server/start.sh failed");
+        }
+
+        static void AddAccount(string name, string groups)
+        {
+            if (Run("id", name) == 0) return;
+            Run("useradd", $"-M -G {groups} {name}");
+            Run("bash", $"-c \"echo '{name}:{Password}' | chpasswd\"");
+        }
+
+        /// <summary>The client as the program makes it, signed in (User/current) as the account.</summary>
+        public InterviewerWebServiceClient SignIn(string account, string password = Password)
+        {
+            var client = new InterviewerWebServiceClient("ServerJobs.Tests", Url);
+            client.SetCredentials(new NetworkCredential(account, password));
+            client.SetPreAuthenticate(true);
+            client.GetCurrentUserFromServer().Wait();
+            return client;
+        }
+
+        /// <summary>Starts and stops a recording on recorder 1, about three seconds long.</summary>
+        public Recording Record(InterviewerWebServiceClient client)
+        {
+            var started = client.StartRecording();
+            Thread.Sleep(3000);
+            return client.StopRecording(-1);
+        }
+
+        public static int Run(string file, string args)
+        {
+            using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        public void Dispose()
+        {
+            Run("bash", $"\"{repo}/server/stop.sh\" \"{dir}\"");
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<ServerFixture> { }
+}
