@@ -467,7 +467,7 @@ namespace Microsoft.AspNet.SignalR.Hubs
                 {
                     var clientType = t.GetGenericArguments()[0];
                     var clients = Activator.CreateInstance(typeof(ClientsContext<>).MakeGenericType(clientType), Manager, hubType.Name, connectionId);
-                    t.GetProperty("Clients").SetValue(hub, clients);
+                    t.GetProperty("Clients", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly).SetValue(hub, clients);
                 }
             }
         }
