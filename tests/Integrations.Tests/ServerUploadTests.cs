@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text.Json;
 using System.Threading;
 using Xunit;
 
@@ -21,11 +23,11 @@ namespace Integrations.Tests
         public ServerUploadTests(PartnerServicesFixture partners) => this.partners = partners;
 
         /// <summary>Posts the upload and checks what the client and the server's database are told.</summary>
-        void Upload(UploadServer server, int recid, string route, object uploadInfo, string service, string target)
+        List<(string method, JsonElement[] args)> Upload(UploadServer server, int recid, string route, object uploadInfo, string service, string target)
         {
             server.HubMessages();
             var result = server.Send(HttpMethod.Post, $"Integrations/{route}/{recid}?clientid={server.ConnectionId}", uploadInfo);
-            Assert.Equal(0 /* success */, result.GetProperty("status").GetInt32());
+            Assert.True(result.GetProperty("status").GetInt32() == 0 /* success */, result.GetProperty("statusMsg").GetString());
 
             Assert.Equal((Succeeded, service + "/" + target), server.LastExport(recid));
             var messages = server.HubMessages();
@@ -35,10 +37,11 @@ namespace Integrations.Tests
                 messages.AddRange(server.HubMessages());
             }
             var upload = messages.Where(m => m.method.StartsWith("recordingUpload")).ToList();
-            Assert.Equal("recordingUploadStarted", upload.First().method);
+            Assert.Contains(upload, m => m.method == "recordingUploadStarted" && m.args[0].GetInt32() == recid);
             Assert.Contains(upload, m => m.method == "recordingUploadComplete" && m.args[0].GetInt32() == recid);
             Assert.All(upload.Where(m => m.method == "recordingUploadProgress"), m => Assert.InRange(m.args[1].GetDouble(), 0, 100));
             Assert.Contains(upload, m => m.method == "recordingUploadProgress");
+            return upload;
         }
 
         [Fact]
@@ -51,11 +54,14 @@ namespace Integrations.Tests
             Assert.Equal(0, server.Get($"Integrations/LanlaFen/request_otp?emailAddress={email}").GetProperty("result").GetProperty("status").GetInt32());
             var login = server.Get($"Integrations/LanlaFen/validate_otp?emailAddress={email}&otp={partners.Mailed("lanlafen", email)}");
             var userToken = login.GetProperty("userToken").GetString();
-            Upload(server, recid, "LanlaFen/upload_recording", new { uploadService = 4, uploadFormat = 0, userToken, emailAddress = email, targetFilename = "Case L" },
+            // Standard MP4: converted (020) and cached before the upload.
+            var messages = Upload(server, recid, "LanlaFen/upload_recording", new { uploadService = 4, uploadFormat = 3, userToken, emailAddress = email, targetFilename = "Case L" },
                 "LanlaFen", "Case L.mkv");
+            Assert.Equal("recordingUploadPreparing", messages.First().method);
 
             var key = partners.S3Keys(partners.Setting("LanlaFen.Bucket")).Single(k => k.StartsWith(email + "/") && k.EndsWith("/Case L.mkv"));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(server.RecordingsDir, "lanlafen.mkv")), partners.S3Object(partners.Setting("LanlaFen.Bucket"), key));
+            var mp4 = Directory.GetFiles(Path.Combine(server.RecordingsDir, "cache"), "*.mp4").Single();
+            Assert.Equal(File.ReadAllBytes(mp4), partners.S3Object(partners.Setting("LanlaFen.Bucket"), key));
         }
 
         [Fact]
@@ -68,7 +74,7 @@ namespace Integrations.Tests
             var login = server.Get($"Integrations/Obtelio/login?emailAddress={email}");
             var info = new
             {
-                uploadService = 3, uploadFormat = 0, targetFilename = "Case O",
+                uploadService = 3, uploadFormat = 3 /* StandardMp4: converted beside the recording */, targetFilename = "Case O",
                 PartnerToken = login.GetProperty("PartnerToken").GetString(),
                 UserId = login.GetProperty("UserId").GetString(),
                 EmailAddress = email,
@@ -84,7 +90,8 @@ namespace Integrations.Tests
             }, "Obtelio", "Case O");
 
             var key = partners.S3Keys(partners.Setting("Obtelio.Bucket")).Single(k => k.EndsWith("/Case O.mkv"));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(server.RecordingsDir, "obtelio.mkv")), partners.S3Object(partners.Setting("Obtelio.Bucket"), key));
+            var mp4 = Directory.GetFiles(server.RecordingsDir, "*.mp4").Single();
+            Assert.Equal(File.ReadAllBytes(mp4), partners.S3Object(partners.Setting("Obtelio.Bucket"), key));
         }
 
         [Fact]

@@ -36,6 +36,11 @@ namespace Integrations.Tests
             int port = PartnerServicesFixture.FreePort();
             Url = $"http://127.0.0.1:{port}/";
 
+            // The Windows programs the server runs by name (cmd.exe, ffmpeg.exe), as .ci/run provides them.
+            var stubsBin = Path.Combine(repo, "stubs", "bin");
+            var path = Environment.GetEnvironmentVariable("PATH");
+            if (!path.Split(':').Contains(stubsBin)) Environment.SetEnvironmentVariable("PATH", stubsBin + ":" + path);
+
             // A local account in the group the Interviewer role names.
             if (Run("id", Account) != 0)
             {
@@ -124,7 +129,7 @@ namespace Integrations.Tests
             {
                 CaseNumber = caseNumber, Subject = "Subject A", Interviewer = "Interviewer B", Room = "Room 1", Notes = "notes",
                 DateRecorded = DateTime.Now, RecordingType = 1 /* VideoMessage */, RecordingStatus = 1 /* Completed */,
-                VideoFile = new Uri(file).ToString(), OriginalRecording = file,
+                VideoFile = new Uri(file).ToString(), OriginalRecording = file, AuthenticationCode = Guid.NewGuid().ToString("N"),
             });
             return rec.GetProperty("RecordingID").GetInt32();
         }
