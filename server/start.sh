@@ -30,7 +30,7 @@ cp -r "$src/Global.asax" "$src/Web.config" "$src/Views" "$src/Content" "$src/bin
 cp -r "$src/Areas/HelpPage/Views" "$site/Areas/HelpPage/"
 cp "$src/bin/CalneVo.Interview.Data.WebApi.xml" "$site/App_Data/XmlDocument.xml"
 sed -i -e "s|key=\"RecordingFileDir\" value=\"[^\"]*\"|key=\"RecordingFileDir\" value=\"$dir/Recordings\"|" \
-       -e "s|key=\"Logging.FilePath\" value=\"[^\"]*\"|key=\"Logging.FilePath\" value=\"$dir/logs/server.log\"|" "$site/Web.config"
+       -e "s|fileName=\"[^\"]*\"|fileName=\"$dir/logs/server.log\"|" "$site/Web.config"
 
 cat >"$run/nginx.conf" <<CONF
 worker_processes 1;

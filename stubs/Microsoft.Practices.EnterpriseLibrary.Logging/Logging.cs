@@ -1,6 +1,8 @@
 // Stand-in for Enterprise Library Logging (Microsoft.Practices.EnterpriseLibrary.Logging), which no
-// registry serves. It holds only the members the project calls and writes each entry as one text
-// line to the file named by the appSetting "Logging.FilePath", or to standard error without one.
+// registry serves. It holds only the members the project calls. With a "loggingConfiguration"
+// section (LoggingConfiguration.cs) entries go to the listeners of their categories; without one,
+// each entry is one text line in the file named by the appSetting "Logging.FilePath", or on
+// standard error without that.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -33,10 +35,17 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
     {
         private readonly string path;
         private readonly object sync = new object();
+        private readonly Configuration.LoggingSettings settings;
 
         public LogWriter(string path)
         {
             this.path = path;
+        }
+
+        /// <summary>A writer that hands each entry to the listeners of its categories, as configured.</summary>
+        public LogWriter(Configuration.LoggingSettings settings)
+        {
+            this.settings = settings;
         }
 
         public bool IsLoggingEnabled()
@@ -46,6 +55,11 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
 
         public void Write(LogEntry entry)
         {
+            if (settings != null)
+            {
+                settings.Write(entry);
+                return;
+            }
             string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} [{2}] {3}", entry.TimeStamp.ToLocalTime(),
                 entry.Severity, string.Join(",", entry.Categories), entry.Message);
             lock (sync)
@@ -66,7 +80,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
     {
         public LogWriter Create()
         {
-            return new LogWriter(ConfigurationManager.AppSettings["Logging.FilePath"]);
+            var settings = ConfigurationManager.GetSection(Configuration.LoggingSettings.SectionName) as Configuration.LoggingSettings;
+            return settings != null ? new LogWriter(settings) : new LogWriter(ConfigurationManager.AppSettings["Logging.FilePath"]);
         }
     }
 
