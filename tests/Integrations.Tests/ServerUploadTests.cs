@@ -95,6 +95,28 @@ namespace Integrations.Tests
         }
 
         [Fact]
+        public void WrongCodes_AreRefusedThroughTheServer()
+        {
+            var server = partners.Server;
+            const string lanlaFenUser = "detective@example.org", obtelioUser = "interviewer@example.org";
+            server.Get($"Integrations/LanlaFen/request_otp?emailAddress={lanlaFenUser}");
+            var otp = server.Get($"Integrations/LanlaFen/validate_otp?emailAddress={lanlaFenUser}&otp={Wrong(partners.Mailed("lanlafen", lanlaFenUser))}");
+            Assert.Equal(1 /* failure */, otp.GetProperty("result").GetProperty("status").GetInt32());
+            Assert.Equal("Invalid OTP code", otp.GetProperty("result").GetProperty("statusMsg").GetString());
+            Assert.Equal("", otp.GetProperty("userToken").GetString());
+
+            var login = server.Get($"Integrations/Obtelio/login?emailAddress={obtelioUser}");
+            var mfa = server.Send(HttpMethod.Post, $"Integrations/Obtelio/validate_mfa?mfaCode={Wrong(partners.Mailed("obtelio", obtelioUser))}", new
+            {
+                PartnerToken = login.GetProperty("PartnerToken").GetString(), EmailAddress = obtelioUser,
+            });
+            Assert.Equal(1 /* failure */, mfa.GetProperty("result").GetProperty("status").GetInt32());
+            Assert.Equal("Invalid MFA code", mfa.GetProperty("result").GetProperty("statusMsg").GetString());
+        }
+
+        static string Wrong(string code) => ((int.Parse(code) + 1) % 1000000).ToString("D6");
+
+        [Fact]
         public void Axon_UploadThroughTheServer()
         {
             var server = partners.Server;
