@@ -78,6 +78,26 @@ namespace Server.Tests
         }
 
         [Fact]
+        public async Task RecordingStartedAndStoppedIsCompleteWithItsDuration()
+        {
+            using (var admin = server.Client(ServerFixture.Admin, ServerFixture.AdminPassword))
+            {
+                var current = await admin.GetAsync("api/v1/User/current");
+                admin.DefaultRequestHeaders.Add("RequestVerificationToken", current.Headers.GetValues("RequestVerificationToken").Single());
+                var started = await admin.PutAsync("api/v1/Recorders/1/StartRecording", new StringContent(""));
+                string body = await started.Content.ReadAsStringAsync();
+                Assert.True(started.StatusCode == HttpStatusCode.Created, body);
+                int id = int.Parse(Regex.Match(body, "\"RecordingID\":(\\d+)").Groups[1].Value);
+                await Task.Delay(2000);
+                var stopped = await admin.PutAsync("api/v1/Recorders/1/StopRecording", new StringContent(""));
+                Assert.True(stopped.StatusCode == HttpStatusCode.OK, await stopped.Content.ReadAsStringAsync());
+                string recording = await admin.GetStringAsync("api/v1/Recording/" + id);
+                Assert.Contains("\"RecordingStatus\":1,", recording);
+                Assert.True(long.Parse(Regex.Match(recording, "\"Duration\":(\\d+)").Groups[1].Value) > 0, recording);
+            }
+        }
+
+        [Fact]
         public async Task HelpPageListsTheApi()
         {
             using (var client = server.Client())
