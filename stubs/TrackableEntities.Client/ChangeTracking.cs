@@ -44,6 +44,7 @@ namespace TrackableEntities.Client
     internal interface ITrackingCollection
     {
         bool Tracking { get; set; }
+        void SetTracking(bool on, HashSet<object> visited);
         IEnumerable<EntityBase> AllItems { get; }
         ITrackingCollection NewEmpty();
         void AddUntracked(EntityBase item);
@@ -82,6 +83,13 @@ namespace TrackableEntities.Client
                 var visited = new HashSet<object>(ReferenceEqualityComparer.Instance);
                 foreach (var item in this) ChangeTrackingHelper.SetTracking(item, value, visited);
             }
+        }
+
+        /// <summary>Tracking set from a parent's graph walk, which goes on with the same visited set (graphs may be cyclic).</summary>
+        void ITrackingCollection.SetTracking(bool on, HashSet<object> visited)
+        {
+            _tracking = on;
+            foreach (var item in ((ITrackingCollection)this).AllItems.ToList()) ChangeTrackingHelper.SetTracking(item, on, visited);
         }
 
         protected override void InsertItem(int index, TEntity item)
@@ -193,8 +201,7 @@ namespace TrackableEntities.Client
                 if (v is ITrackingCollection c)
                 {
                     if (!visited.Add(c)) continue;
-                    c.Tracking = on;
-                    foreach (var child in c.AllItems) SetTracking(child, on, visited);
+                    c.SetTracking(on, visited);
                 }
                 else SetTracking(v as EntityBase, on, visited);
             }

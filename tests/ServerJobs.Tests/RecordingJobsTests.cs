@@ -8,19 +8,23 @@ using Xunit;
 
 namespace ServerJobs.Tests
 {
+    static class Jobs
+    {
+        /// <summary>The HTTP status of the error answer that the client's call throws.</summary>
+        public static HttpStatusCode StatusOf(Action call)
+        {
+            var e = Assert.ThrowsAny<Exception>(call);
+            var http = (e as AggregateException)?.Flatten().InnerExceptions.OfType<SimpleHttpRequestException>().FirstOrDefault() ?? e as SimpleHttpRequestException;
+            Assert.NotNull(http);
+            return http.StatusCode;
+        }
+    }
+
     [Collection("Server")]
     public class RecordingJobsTests
     {
         readonly ServerFixture server;
         public RecordingJobsTests(ServerFixture server) { this.server = server; }
-
-        static HttpStatusCode StatusOf(Action call)
-        {
-            var e = Assert.ThrowsAny<Exception>(call);
-            var http = (e as AggregateException)?.InnerExceptions.OfType<SimpleHttpRequestException>().FirstOrDefault() ?? e as SimpleHttpRequestException;
-            Assert.NotNull(http);
-            return http.StatusCode;
-        }
 
         [Fact]
         public void SignInAndOut()
@@ -35,7 +39,7 @@ namespace ServerJobs.Tests
             Assert.Equal(ServerFixture.Interviewer, login.User.UserName);
             client.LogoutAsync(user.Id).Wait();
             // A wrong password is not signed in.
-            Assert.Equal(HttpStatusCode.Unauthorized, StatusOf(() => server.SignIn(ServerFixture.Interviewer, "wrong")));
+            Assert.Equal(HttpStatusCode.Unauthorized, Jobs.StatusOf(() => server.SignIn(ServerFixture.Interviewer, "wrong")));
         }
 
         [Fact]
@@ -49,8 +53,8 @@ namespace ServerJobs.Tests
             var recorder = client.GetRecorder();
             Assert.Equal(started.RecordingID, recorder.RecordingId);
             // A second start while recording, and a stop too soon after the start, are refused.
-            Assert.Equal(HttpStatusCode.Forbidden, StatusOf(() => client.StartRecording()));
-            Assert.Equal((HttpStatusCode)429, StatusOf(() => client.StopRecording(-1)));
+            Assert.Equal(HttpStatusCode.Forbidden, Jobs.StatusOf(() => client.StartRecording()));
+            Assert.Equal((HttpStatusCode)429, Jobs.StatusOf(() => client.StopRecording(-1)));
             Thread.Sleep(3000);
             var stopped = client.StopRecording(-1);
             Assert.Equal(started.RecordingID, stopped.RecordingID);
@@ -61,7 +65,7 @@ namespace ServerJobs.Tests
             Assert.Equal(RecordingStatus.Completed, listed.RecordingStatus);
             Assert.Equal(stopped.Duration, listed.Duration);
             // Nothing is recording now: nothing to stop.
-            Assert.Equal(HttpStatusCode.NotFound, StatusOf(() => client.StopRecording(-1)));
+            Assert.Equal(HttpStatusCode.NotFound, Jobs.StatusOf(() => client.StopRecording(-1)));
         }
     }
 }

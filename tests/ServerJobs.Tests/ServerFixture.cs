@@ -41,8 +41,7 @@ namespace ServerJobs.Tests
 
         static void AddAccount(string name, string groups)
         {
-            if (Run("id", name) == 0) return;
-            Run("useradd", $"-M -G {groups} {name}");
+            if (Run("id", name) != 0) Run("useradd", $"-M -G {groups} {name}");
             Run("bash", $"-c \"echo '{name}:{Password}' | chpasswd\"");
         }
 

@@ -98,6 +98,11 @@ namespace CalneVo.Interview.Services
         private const string routePrefix = "api/v1/";
         private WebRequestHandler httpHandler;
         private ErrorLogger logger;
+        // Sent as the server answers: an object met again in the graph is written as a reference.
+        private static readonly JsonMediaTypeFormatter jsonFormatter = new JsonMediaTypeFormatter
+        {
+            SerializerSettings = { PreserveReferencesHandling = Newtonsoft.Json.PreserveReferencesHandling.Objects }
+        };
 
         public HttpClient HttpClient { get { return client; } }
         public Uri BaseAddress { get { return client.BaseAddress; } }
@@ -171,7 +176,7 @@ namespace CalneVo.Interview.Services
 
         public T Put<T>(T t, String request)
         {
-            var response = client.PutAsJsonAsync(BuildEndpointURI(request), t).Result;
+            var response = client.PutAsync(BuildEndpointURI(request), t, jsonFormatter).Result;
 
             response.EnsureSuccessStatusCodeEx();
 
@@ -182,7 +187,7 @@ namespace CalneVo.Interview.Services
 
         public T Put<T>(String request)
         {
-            var response = client.PutAsJsonAsync(BuildEndpointURI(request), default(T)).Result;
+            var response = client.PutAsync(BuildEndpointURI(request), default(T), jsonFormatter).Result;
 
             response.EnsureSuccessStatusCodeEx();
 
@@ -193,7 +198,7 @@ namespace CalneVo.Interview.Services
 
         public async Task<T> PutAsync<T>(String request)
         {
-            HttpResponseMessage response = await client.PutAsJsonAsync(BuildEndpointURI(request), default(T));
+            HttpResponseMessage response = await client.PutAsync(BuildEndpointURI(request), default(T), jsonFormatter);
             
             response.EnsureSuccessStatusCodeEx();
 
@@ -204,7 +209,7 @@ namespace CalneVo.Interview.Services
 
         public async Task<T> PutAsync<T>(T t, String request)
         {
-            HttpResponseMessage response = await client.PutAsJsonAsync(BuildEndpointURI(request), t);
+            HttpResponseMessage response = await client.PutAsync(BuildEndpointURI(request), t, jsonFormatter);
             
             response.EnsureSuccessStatusCodeEx();
 
@@ -215,7 +220,7 @@ namespace CalneVo.Interview.Services
         
         public T Post<T>(T t, String request)
         {
-            var response = client.PostAsJsonAsync(BuildEndpointURI(request), t).Result;
+            var response = client.PostAsync(BuildEndpointURI(request), t, jsonFormatter).Result;
 
             response.EnsureSuccessStatusCodeEx();
 
@@ -226,7 +231,7 @@ namespace CalneVo.Interview.Services
 
         public async Task<T> PostAsync<T>(T t, String request)
         {
-            HttpResponseMessage response = await client.PostAsJsonAsync(BuildEndpointURI(request), t).ConfigureAwait(false);
+            HttpResponseMessage response = await client.PostAsync(BuildEndpointURI(request), t, jsonFormatter).ConfigureAwait(false);
 
             response.EnsureSuccessStatusCodeEx();
 
@@ -371,7 +376,7 @@ namespace CalneVo.Interview.Services
         {
             string request = BuildEndpointURI(endpoint);
 
-            var response = await uploadClient.PostAsJsonAsync(request, uploadInfo, cancellationToken);
+            var response = await uploadClient.PostAsync(request, uploadInfo, jsonFormatter, cancellationToken);
 
             response.EnsureSuccessStatusCodeEx();
 
