@@ -30,7 +30,8 @@ cp -r "$src/Global.asax" "$src/Web.config" "$src/Views" "$src/Content" "$src/bin
 cp -r "$src/Areas/HelpPage/Views" "$site/Areas/HelpPage/"
 cp "$src/bin/CalneVo.Interview.Data.WebApi.xml" "$site/App_Data/XmlDocument.xml"
 sed -i -e "s|key=\"RecordingFileDir\" value=\"[^\"]*\"|key=\"RecordingFileDir\" value=\"$dir/Recordings\"|" \
-       -e "s|fileName=\"[^\"]*\"|fileName=\"$dir/logs/server.log\"|" "$site/Web.config"
+       -e "s|fileName=\"[^\"]*\"|fileName=\"$dir/logs/server.log\"|" \
+       -e "s|key=\"VodServerAddress\" value=\"[^\"]*\"|key=\"VodServerAddress\" value=\"http://127.0.0.1:$port/vod/\"|" "$site/Web.config"
 
 cat >"$run/nginx.conf" <<CONF
 worker_processes 1;
@@ -48,6 +49,8 @@ http {
   server {
     listen 127.0.0.1:$port;
     root $site;
+    # The recording files, as the streaming server serves them for downloads.
+    location /recordings/ { alias $dir/Recordings/; }
     location / {
       fastcgi_pass 127.0.0.1:$fcgi_port;
       include /etc/nginx/fastcgi_params;

@@ -60,6 +60,7 @@ namespace CalneVo.Interview.Data.WebApi.Models.Extensions
             recorder.VodHlsClientUri = vodClientUri; 
             recorder.LiveHlsClientUri = liveClientUri; 
             recording.VideoFile = videoFile;
+            recording.OriginalRecording = videoFile;
             recording.DateRecorded = dateRecorded;
             recording.Room = room;
             recorder.RecordingId = recording.RecordingID;
