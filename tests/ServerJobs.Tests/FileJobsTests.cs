@@ -89,8 +89,10 @@ namespace ServerJobs.Tests
         public void BatchRequest()
         {
             var client = server.SignIn(ServerFixture.Interviewer);
+            var rec = server.Record(client);
+            var bookmark = client.CreateBookmark(new Bookmark { RecordingID = rec.RecordingID, MediaTime = 1, Description = "in batch" });
             var batch = new MultipartContent("mixed");
-            foreach (var path in new[] { "User/current", "Recorders/1", "Recording/999999" })
+            foreach (var path in new[] { $"Recording/{rec.RecordingID}/Bookmarks/{bookmark.BookmarkID}", "Recorders/1", "Recording/999999" })
             {
                 var request = new HttpRequestMessage(HttpMethod.Get, new Uri(client.BaseAddress, "api/v1/" + path));
                 request.Headers.Add("RequestVerificationToken", client.HttpClient.DefaultRequestHeaders.GetValues("RequestVerificationToken"));
@@ -103,7 +105,7 @@ namespace ServerJobs.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var answers = response.Content.ReadAsMultipartAsync().Result.Contents.Select(c => c.ReadAsHttpResponseMessageAsync().Result).ToList();
             Assert.Equal(new[] { HttpStatusCode.OK, HttpStatusCode.OK, HttpStatusCode.Forbidden }, answers.Select(a => a.StatusCode).ToArray());
-            Assert.Contains(ServerFixture.Interviewer, answers[0].Content.ReadAsStringAsync().Result);
+            Assert.Contains("in batch", answers[0].Content.ReadAsStringAsync().Result);
             Assert.Contains("Field Interviewer", answers[1].Content.ReadAsStringAsync().Result);
         }
     }
