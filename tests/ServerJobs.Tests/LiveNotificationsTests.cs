@@ -8,40 +8,40 @@ using Xunit;
 
 namespace ServerJobs.Tests
 {
+    /// <summary>A client connected to the hub at /signalr by long polling.</summary>
+    sealed class HubConnection
+    {
+        readonly InterviewerWebServiceClient client;
+        readonly string token;
+        public readonly List<JToken> Messages = new List<JToken>();
+
+        public HubConnection(InterviewerWebServiceClient client)
+        {
+            this.client = client;
+            token = Uri.EscapeDataString((string)JObject.Parse(client.HttpClient.GetStringAsync("signalr/negotiate").Result)["ConnectionId"]);
+            client.HttpClient.GetStringAsync("signalr/connect?transport=longPolling&connectionToken=" + token).Wait();
+        }
+
+        /// <summary>Polls until a message with the method (and passing the filter) arrives, up to the timeout.</summary>
+        public JToken WaitFor(string method, TimeSpan timeout, Func<JToken, bool> filter = null)
+        {
+            var end = DateTime.Now + timeout;
+            while (true)
+            {
+                var found = Messages.FirstOrDefault(m => (string)m["M"] == method && (filter == null || filter(m)));
+                if (found != null || DateTime.Now > end) return found;
+                var poll = JObject.Parse(client.HttpClient.GetStringAsync("signalr/poll?transport=longPolling&connectionToken=" + token).Result);
+                Messages.AddRange(poll["M"]);
+                Thread.Sleep(500);
+            }
+        }
+    }
+
     [Collection("Server")]
     public class LiveNotificationsTests
     {
         readonly ServerFixture server;
         public LiveNotificationsTests(ServerFixture server) { this.server = server; }
-
-        /// <summary>A client connected to the hub at /signalr by long polling.</summary>
-        sealed class HubConnection
-        {
-            readonly InterviewerWebServiceClient client;
-            readonly string token;
-            public readonly List<JToken> Messages = new List<JToken>();
-
-            public HubConnection(InterviewerWebServiceClient client)
-            {
-                this.client = client;
-                token = Uri.EscapeDataString((string)JObject.Parse(client.HttpClient.GetStringAsync("signalr/negotiate").Result)["ConnectionId"]);
-                client.HttpClient.GetStringAsync("signalr/connect?transport=longPolling&connectionToken=" + token).Wait();
-            }
-
-            /// <summary>Polls until a message with the method arrives, up to the timeout.</summary>
-            public JToken WaitFor(string method, TimeSpan timeout)
-            {
-                var end = DateTime.Now + timeout;
-                while (true)
-                {
-                    var found = Messages.FirstOrDefault(m => (string)m["M"] == method);
-                    if (found != null || DateTime.Now > end) return found;
-                    var poll = JObject.Parse(client.HttpClient.GetStringAsync("signalr/poll?transport=longPolling&connectionToken=" + token).Result);
-                    Messages.AddRange(poll["M"]);
-                    Thread.Sleep(500);
-                }
-            }
-        }
 
         [Fact]
         public void RecordingAndDiskSpaceMessages()

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -15,14 +17,17 @@ namespace ServerJobs.Tests
     /// interviewer (group users: the Interviewer role), a second interviewer, and an administrator
     /// (group Administrators).
     /// </summary>
-    public sealed class ServerFixture : IDisposable
+    public class ServerFixture : IDisposable
     {
         public const string Interviewer = "ivjobs", Other = "ivjother", Admin = "ivjadmin", Password = "J0bs-pass";
         readonly string repo, dir;
         public string Url { get; }
         public string RecordingsDir => Path.Combine(dir, "Recordings");
 
-        public ServerFixture()
+        public ServerFixture() : this(null) { }
+
+        /// <summary>The server with the given appSettings in place of its Web.config's.</summary>
+        protected ServerFixture(IDictionary<string, string> settings)
         {
             repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "server", "start.sh"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
@@ -37,6 +42,22 @@ namespace ServerJobs.Tests
             listener.Stop();
             Url = $"http://127.0.0.1:{port}/";
             Assert.True(Run("bash", $"\"{repo}/server/start.sh\" -d \"{dir}\" {port}") == 0, "server/start.sh failed");
+            if (settings == null) return;
+            // Started again as start.sh starts it, on the site it laid out, with these settings.
+            Run("bash", $"\"{repo}/server/stop.sh\" \"{dir}\"");
+            string site = Path.Combine(dir, "site"), run = Path.Combine(dir, "run"), log = Path.Combine(dir, "logs", "server.log");
+            var config = File.ReadAllText(Path.Combine(site, "Web.config"));
+            foreach (var setting in settings)
+                config = Regex.Replace(config, $"(key=\"{Regex.Escape(setting.Key)}\" value=\")[^\"]*\"", m => m.Groups[1].Value + setting.Value + "\"");
+            File.WriteAllText(Path.Combine(site, "Web.config"), config);
+            int started = Regex.Matches(File.ReadAllText(log), "WebApi Initialization complete").Count;
+            Run("bash", $"-c \"fastcgi-mono-server4 /applications=/:'{site}' /socket=tcp:127.0.0.1:{port + 1} >/dev/null 2>&1 & echo $! >'{run}/fastcgi.pid'\"");
+            Run("nginx", $"-c \"{run}/nginx.conf\" -p \"{run}\" -g \"daemon on;\"");
+            for (int i = 0; i < 180 && Regex.Matches(File.ReadAllText(log), "WebApi Initialization complete").Count == started; i++)
+            {
+                try { using (var http = new WebClient()) http.DownloadString(Url); } catch (WebException) { }
+                Thread.Sleep(1000);
+            }
         }
 
         static void AddAccount(string name, string groups)
