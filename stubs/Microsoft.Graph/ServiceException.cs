@@ -1,6 +1,7 @@
-// Stand-in for Microsoft.Graph's ServiceException, which the Axon Evidence upload catches. The
-// Microsoft Graph client of that era is not served (4.54.0 needs a Microsoft.Graph.Core 2.x that
-// is not served), and nothing else of it is called outside the left-out Graph controller.
+// Stand-in for Microsoft.Graph's ServiceException, which the Axon Evidence and Microsoft Graph
+// uploads catch. The Microsoft Graph client of that era is not served (4.54.0 needs a
+// Microsoft.Graph.Core 2.x that is not served); the members the Graph upload calls are in
+// GraphServiceClient.cs.
 using System;
 
 namespace Microsoft.Graph

@@ -116,6 +116,20 @@ namespace Integrations.Tests
 
         static string Wrong(string code) => ((int.Parse(code) + 1) % 1000000).ToString("D6");
 
+        /// <summary>
+        /// OneDrive through Microsoft Graph in its offline demo mode, as the code has it (a real
+        /// upload needs the Azure AD on-behalf-of sign-in, which the sign-in library reaches only
+        /// through Microsoft's own hosts).
+        /// </summary>
+        [Fact]
+        public void MicrosoftGraph_OfflineDemoUploadThroughTheServer()
+        {
+            var server = partners.Server;
+            int recid = server.AddRecording("graph.mkv", "CASE-G");
+            Upload(server, recid, "MicrosoftGraph/Upload", new { uploadService = 0, uploadFormat = 0, targetFilename = "Case G", oboToken = "token" },
+                "OneDrive", "Case G.mkv");
+        }
+
         [Fact]
         public void Axon_UploadThroughTheServer()
         {

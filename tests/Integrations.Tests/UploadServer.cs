@@ -70,6 +70,7 @@ namespace Integrations.Tests
                 ["AxonEvidenceIntegration.OfflineDemoMode"] = "false",
                 ["SydeTor.OfflineDemoMode"] = "false",
                 ["PelleTra.OfflineDemoMode"] = "false",
+                ["MicrosoftGraphIntegration.Enabled"] = "true",
                 ["AxonEvidence.BaseAddress"] = partners.Address + "/axon/api",
                 ["AxonEvidence.PartnerID"] = partners.Setting("Axon.PartnerID"),
                 ["AxonEvidence.ClientID"] = partners.Setting("Axon.ClientID"),

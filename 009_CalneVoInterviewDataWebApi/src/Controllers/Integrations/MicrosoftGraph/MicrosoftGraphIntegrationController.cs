@@ -11,7 +11,6 @@ using CalneVo.Interview.Data.WebApi.Models;
 using CalneVo.Interview.Data.WebApi.Models.Extensions;
 using CalneVo.Interview.Data.WebApi.Hubs;
 using CalneVo.Interview.Logging;
-using CalneVo.Interview.Security.Extensions;
 using CalneVo.Interview.Security.Interface;
 using System;
 using System.Collections.Generic;
