@@ -44,6 +44,20 @@ namespace Integrations.Tests
             return upload;
         }
 
+        /// <summary>What the client loads before it offers an upload: the services and a recording's formats.</summary>
+        [Fact]
+        public void SupportedIntegrationsAndFormats_AsTheClientLoadsThem()
+        {
+            var server = partners.Server;
+            int recid = server.AddRecording("formats.mkv", "CASE-F");
+
+            var integrations = UploadServer.Items(server.Get("Integrations/Common/SupportedIntegrations"))
+                .Select(i => (i.GetProperty("Name").GetString(), i.GetProperty("Mode").GetInt32())).ToList();
+            Assert.Equal(new[] { ("LanlaFen", 1), ("AxonEvidence", 1), ("Obtelio", 1), ("MicrosoftGraph", 2) /* demo */ }, integrations);
+            var formats = UploadServer.Items(server.Get($"Integrations/Common/SupportedFormats/{recid}")).Select(f => f.GetProperty("Format").GetInt32());
+            Assert.Equal(new[] { 0 /* Original */ }, formats);
+        }
+
         [Fact]
         public void LanlaFen_UploadThroughTheServer()
         {
