@@ -26,8 +26,8 @@ namespace ServerJobs.Tests
 
         public ServerFixture() : this(null) { }
 
-        /// <summary>The server with the given appSettings in place of its Web.config's.</summary>
-        protected ServerFixture(IDictionary<string, string> settings)
+        /// <summary>The server with the given appSettings (made once it is built) in place of its Web.config's.</summary>
+        protected ServerFixture(Func<IDictionary<string, string>> settings)
         {
             repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "server", "start.sh"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
@@ -47,7 +47,7 @@ namespace ServerJobs.Tests
             Run("bash", $"\"{repo}/server/stop.sh\" \"{dir}\"");
             string site = Path.Combine(dir, "site"), run = Path.Combine(dir, "run"), log = Path.Combine(dir, "logs", "server.log");
             var config = File.ReadAllText(Path.Combine(site, "Web.config"));
-            foreach (var setting in settings)
+            foreach (var setting in settings())
                 config = Regex.Replace(config, $"(key=\"{Regex.Escape(setting.Key)}\" value=\")[^\"]*\"", m => m.Groups[1].Value + setting.Value + "\"");
             File.WriteAllText(Path.Combine(site, "Web.config"), config);
             int started = Regex.Matches(File.ReadAllText(log), "WebApi Initialization complete").Count;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
 using Xunit;
 
@@ -9,13 +11,41 @@ namespace ServerJobs.Tests
     /// <summary>A server whose recording drive counts as too full to record on.</summary>
     public sealed class LowSpaceServer : ServerFixture
     {
-        public LowSpaceServer() : base(new Dictionary<string, string> { ["FreeSpaceMinimumMB"] = "100000000" }) { }
+        public LowSpaceServer() : base(() => new Dictionary<string, string> { ["FreeSpaceMinimumMB"] = "100000000" }) { }
     }
 
     /// <summary>A server that stops every recording at its next auto-stop check.</summary>
     public sealed class AutoStopServer : ServerFixture
     {
-        public AutoStopServer() : base(new Dictionary<string, string> { ["AutoStopAfterDurationMinutes"] = "0" }) { }
+        public AutoStopServer() : base(() => new Dictionary<string, string> { ["AutoStopAfterDurationMinutes"] = "0" }) { }
+    }
+
+    /// <summary>A server whose daily purge of expired recordings runs a minute after it starts, every recording expired.</summary>
+    public sealed class AutoPurgeServer : ServerFixture
+    {
+        public AutoPurgeServer() : base(() => new Dictionary<string, string>
+        {
+            ["AutoPurgeEnabled"] = "true", ["AutoPurgeDaysToExpired"] = "0", ["AutoPurgeTimeToRun"] = DateTime.Now.AddSeconds(60).ToString("HH:mm:ss"),
+        }) { }
+    }
+
+    public class AutoPurgeTests : IClassFixture<AutoPurgeServer>
+    {
+        readonly ServerFixture server;
+        public AutoPurgeTests(AutoPurgeServer server) { this.server = server; }
+
+        [Fact]
+        public void AutoPurgeJobPurgesExpiredRecordings()
+        {
+            var client = server.SignIn(ServerFixture.Interviewer);
+            var hub = new HubConnection(client);
+            var rec = server.Record(client);
+            Assert.NotNull(hub.WaitFor("PurgeCompleted", TimeSpan.FromSeconds(90)));
+            Assert.DoesNotContain(client.GetRecordings(), r => r.RecordingID == rec.RecordingID);
+            // The delete job then removes its file.
+            for (int i = 0; i < 60 && File.Exists(rec.VideoFile); i++) Thread.Sleep(1000);
+            Assert.False(File.Exists(rec.VideoFile));
+        }
     }
 
     public class LowSpaceTests : IClassFixture<LowSpaceServer>
