@@ -17,6 +17,8 @@ fcgi_port=$((port + 1))
 site="$dir/site"
 run="$dir/run"
 export MONO_IOMAP=all
+# The tools the server runs by name (cmd.exe for piped ffmpeg conversions) are the stand-ins in stubs/bin.
+export PATH="$repo/stubs/bin:$PATH"
 
 echo "Building the site..."
 dotnet build "$repo/009_CalneVoInterviewDataWebApi/CalneVo.Interview.Data.WebApi.csproj" -v:q -nologo >"$dir/build.log" 2>&1 \
