@@ -117,7 +117,7 @@ namespace PartnerServices
                 if ((m = Regex.Match(path, "^/axon/api/(.+)$")).Success) return Axon(req, m.Groups[1].Value, body);
                 if ((m = Regex.Match(path, "^/lanlafen/partner/v1/(.+)$")).Success) return LanlaFen(req, m.Groups[1].Value, body);
                 if ((m = Regex.Match(path, "^/api/obtelio-partner.php/(.+)$")).Success) return Obtelio(req, m.Groups[1].Value, body);
-                if ((m = Regex.Match(path, "^/login/[^/]+/oauth2/v2.0/token$")).Success) return AzureAdToken(req, body);
+                if ((m = Regex.Match(path, "^/login/([^/]+)/oauth2/v2.0/token$")).Success) return AzureAdToken(req, m.Groups[1].Value, body);
                 if ((m = Regex.Match(path, "^/graph/(.+)$")).Success) return Graph(req, m.Groups[1].Value, body);
             }
             return null;
@@ -520,15 +520,32 @@ namespace PartnerServices
 
         static readonly Dictionary<string, UploadSession> sessions = new Dictionary<string, UploadSession>();
 
-        /// <summary>Sign-in stand-in: any on-behalf-of or client-credentials request gets a token.</summary>
-        static Reply AzureAdToken(HttpListenerRequest req, byte[] body)
+        /// <summary>
+        /// Sign-in stand-in: any on-behalf-of or client-credentials request gets a token, with the
+        /// signed-in Graph user's account (client_info and an unsigned id token) when they are asked for.
+        /// </summary>
+        static Reply AzureAdToken(HttpListenerRequest req, string tenant, byte[] body)
         {
             var form = System.Web.HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body));
             if (string.IsNullOrEmpty(form["client_id"])) return new Reply(new { error = "invalid_client" }, 401);
             var token = NewToken();
             graphTokens.Add(token);
-            return new Reply(new { token_type = "Bearer", scope = form["scope"], expires_in = 3600, ext_expires_in = 3600, access_token = token });
+            var user = Setting("Graph.User").Split('|');
+            var reply = new Dictionary<string, object> { ["token_type"] = "Bearer", ["scope"] = form["scope"], ["expires_in"] = 3600, ["ext_expires_in"] = 3600, ["access_token"] = token };
+            string B64(object o) => Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(o))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            if (form["client_info"] == "1") reply["client_info"] = B64(new { uid = GraphUserId, utid = tenant });
+            if ((form["scope"] ?? "").Split(' ').Contains("openid"))
+            {
+                reply["id_token"] = B64(new { alg = "none", typ = "JWT" }) + "." + B64(new
+                {
+                    aud = form["client_id"], iss = $"https://{req.Url.Authority}/{tenant}/v2.0", tid = tenant, oid = GraphUserId, sub = GraphUserId,
+                    name = user[0], preferred_username = user[1], iat = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), exp = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(),
+                }) + ".";
+            }
+            return new Reply(reply);
         }
+
+        const string GraphUserId = "00000000-0000-0000-0000-000000000001";
 
         static Reply Graph(HttpListenerRequest req, string path, byte[] body)
         {
@@ -568,7 +585,7 @@ namespace PartnerServices
             var user = Setting("Graph.User").Split('|');
             if (path == "v1.0/me" && req.HttpMethod == "GET")
             {
-                return new Reply(new { id = "00000000-0000-0000-0000-000000000001", displayName = user[0], userPrincipalName = user[1] });
+                return new Reply(new { id = GraphUserId, displayName = user[0], userPrincipalName = user[1] });
             }
             if ((m = Regex.Match(path, "^v1.0/(me|sites/root)/drive/root:/(.+):/createUploadSession$")).Success && req.HttpMethod == "POST")
             {
