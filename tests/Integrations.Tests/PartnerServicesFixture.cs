@@ -27,6 +27,12 @@ namespace Integrations.Tests
         public string S3Endpoint { get; }
         public string DataDir { get; }
 
+        /// <summary>The Azure AD token route on https (the sign-in library takes no other), as nginx fronts it.</summary>
+        public string SignInAddress { get; }
+
+        /// <summary>A Mono user trust store (XDG_CONFIG_HOME) that holds the certificate of SignInAddress.</summary>
+        public string TrustDir { get; }
+
         /// <summary>The Web API server, started for the first test that uploads through it.</summary>
         public UploadServer Server => server.Value;
         readonly Lazy<UploadServer> server;
@@ -55,6 +61,29 @@ namespace Integrations.Tests
             Address = "http://127.0.0.1:" + port;
             Start("mono", $"\"{exe}\" {Address}/ \"{DataDir}\"");
             WaitForPort(port);
+
+            // Azure AD's route (/<tenant>/oauth2/v2.0/token at the host's root) on https, with a
+            // self-signed certificate that the Mono store in TrustDir trusts.
+            int tlsPort = FreePort();
+            SignInAddress = "https://127.0.0.1:" + tlsPort;
+            TrustDir = Path.Combine(DataDir, "trust");
+            var tls = Path.Combine(DataDir, "tls");
+            Directory.CreateDirectory(Path.Combine(tls, "logs"));
+            Check(Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -addext basicConstraints=critical,CA:TRUE -keyout \"{tls}/key.pem\" -out \"{tls}/cert.pem\""), "openssl");
+            var sync = new ProcessStartInfo("cert-sync", $"--quiet --user \"{tls}/cert.pem\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            sync.EnvironmentVariables["XDG_CONFIG_HOME"] = TrustDir;
+            Check(Run(sync), "cert-sync");
+            File.WriteAllText(Path.Combine(tls, "nginx.conf"), $@"master_process off; daemon off; pid {tls}/nginx.pid; error_log {tls}/logs/error.log;
+events {{ worker_connections 64; }}
+http {{
+  access_log off; client_body_temp_path {tls}/body; proxy_temp_path {tls}/proxy; fastcgi_temp_path {tls}/fcgi; uwsgi_temp_path {tls}/uwsgi; scgi_temp_path {tls}/scgi;
+  server {{
+    listen 127.0.0.1:{tlsPort} ssl; ssl_certificate {tls}/cert.pem; ssl_certificate_key {tls}/key.pem;
+    location / {{ proxy_pass {Address}/login/; }}
+  }}
+}}");
+            Start("nginx", $"-c \"{tls}/nginx.conf\" -p \"{tls}\"");
+            WaitForPort(tlsPort);
             server = new Lazy<UploadServer>(() => new UploadServer(this));
         }
 
@@ -102,6 +131,25 @@ namespace Integrations.Tests
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
             processes.Add(p);
+        }
+
+        static int Run(ProcessStartInfo psi)
+        {
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            using (var p = Process.Start(psi))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        static int Run(string file, string args) => Run(new ProcessStartInfo(file, args));
+
+        static void Check(int exitCode, string what)
+        {
+            if (exitCode != 0) throw new InvalidOperationException(what + " exited with " + exitCode);
         }
 
         internal static int FreePort()

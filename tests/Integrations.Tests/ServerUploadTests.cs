@@ -53,7 +53,7 @@ namespace Integrations.Tests
 
             var integrations = UploadServer.Items(server.Get("Integrations/Common/SupportedIntegrations"))
                 .Select(i => (i.GetProperty("Name").GetString(), i.GetProperty("Mode").GetInt32())).ToList();
-            Assert.Equal(new[] { ("LanlaFen", 1), ("AxonEvidence", 1), ("Obtelio", 1), ("MicrosoftGraph", 2) /* demo */ }, integrations);
+            Assert.Equal(new[] { ("LanlaFen", 1), ("AxonEvidence", 1), ("Obtelio", 1), ("MicrosoftGraph", 1) }, integrations);
             var formats = UploadServer.Items(server.Get($"Integrations/Common/SupportedFormats/{recid}")).Select(f => f.GetProperty("Format").GetInt32());
             Assert.Equal(new[] { 0 /* Original */ }, formats);
         }
@@ -130,18 +130,18 @@ namespace Integrations.Tests
 
         static string Wrong(string code) => ((int.Parse(code) + 1) % 1000000).ToString("D6");
 
-        /// <summary>
-        /// OneDrive through Microsoft Graph in its offline demo mode, as the code has it (a real
-        /// upload needs the Azure AD on-behalf-of sign-in, which the sign-in library reaches only
-        /// through Microsoft's own hosts).
-        /// </summary>
+        /// <summary>OneDrive through Microsoft Graph, signed in on behalf of the user through the Azure AD stand-in.</summary>
         [Fact]
-        public void MicrosoftGraph_OfflineDemoUploadThroughTheServer()
+        public void MicrosoftGraph_UploadThroughTheServer()
         {
             var server = partners.Server;
-            int recid = server.AddRecording("graph.mkv", "CASE-G");
-            Upload(server, recid, "MicrosoftGraph/Upload", new { uploadService = 0, uploadFormat = 0, targetFilename = "Case G", oboToken = "token" },
+            // Long enough for more than one 320 KiB chunk: progress is reported while the upload runs.
+            int recid = server.AddRecording("graph.mkv", "CASE-G", 20);
+            Upload(server, recid, "MicrosoftGraph/Upload", new { uploadService = 0, uploadFormat = 0, targetFilename = "Case G", oboToken = "user-assertion" },
                 "OneDrive", "Case G.mkv");
+
+            var stored = Path.Combine(partners.DataDir, "graph", "onedrive", partners.Setting("Graph.User").Split('|')[1], "Case G.mkv");
+            Assert.Equal(File.ReadAllBytes(Path.Combine(server.RecordingsDir, "graph.mkv")), File.ReadAllBytes(stored));
         }
 
         [Fact]

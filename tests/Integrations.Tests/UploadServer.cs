@@ -71,6 +71,12 @@ namespace Integrations.Tests
                 ["SydeTor.OfflineDemoMode"] = "false",
                 ["PelleTra.OfflineDemoMode"] = "false",
                 ["MicrosoftGraphIntegration.Enabled"] = "true",
+                ["MicrosoftGraphIntegration.OfflineDemoMode"] = "false",
+                ["AzureAD.AuthorizationHost"] = partners.SignInAddress + "/",
+                ["AzureAD.TenantId"] = "calnevo-tenant",
+                ["AzureAD.InterviewerApiAppId"] = "interviewer-api",
+                ["AzureAD.ClientSecret"] = "interviewer-api-secret",
+                ["MicrosoftGraph.BaseUrl"] = partners.Address + "/graph/v1.0",
                 ["AxonEvidence.BaseAddress"] = partners.Address + "/axon/api",
                 ["AxonEvidence.PartnerID"] = partners.Setting("Axon.PartnerID"),
                 ["AxonEvidence.ClientID"] = partners.Setting("Axon.ClientID"),
@@ -88,6 +94,8 @@ namespace Integrations.Tests
             var fastcgi = Process.Start(new ProcessStartInfo("fastcgi-mono-server4", $"/applications=/:\"{Path.Combine(dir, "site")}\" /socket=tcp:127.0.0.1:{port + 1} /printlog=true")
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
+                // The Mono trust store that holds the sign-in route's certificate.
+                EnvironmentVariables = { ["XDG_CONFIG_HOME"] = partners.TrustDir },
             });
             fastcgi.OutputDataReceived += (o, e) => { };
             fastcgi.ErrorDataReceived += (o, e) => { };
@@ -122,10 +130,10 @@ namespace Integrations.Tests
         }
 
         /// <summary>Registers a recording file placed in the server's recording folder, as an import does.</summary>
-        public int AddRecording(string name, string caseNumber)
+        public int AddRecording(string name, string caseNumber, int seconds = 2)
         {
             var file = Path.Combine(RecordingsDir, name);
-            Check(Run("ffmpeg", $"-v error -y -f lavfi -i testsrc=duration=2:size=320x240:rate=15 -f lavfi -i sine=duration=2 -c:v mpeg4 -c:a aac \"{file}\""), "ffmpeg");
+            Check(Run("ffmpeg", $"-v error -y -f lavfi -i testsrc=duration={seconds}:size=320x240:rate=15 -f lavfi -i sine=duration={seconds} -c:v mpeg4 -c:a aac \"{file}\""), "ffmpeg");
             var rec = Send(HttpMethod.Post, "Recording", new
             {
                 CaseNumber = caseNumber, Subject = "Subject A", Interviewer = "Interviewer B", Room = "Room 1", Notes = "notes",

@@ -201,7 +201,9 @@ namespace CalneVo.Interview.Data.WebApi.Controllers.Integrations.MicrosoftGraph
                 if (integrationMode == IntegrationMode.Integrated)
                 {
                     // actual authentication
-                    OnBehalfOfCredential credential = new OnBehalfOfCredential(oboTenantId, oboClientId, oboClientSecret, uploadInfo.oboToken);
+                    // The sign-in authority is the one the client is given (AzureAD.AuthorizationHost), taken as it is.
+                    var oboOptions = new OnBehalfOfCredentialOptions { AuthorityHost = new Uri(ConfigurationManager.AppSettings["AzureAD.AuthorizationHost"]), DisableInstanceDiscovery = true };
+                    OnBehalfOfCredential credential = new OnBehalfOfCredential(oboTenantId, oboClientId, oboClientSecret, uploadInfo.oboToken, oboOptions);
                     graphServiceClient = new GraphServiceClient(credential, oboScopes);
 
                     // look up the user
