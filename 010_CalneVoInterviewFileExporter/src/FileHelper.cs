@@ -252,6 +252,10 @@ namespace CalneVo.Interview.FileExporter
                 if (hashAlg != null)
                     hashAlg.Dispose();
             }
+            // A move removes its source once the copy is complete and both files are closed.
+            if (mode == Mode.Move || mode == Mode.HashAndMove)
+                File.Delete(inFile);
+
             // Skipped when an exception or cancellation escapes, so subscribers hear only of
             // completed operations.
             if (Completed != null)

@@ -54,13 +54,29 @@ namespace Libraries.Tests
         }
 
         [Fact]
-        public async Task Cancelled_CopyStops()
+        public async Task MoveAndHash_LeavesOnlyTheDestination()
+        {
+            string src = MakeFile(1048576 + 7);
+            byte[] data = File.ReadAllBytes(src);
+            string dst = Path.Combine(dir, "moved.bin");
+
+            byte[] hash = await new FileHelper().MoveFileAndHashSrcAsync(src, dst, CancellationToken.None, null);
+
+            Assert.False(File.Exists(src));
+            Assert.Equal(data, File.ReadAllBytes(dst));
+            using (var md5 = MD5.Create())
+                Assert.Equal(md5.ComputeHash(data), hash);
+        }
+
+        [Fact]
+        public async Task Cancelled_MoveStopsAndKeepsTheSource()
         {
             string src = MakeFile(3 * 1048576);
             var cts = new CancellationTokenSource();
             cts.Cancel();
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                new FileHelper().CopyFileAsync(src, Path.Combine(dir, "out.bin"), cts.Token, null));
+                new FileHelper().MoveFileAsync(src, Path.Combine(dir, "out.bin"), cts.Token, null));
+            Assert.True(File.Exists(src));
         }
     }
 }
