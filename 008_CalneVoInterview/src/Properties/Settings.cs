@@ -120,7 +120,7 @@ namespace CalneVo.Interview.Properties
         }
 
         [System.Configuration.ApplicationScopedSetting]
-        [System.Configuration.DefaultSettingValue("1500")]
+        [System.Configuration.DefaultSettingValue("1500000")]
         public int ExportVideoBitRate
         {
             get { return (int)this["ExportVideoBitRate"]; }
@@ -141,7 +141,7 @@ namespace CalneVo.Interview.Properties
         }
 
         [System.Configuration.ApplicationScopedSetting]
-        [System.Configuration.DefaultSettingValue("128")]
+        [System.Configuration.DefaultSettingValue("128000")]
         public int ExportAudioBitRate
         {
             get { return (int)this["ExportAudioBitRate"]; }

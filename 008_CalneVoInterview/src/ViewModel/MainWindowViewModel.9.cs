@@ -138,29 +138,8 @@ namespace CalneVo.Interview.ViewModel
 								var progress = new Progress<int>(p => {
 									RecordingBeingExported.OperationProgress = p;
 								});
-								const int chunkOverlapMS = 10000;
-								chunkStartPosMS = 0;
-								fileCounter = 0;
-								do
-								{
-									fileCounter += 1;
-									fileName = Path.ChangeExtension($"{baseName2}_{fileCounter.ToString("D3")}", extension);
-
-									// Do the chunked export
-									var chunkInfo = await chunkedExporter.ExportVideoChunkAsync(exportFilePath,
-										chunkStartPosMS, chunkSizeMB, fileName, durationMS, exportCanceller.Token, progress);
-									// A chunk no longer than the overlap would leave the start
-									// position unchanged or moving backwards, and the loop would
-									// never finish.
-									if (chunkInfo.Duration <= chunkOverlapMS)
-										throw new ApplicationException("Could not determine duration of last chunk!");
-									// Each chunk after the first starts 10 s before the previous
-									// one ended, so pieces overlap. Example: a first chunk of
-									// 600000 ms moves the start to 590000 ms.
-									chunkStartPosMS = chunkStartPosMS + chunkInfo.Duration - chunkOverlapMS;
-									SetFileAccessControl(fileName);
-
-								} while (chunkStartPosMS + 2 * chunkOverlapMS < durationMS);
+								fileCounter = await ChunkedExport.ExportChunksAsync(chunkedExporter, exportFilePath, baseName2, extension, chunkSizeMB,
+									durationMS, exportCanceller.Token, progress, chunk => fileName = chunk, chunk => SetFileAccessControl(chunk));
 							}
 						}
 

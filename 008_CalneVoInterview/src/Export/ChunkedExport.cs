@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace CalneVo.Interview.VideoExport
+{
+    /// <summary>
+    /// The chunked export of a recording (the export dialog's chunk sizes): numbered pieces of at
+    /// most chunkSizeMB, each after the first starting 10 s before the previous one ended, until
+    /// the pieces reach the end of the recording.
+    /// </summary>
+    public static class ChunkedExport
+    {
+        /// <summary>
+        /// Writes baseName_001.ext, baseName_002.ext, ...; chunkStarting is told each piece's
+        /// name before it is written, chunkWritten once it is complete. Returns the piece count.
+        /// </summary>
+        public static async Task<int> ExportChunksAsync(IChunkedVideoExporter chunkedExporter, string exportFilePath, string baseName2, string extension,
+            int chunkSizeMB, double durationMS, CancellationToken cancel, IProgress<int> progress, Action<string> chunkStarting, Action<string> chunkWritten)
+        {
+            const int chunkOverlapMS = 10000;
+            double chunkStartPosMS = 0;
+            int fileCounter = 0;
+            do
+            {
+                fileCounter += 1;
+                string fileName = Path.ChangeExtension($"{baseName2}_{fileCounter.ToString("D3")}", extension);
+                chunkStarting(fileName);
+
+                // Do the chunked export
+                var chunkInfo = await chunkedExporter.ExportVideoChunkAsync(exportFilePath,
+                    chunkStartPosMS, chunkSizeMB, fileName, durationMS, cancel, progress);
+                // A chunk no longer than the overlap would leave the start
+                // position unchanged or moving backwards, and the loop would
+                // never finish.
+                if (chunkInfo.Duration <= chunkOverlapMS)
+                    throw new ApplicationException("Could not determine duration of last chunk!");
+                // Each chunk after the first starts 10 s before the previous
+                // one ended, so pieces overlap. Example: a first chunk of
+                // 600000 ms moves the start to 590000 ms.
+                chunkStartPosMS = chunkStartPosMS + chunkInfo.Duration - chunkOverlapMS;
+                chunkWritten(fileName);
+
+                // The chunk just written ended one overlap after the next start: another is
+                // needed while that end is short of the recording's end.
+            } while (chunkStartPosMS + chunkOverlapMS < durationMS);
+            return fileCounter;
+        }
+    }
+}
