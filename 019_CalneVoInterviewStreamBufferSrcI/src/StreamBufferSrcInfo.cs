@@ -15,9 +15,10 @@ namespace CalneVo.Interview.StreamBufferSrcInfo
 	{
 		PCM,
 		LPCM,
-		PCM_BE,
-		MuAlaw,
-		AAC_LOAS_LATM
+		// big-endian LPCM under the names 020's exporters read it by
+		PCM_BE = LPCM,
+		MuAlaw = LPCM,
+		AAC_LOAS_LATM = LPCM
 	}
 
 	public struct AudioInfo

@@ -138,8 +138,8 @@ namespace CalneVo.Interview.VideoExport
             if (ext == ".mkv")
             {                
                 inputFormat = "matroska";
-                // Mu-law sources read their audio as big-endian 16-bit PCM and everything else as
-                // little-endian.
+                // LPCM sources (MuAlaw is another name of it) read their audio as big-endian
+                // 16-bit PCM and everything else as little-endian.
                 extraInArgs = string.Join(" ", "-acodec", isMuAlawTargetFormat ? "pcm_s16be" : "pcm_s16le");
             }
             else

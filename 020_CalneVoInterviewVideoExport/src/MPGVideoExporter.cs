@@ -129,8 +129,8 @@ namespace CalneVo.Interview.VideoExport
             m_progress = progress;
 
             AudioInfo audioInfo = await StreamBufferSrcInfo.StreamBufferSrcInfo.GetAudioInfoAsync(inputFile, default(CancellationToken), logger);
-            // AAC LOAS/LATM audio is decoded as big-endian PCM; every other encoding is read as
-            // little-endian.
+            // LPCM audio (AAC_LOAS_LATM is another name of it) is decoded as big-endian PCM; every
+            // other encoding is read as little-endian.
             bool hasLPCM = audioInfo.encoding == AudioEncoding.AAC_LOAS_LATM;
 
             string inputFormat;

@@ -1,9 +1,14 @@
 // Stand-in for WindowsMediaLib, the managed wrapper of the Windows Media Format SDK that reads
 // DVR-MS (ASF) files. That framework is part of Windows and is not rebuilt: the reader opens the
-// file (a missing one fails as it would there) and offers no outputs, so callers keep their
-// defaults. Only the members the project calls.
+// file (a missing one fails as it would there) and offers one output per stream of the file, as
+// Debian's ffprobe reads them. An audio output carries the stream's WAVEFORMATEX (channels, rate,
+// sample size), with the DVD LPCM subtype where the samples are big-endian LPCM and the PCM
+// subtype otherwise. Only the members the project calls.
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using WindowsMediaLib.Defs;
 
@@ -46,20 +51,84 @@ namespace WindowsMediaLib
 
         class SyncReader : IWMSyncReader
         {
+            private Dictionary<string, string>[] streams = new Dictionary<string, string>[0];
+
             public void Open(string pwszFilename)
             {
                 if (!File.Exists(pwszFilename))
                     throw new FileNotFoundException("Cannot open media file", pwszFilename);
+                var psi = new ProcessStartInfo("ffprobe", "-v error -show_entries stream=codec_type,codec_name,sample_rate,channels,bits_per_sample -of compact=p=0 \"" + pwszFilename + "\"")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                };
+                using (var ffprobe = Process.Start(psi))
+                {
+                    string output = ffprobe.StandardOutput.ReadToEnd();
+                    ffprobe.WaitForExit();
+                    streams = output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(l => l.Trim().Split('|').Select(f => f.Split('=')).Where(f => f.Length == 2).ToDictionary(f => f[0], f => f[1]))
+                        .Where(f => f.ContainsKey("codec_type")).ToArray();
+                }
             }
 
             public void GetOutputCount(ref int pcOutputs)
             {
-                pcOutputs = 0;
+                pcOutputs = streams.Length;
             }
 
             public void GetOutputProps(int dwOutputNum, ref IWMOutputMediaProps ppOutput)
             {
-                throw new ArgumentOutOfRangeException("dwOutputNum");
+                if (dwOutputNum < 0 || dwOutputNum >= streams.Length)
+                    throw new ArgumentOutOfRangeException("dwOutputNum");
+                ppOutput = new OutputProps(streams[dwOutputNum]);
+            }
+        }
+
+        class OutputProps : IWMOutputMediaProps
+        {
+            // The DVD LPCM subtype (big-endian samples) and the PCM subtype of a WAVEFORMATEX.
+            static readonly Guid LPCM = new Guid("e06d8032-db46-11cf-b4d1-00805f6cbbea");
+            static readonly Guid PCM = new Guid("00000001-0000-0010-8000-00aa00389b71");
+            private readonly Dictionary<string, string> stream;
+
+            public OutputProps(Dictionary<string, string> stream)
+            {
+                this.stream = stream;
+            }
+
+            bool IsAudio => stream["codec_type"] == "audio";
+
+            public void GetMediaType(AMMediaType pType, ref int pcbType)
+            {
+                int formatSize = IsAudio ? Marshal.SizeOf(typeof(WaveFormatEx)) : 0;
+                if (pType == null)
+                {
+                    pcbType = Marshal.SizeOf(typeof(AMMediaType)) + formatSize;
+                    return;
+                }
+                pType.majorType = IsAudio ? MediaType.Audio : stream["codec_type"] == "video" ? MediaType.Video : Guid.Empty;
+                if (!IsAudio)
+                    return;
+                string codec = stream["codec_name"];
+                int.TryParse(stream["sample_rate"], out int rate);
+                int.TryParse(stream["channels"], out int channels);
+                int.TryParse(stream["bits_per_sample"], out int bits);
+                if (bits == 0) bits = 16;
+                pType.subType = codec == "pcm_dvd" || (codec.StartsWith("pcm_") && codec.EndsWith("be")) ? LPCM : PCM;
+                pType.formatType = FormatType.WaveEx;
+                var format = new WaveFormatEx
+                {
+                    wFormatTag = 1,
+                    nChannels = (short)channels,
+                    nSamplesPerSec = rate,
+                    wBitsPerSample = (short)bits,
+                    nBlockAlign = (short)(channels * bits / 8),
+                    nAvgBytesPerSec = rate * channels * bits / 8,
+                };
+                pType.formatSize = formatSize;
+                pType.formatPtr = Marshal.AllocCoTaskMem(formatSize);
+                Marshal.StructureToPtr(format, pType.formatPtr, false);
             }
         }
     }

@@ -94,8 +94,9 @@ namespace Dvd.Tests
         [Fact]
         public async Task SpannedMov_TooLongForOneDisc_EachVolumeIsAnIsoWithItsMovPart()
         {
-            var creator = Creator(DVDFormats.MovDVD, 1048576);
-            string source = Media.Make(Path.Combine(dir, "rec.mkv"), 12, "-c:v libx264 -c:a pcm_s16le -ar 48000 -ac 2");
+            var creator = Creator(DVDFormats.MovDVD, 2 * 1048576);
+            // a recording as the room's recorder writes it: MPEG-2 video and PCM audio in a .dvr-ms
+            string source = Media.Make(Path.Combine(dir, "rec.dvr-ms"), 12, "-c:v mpeg2video -s 640x360 -r 30000/1001 -b:v 2M -c:a pcm_s16le -ar 48000 -f asf");
 
             var result = await Burn(creator, source, 12, CancellationToken.None);
 
@@ -103,7 +104,10 @@ namespace Dvd.Tests
             Assert.Equal(new[] { "Interview 1_disc-1.iso", "Interview 1_disc-2.iso" }, Isos());
             Assert.Equal(new[] { "/rec_01.mov" }, Media.IsoFiles(Path.Combine(dir, "iso", "Interview 1_disc-1.iso")));
             Assert.Equal(new[] { "/rec_02.mov" }, Media.IsoFiles(Path.Combine(dir, "iso", "Interview 1_disc-2.iso")));
-            Assert.NotEmpty(Media.IsoFile(Path.Combine(dir, "iso", "Interview 1_disc-2.iso"), "/rec_02.mov"));
+            string part = Path.Combine(dir, "rec_02.mov");
+            File.WriteAllBytes(part, Media.IsoFile(Path.Combine(dir, "iso", "Interview 1_disc-2.iso"), "/rec_02.mov"));
+            // the recording's tone (about -21 dB), not its samples read in the wrong byte order (about -5 dB)
+            Assert.InRange(Media.MeanVolumeDb(part), -24, -18);
         }
 
         [Fact]
@@ -111,7 +115,8 @@ namespace Dvd.Tests
         {
             // Matroska is written in clusters of a few seconds, so the disc holds several of them
             var creator = Creator(DVDFormats.MkvDVD, 4 * 1048576);
-            string source = Media.Make(Path.Combine(dir, "rec.mkv"), 30, "-c:v libx264 -c:a pcm_s16le -ar 48000 -ac 2");
+            // H.264 with big-endian PCM (LPCM), as a card's recording holds them
+            string source = Media.Make(Path.Combine(dir, "rec.mkv"), 30, "-c:v libx264 -c:a pcm_s16be -ar 48000 -ac 2");
 
             var result = await Burn(creator, source, 30, CancellationToken.None);
 

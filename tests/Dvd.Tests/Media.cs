@@ -29,6 +29,18 @@ namespace Dvd.Tests
             return path;
         }
 
+        /// <summary>The mean level of the file's audio in dB.</summary>
+        public static double MeanVolumeDb(string file)
+        {
+            var psi = new ProcessStartInfo("ffmpeg", $"-nostdin -i \"{file}\" -vn -af volumedetect -f null -") { UseShellExecute = false, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
+            {
+                string log = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                return double.Parse(System.Text.RegularExpressions.Regex.Match(log, @"mean_volume: (-?[0-9.]+) dB").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+            }
+        }
+
         /// <summary>The paths in the image (Rock Ridge names where it has them, else ISO 9660 names without ";1").</summary>
         public static string[] IsoFiles(string iso) =>
             Run("isoinfo", $"-R -f -i \"{iso}\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(f => f.Split(';')[0]).ToArray();

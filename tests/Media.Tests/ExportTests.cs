@@ -38,6 +38,8 @@ namespace Media.Tests
 
             Assert.InRange(TestMedia.DurationMS(output), TestMedia.SourceDurationMS - 200, TestMedia.SourceDurationMS + 200);
             Assert.Contains(progress.Values, p => p >= 90);
+            // the LPCM source's tone, read big-endian
+            Assert.InRange(TestMedia.MeanVolumeDb(output), -27, -18);
         }
 
         [Fact]
@@ -50,6 +52,7 @@ namespace Media.Tests
 
             Assert.InRange(TestMedia.DurationMS(output), TestMedia.SourceDurationMS - 200, TestMedia.SourceDurationMS + 200);
             Assert.Contains(progress.Values, p => p >= 90);
+            Assert.InRange(TestMedia.MeanVolumeDb(output), -27, -18);
         }
 
         [Fact]
@@ -60,6 +63,8 @@ namespace Media.Tests
                 await exporter.ExportVideoAsync(TestMedia.Wtv, output, false, CancellationToken.None, null);
 
             Assert.InRange(TestMedia.DurationMS(output), 3000, 5000);
+            // the little-endian PCM of the WTV recording
+            Assert.InRange(TestMedia.MeanVolumeDb(output), -27, -18);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace Media.Tests
         static readonly Lazy<string> dir = new Lazy<string>(Make);
 
         public static string Dir => dir.Value;
-        /// <summary>H.264 and 16-bit little-endian PCM in Matroska, 6 s, a little over 1 MB.</summary>
+        /// <summary>H.264 and 16-bit big-endian PCM (LPCM) in Matroska, as a card's recording holds them, 6 s, a little over 1 MB.</summary>
         public static string Mkv => Path.Combine(Dir, "src.mkv");
         /// <summary>MPEG-2 video and PCM in WTV, 4 s.</summary>
         public static string Wtv => Path.Combine(Dir, "src.wtv");
@@ -35,7 +35,7 @@ namespace Media.Tests
             var d = Path.GetFullPath("test-media");
             Directory.CreateDirectory(d);
             const string av = "-f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -ac 2";
-            Ffmpeg($"{av} -t 6 -c:v libx264 -preset ultrafast -c:a pcm_s16le \"{Path.Combine(d, "src.mkv")}\"");
+            Ffmpeg($"{av} -t 6 -c:v libx264 -preset ultrafast -c:a pcm_s16be \"{Path.Combine(d, "src.mkv")}\"");
             Ffmpeg($"{av} -t 4 -c:v mpeg2video -b:v 2M -c:a pcm_s16le \"{Path.Combine(d, "src.wtv")}\"");
             Ffmpeg($"{av} -t 4 -c:v libx264 -preset ultrafast -c:a pcm_s16be \"{Path.Combine(d, "wasp.mkv")}\"");
             Ffmpeg($"{av} -t 1 -c:v libx264 -preset ultrafast -c:a aac \"{Path.Combine(d, "src.mp4")}\"");
@@ -51,6 +51,21 @@ namespace Media.Tests
                 p.WaitForExit();
                 if (p.ExitCode != 0)
                     throw new InvalidOperationException("ffmpeg " + args + ": " + err);
+            }
+        }
+
+        /// <summary>The mean level of the file's audio in dB: about -21 for the test tone (-24 for each of two channels), -5 for the tone read in the wrong byte order.</summary>
+        public static double MeanVolumeDb(string file)
+        {
+            var psi = new ProcessStartInfo("ffmpeg", $"-nostdin -i \"{file}\" -vn -af volumedetect -f null -") { UseShellExecute = false, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
+            {
+                string log = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                var level = System.Text.RegularExpressions.Regex.Match(log, @"mean_volume: (-?[0-9.]+) dB");
+                if (!level.Success)
+                    throw new InvalidOperationException("no audio in " + file + ": " + log);
+                return double.Parse(level.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 
