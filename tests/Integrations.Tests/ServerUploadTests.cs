@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -44,6 +47,34 @@ namespace Integrations.Tests
             return upload;
         }
 
+        /// <summary>An MP4 made from a recording: ffmpeg decodes it through, it lasts as long as the recording, and its audio is the recorder's tone (about -21 dB; the samples read in the wrong byte order give about -5).</summary>
+        static void AssertPlaysAsTheRecording(byte[] mp4, long durationTicks)
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mp4");
+            File.WriteAllBytes(file, mp4);
+            try
+            {
+                var psi = new ProcessStartInfo("ffmpeg", $"-nostdin -loglevel +level -i \"{file}\" -af volumedetect -f null -") { UseShellExecute = false, RedirectStandardError = true };
+                string log;
+                using (var p = Process.Start(psi))
+                {
+                    log = p.StandardError.ReadToEnd();
+                    p.WaitForExit();
+                    Assert.True(p.ExitCode == 0, log);
+                }
+                Assert.DoesNotContain("[error]", log);
+                var time = Regex.Matches(log, @"time=(\d+):(\d+):([\d.]+)").Cast<Match>().Last().Groups;
+                double seconds = int.Parse(time[1].Value) * 3600 + int.Parse(time[2].Value) * 60 + double.Parse(time[3].Value, CultureInfo.InvariantCulture);
+                Assert.InRange(seconds, durationTicks / 1e7 - 1, durationTicks / 1e7 + 1);
+                double level = double.Parse(Regex.Match(log, @"mean_volume: (-?[\d.]+) dB").Groups[1].Value, CultureInfo.InvariantCulture);
+                Assert.InRange(level, -24, -18);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         /// <summary>What the client loads before it offers an upload: the services and a recording's formats.</summary>
         [Fact]
         public void SupportedIntegrationsAndFormats_AsTheClientLoadsThem()
@@ -63,19 +94,20 @@ namespace Integrations.Tests
         {
             const string email = "analyst@example.org";
             var server = partners.Server;
-            int recid = server.AddRecording("lanlafen.mkv", "CASE-L");
+            var (recid, duration) = server.Record(6);
 
             Assert.Equal(0, server.Get($"Integrations/LanlaFen/request_otp?emailAddress={email}").GetProperty("result").GetProperty("status").GetInt32());
             var login = server.Get($"Integrations/LanlaFen/validate_otp?emailAddress={email}&otp={partners.Mailed("lanlafen", email)}");
             var userToken = login.GetProperty("userToken").GetString();
             // Standard MP4: converted (020) and cached before the upload.
             var messages = Upload(server, recid, "LanlaFen/upload_recording", new { uploadService = 4, uploadFormat = 3, userToken, emailAddress = email, targetFilename = "Case L" },
-                "LanlaFen", "Case L.mkv");
+                "LanlaFen", "Case L.dvr-ms");
             Assert.Equal("recordingUploadPreparing", messages.First().method);
 
-            var key = partners.S3Keys(partners.Setting("LanlaFen.Bucket")).Single(k => k.StartsWith(email + "/") && k.EndsWith("/Case L.mkv"));
+            var key = partners.S3Keys(partners.Setting("LanlaFen.Bucket")).Single(k => k.StartsWith(email + "/") && k.EndsWith("/Case L.dvr-ms"));
             var mp4 = Directory.GetFiles(Path.Combine(server.RecordingsDir, "cache"), "*.mp4").Single();
             Assert.Equal(File.ReadAllBytes(mp4), partners.S3Object(partners.Setting("LanlaFen.Bucket"), key));
+            AssertPlaysAsTheRecording(File.ReadAllBytes(mp4), duration);
         }
 
         [Fact]
@@ -83,7 +115,7 @@ namespace Integrations.Tests
         {
             const string email = "advocate@example.org";
             var server = partners.Server;
-            int recid = server.AddRecording("obtelio.mkv", "CASE-O");
+            var (recid, duration) = server.Record(6);
 
             var login = server.Get($"Integrations/Obtelio/login?emailAddress={email}");
             var info = new
@@ -103,9 +135,10 @@ namespace Integrations.Tests
                 UserToken = validated.GetProperty("UserToken").GetString(),
             }, "Obtelio", "Case O");
 
-            var key = partners.S3Keys(partners.Setting("Obtelio.Bucket")).Single(k => k.EndsWith("/Case O.mkv"));
+            var key = partners.S3Keys(partners.Setting("Obtelio.Bucket")).Single(k => k.EndsWith("/Case O.dvr-ms"));
             var mp4 = Directory.GetFiles(server.RecordingsDir, "*.mp4").Single();
             Assert.Equal(File.ReadAllBytes(mp4), partners.S3Object(partners.Setting("Obtelio.Bucket"), key));
+            AssertPlaysAsTheRecording(File.ReadAllBytes(mp4), duration);
         }
 
         [Fact]

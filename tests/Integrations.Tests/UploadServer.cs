@@ -143,6 +143,15 @@ namespace Integrations.Tests
             return rec.GetProperty("RecordingID").GetInt32();
         }
 
+        /// <summary>A recording made on recorder 1 as the client starts and stops it; returns its ID and stored duration (ticks).</summary>
+        public (int id, long duration) Record(int seconds)
+        {
+            Send(HttpMethod.Put, "Recorders/1/StartRecording", null);
+            Thread.Sleep(seconds * 1000);
+            var stopped = Send(HttpMethod.Put, "Recorders/1/StopRecording", null);
+            return (stopped.GetProperty("RecordingID").GetInt32(), stopped.GetProperty("Duration").GetInt64());
+        }
+
         public JsonElement Get(string path) => Read(http.GetAsync(path).Result, path);
 
         public JsonElement Send(HttpMethod method, string path, object body) =>
