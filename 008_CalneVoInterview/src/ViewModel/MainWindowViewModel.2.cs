@@ -708,7 +708,7 @@ namespace CalneVo.Interview.ViewModel
 			},
 				() =>
 				{
-					return importCanceller != null;
+					return importCanceller != null && IsImporting;
 				}
 				);
 			}
@@ -766,6 +766,10 @@ namespace CalneVo.Interview.ViewModel
 		/// <param name="deleteAfterImport"></param>
 		private void QueueImportJobs(ReadOnlyCollection<IImportedRecordingInfo> selectedImportRecordings, bool deleteAfterImport)
 		{
+			if (null == importCanceller || importCanceller.IsCancellationRequested)
+			{
+				importCanceller = new CancellationTokenSource();
+			}
 			foreach (IImportedRecordingInfo selectedRecording in selectedImportRecordings)
 			{
 				Recording targetRecording = null;
@@ -826,7 +830,7 @@ namespace CalneVo.Interview.ViewModel
 					RecordingsInternal.Add(recVM);
 					RaisePropertyChanged(() => IsImporting);
 
-					recVM.OperationCanceller = new CancellationTokenSource();
+					recVM.OperationCanceller = CancellationTokenSource.CreateLinkedTokenSource(importCanceller.Token);
 					importJob.CancelToken = recVM.OperationCanceller.Token;
 					recordingImporter.Jobs.Add(importJob);
 				}
@@ -900,8 +904,6 @@ namespace CalneVo.Interview.ViewModel
 				}
 				finally
 				{
-					importCanceller = null;
-
 					RaisePropertyChanged(() => IsImporting);
 					CommandManager.InvalidateRequerySuggested();
 				}
