@@ -1179,7 +1179,7 @@ namespace CalneVo.Interview.ViewModel
             // the run as Cancelled before any authoring starts.
             if(BurnISO) 
             {
-               isoTargetDir = await dialogService.ShowFolderBrowserDialogAsync("Select the folder in which to save the ISO files",Environment.SpecialFolder.Personal.ToString());
+               isoTargetDir = await dialogService.ShowFolderBrowserDialogAsync("Select the folder in which to save the ISO files",Environment.GetFolderPath(Environment.SpecialFolder.Personal));
                 if (string.IsNullOrEmpty(isoTargetDir))
                 {
                     await OnDVDBurnComplete(DVDResultCode.Cancelled);
