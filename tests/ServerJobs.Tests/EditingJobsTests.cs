@@ -97,6 +97,8 @@ namespace ServerJobs.Tests
             Assert.Equal(new[] { "the answer" }, left.Select(b => b.Description));
             // No bookmark on a recording that is not there (refused as one the user may not see).
             Assert.Equal(HttpStatusCode.Forbidden, Jobs.StatusOf(() => client.CreateBookmark(new Bookmark { RecordingID = 999999, MediaTime = 1, Description = "x" })));
+            // A bookmark naming another recording than its route's is a bad request.
+            Assert.Equal(HttpStatusCode.BadRequest, Jobs.StatusOf(() => client.Post(new Bookmark { RecordingID = 999999, MediaTime = 1, Description = "x" }, $"Recording/{rec.RecordingID}/Bookmarks")));
         }
 
         [Fact]
@@ -121,6 +123,7 @@ namespace ServerJobs.Tests
             Assert.NotNull(client.GetRecording(rec.RecordingID).LastBurnedDate ?? client.GetRecording(rec.RecordingID).LastExportedDate);
             client.DeleteExportAsync(rec, export.ExportID).Wait();
             Assert.Equal(HttpStatusCode.NotFound, Jobs.StatusOf(() => client.GetAsync<Export>($"Recording/{rec.RecordingID}/Exports/{export.ExportID}").Wait()));
+            Assert.Equal(HttpStatusCode.BadRequest, Jobs.StatusOf(() => client.Post(new Export { RecordingID = 999999 }, $"Recording/{rec.RecordingID}/Exports")));
         }
     }
 }

@@ -144,7 +144,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         {
             if (!ModelState.IsValid || entity.RecordingID != recid)
             {
-                return BadRequest(ModelState);
+                return ModelState.IsValid ? (IHttpActionResult)BadRequest() : BadRequest(ModelState);
             }
 
             if (!ValidateBookmarkAdd(entity))

@@ -68,7 +68,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
         {
             if (!ModelState.IsValid || export.RecordingID != recid)
             {
-                return BadRequest(ModelState);
+                return ModelState.IsValid ? (IHttpActionResult)BadRequest() : BadRequest(ModelState);
             }
             //see if user is trying to escalate their Export file type
             if (!ValidateExportAdd(export, recid))
