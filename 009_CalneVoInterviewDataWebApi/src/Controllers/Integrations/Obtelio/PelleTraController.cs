@@ -276,7 +276,7 @@ namespace CalneVo.Interview.Data.WebApi.Controllers.Integrations.Obtelio
                 });
 
                 logger.RecordingUploaded(this.User.GetInterviewerIdentity().User.UserName, recid, "Guardify", uploadInfo.EmailAddress, targetFilename);
-                export = InsertExportEntry(recid, uploadInfo, uploadInfo.targetFilename);
+                export = InsertExportEntry(recid, uploadInfo, targetFilename);
 
                 await uploader.UploadAsync(sourceFilePath, uploadCredentials, progress, cancellationToken);
 
