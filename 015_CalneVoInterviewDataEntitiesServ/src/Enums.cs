@@ -23,10 +23,11 @@ namespace CalneVo.Interview.Data.Entities.Service.Net45.Models
         Imported,
         MediafiileUpload,
         Edited,
-        // Names the Web API uses: the recorder's recordings, a posted (imported) video, a user's
+        // Names the Web API and 018 use: the recorder's recordings, a posted (imported) video, a user's
         // rendering; Standard (an IIS Media Services archive) is made by nothing here.
         Video = Local,
         LiveStream = Local,
+        Original = Local,
         VideoMessage = Imported,
         UserRendered = Edited,
         Standard = 100

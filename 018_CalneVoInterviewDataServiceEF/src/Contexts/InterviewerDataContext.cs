@@ -281,7 +281,7 @@ namespace CalneVo.Interview.Data.Service.EF.Contexts
                         FileURI = new Uri(recording.VideoFile).ToString()
                     });
                     // Only original recordings get a second entry for the original video file.
-                    if (recording.RecordingType == RecordingType.Edited)
+                    if (recording.RecordingType == RecordingType.Original)
                     {
                         recording.MediaFiles.Add(new MediaFile()
                         {
