@@ -11,7 +11,7 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models {
         /// <summary>
         ///     File format
         /// </summary>
-        public UploadFormatEnum format { get; set; }
+        public UploadFormatEnum Format { get; set; }
 
         /// <summary>
         ///     Format description

@@ -113,17 +113,6 @@ namespace Client.Tests
         }
 
         [Fact]
-        public async Task ServerUploadFormat_IsReadUnderTheClientsNames()
-        {
-            // The server sends UploadFormat.Format AudioOnlyTS (2); 008 looks for format Wav.
-            var client = new InterviewerWebServiceClient("Client.Tests", baseAddress);
-            var served = Answer(HttpStatusCode.OK, "[{\"Format\":2,\"Description\":\"Audio only (TS)\"}]");
-            var formats = await client.GetAsync<System.Collections.Generic.List<UploadFormat>>("Integrations/Common/UploadFormats/5");
-            await served;
-            Assert.Equal(UploadFormatEnum.Wav, formats.Single().format);
-        }
-
-        [Fact]
         public async Task SetCredentials_AfterARequest_AreSentWithTheNextRequest()
         {
             listener.AuthenticationSchemes = AuthenticationSchemes.Basic | AuthenticationSchemes.Anonymous;

@@ -76,7 +76,7 @@ namespace CalneVo.Interview.Integrations
 
         public void SetUploadFormats(List<UploadFormat> formats)
         {
-            uploadFormats = formats.Select(f => new UploadFormatItem { format = f.format, description = f.Description }).ToList();
+            uploadFormats = formats.Select(f => new UploadFormatItem { format = f.Format, description = f.Description }).ToList();
             RaisePropertyChanged(() => UploadFormats);
         }
 
