@@ -276,7 +276,7 @@ namespace CalneVo.Interview.DVD
                                 throw new OperationCanceledException();
                             }
 
-                            status.discStatus = DiscStatus.Running;
+                            status.discStatus = DiscStatus.Writing;
                             LogStart("Burn disc " + status.currDisc);
 
                             var burnStartTime = DateTime.Now;
@@ -318,7 +318,7 @@ namespace CalneVo.Interview.DVD
 							if (TaskCancelled(linkedCts.Token))
 								throw new OperationCanceledException();
                             
-							status.discStatus = DiscStatus.Running;
+							status.discStatus = DiscStatus.Writing;
 
                             status.canSkip = false;
 

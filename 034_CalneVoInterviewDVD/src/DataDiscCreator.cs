@@ -898,7 +898,7 @@ namespace CalneVo.Interview.DVD
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_UNKNOWN:
                         return MediaReadyResult.NotDetected;
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_DVDROM:
-                        return MediaReadyResult.NotBlank;
+                        return MediaReadyResult.NonblankMedia;
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_DVDPLUSR:
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_DVDPLUSRW:
                     case IMAPI_MEDIA_PHYSICAL_TYPE.IMAPI_MEDIA_TYPE_DVDDASHR:
@@ -976,7 +976,7 @@ namespace CalneVo.Interview.DVD
 
             if (!discFormatter.MediaHeuristicallyBlank)
             {
-                return MediaReadyResult.NotBlank;
+                return MediaReadyResult.NonblankMedia;
             }
 
             // Some drives and media lie about the blank nature of the media. 

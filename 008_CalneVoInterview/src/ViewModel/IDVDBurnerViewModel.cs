@@ -13,7 +13,8 @@ namespace CalneVo.Interview.ViewModel
         Waiting,    // Waiting for a disc to be inserted into the drive.
         Checking,   // Checking the files going onto the disc are within size limits.
         Running,    // Files are being burned to the disc.
-        Cancelling  // In the process of cancellation.
+        Cancelling, // In the process of cancellation.
+        Initializaing = Idle // The mock burner's name for Idle.
     }
     public interface IDVDBurnerViewModel : System.IDisposable, System.ComponentModel.INotifyPropertyChanged
     {

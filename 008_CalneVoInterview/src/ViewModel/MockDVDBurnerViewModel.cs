@@ -37,7 +37,7 @@ namespace CalneVo.Interview.ViewModel
 			return canceller == null;
 		}
 
-		BurnOpState burnOpStatus = BurnOpState.Idle;
+		BurnOpState burnOpStatus = BurnOpState.Initializaing;
 		public BurnOpState BurnOpStatus
 		{
 			get { return burnOpStatus; }
