@@ -1,7 +1,7 @@
 // Stand-in for the ASP.NET SignalR 2 server (Microsoft.AspNet.SignalR.Core and .SystemWeb), which no
 // registry serves. Hubs are created through the configured IHubActivator. Every call a hub or a hub
-// context makes on its clients (All, Others, Caller, Client(id)) is recorded in
-// GlobalHost.ConnectionManager.Sent and queued for each connected client that it addresses.
+// context makes on its clients (All, Others, Caller, Client(id)) is queued for each connected
+// client that it addresses.
 // Under the mapped path the dispatcher answers: negotiate (a new connection id), connect,
 // send (form field data = {"H": hub, "M": method, "A": [args], "I": id}: runs the hub method),
 // poll (the queued messages as {"M": [{"H","M","A"}]}) and abort.
@@ -70,7 +70,6 @@ namespace Microsoft.AspNet.SignalR
 
         public bool EnableJSONP { get; set; }
         public bool EnableDetailedErrors { get; set; }
-        public bool EnableJavaScriptProxies { get; set; } = true;
         public IDependencyResolver Resolver { get; set; }
     }
 
@@ -118,13 +117,6 @@ namespace Microsoft.AspNet.SignalR
     public class ConnectionManager
     {
         private readonly ConcurrentDictionary<string, ConcurrentQueue<ClientInvocation>> connections = new ConcurrentDictionary<string, ConcurrentQueue<ClientInvocation>>();
-        private readonly List<ClientInvocation> sent = new List<ClientInvocation>();
-
-        /// <summary>The most recent client calls (at most 1000), oldest first.</summary>
-        public IList<ClientInvocation> Sent
-        {
-            get { lock (sent) return sent.ToList(); }
-        }
 
         public IHubContext GetHubContext<T>() where T : IHub
         {
@@ -170,12 +162,6 @@ namespace Microsoft.AspNet.SignalR
 
         internal void Send(ClientInvocation invocation, IEnumerable<string> recipients)
         {
-            lock (sent)
-            {
-                sent.Add(invocation);
-                if (sent.Count > 1000)
-                    sent.RemoveAt(0);
-            }
             foreach (var id in recipients)
             {
                 ConcurrentQueue<ClientInvocation> q;
@@ -260,7 +246,6 @@ namespace Microsoft.AspNet.SignalR.Hubs
     public interface IHubConnectionContext<T>
     {
         T All { get; }
-        T AllExcept(params string[] excludeConnectionIds);
         T Client(string connectionId);
     }
 
@@ -287,11 +272,6 @@ namespace Microsoft.AspNet.SignalR.Hubs
         public T All { get { return Proxy("All", () => manager.ConnectionIds); } }
         public T Caller { get { return Proxy("Caller", () => new[] { caller }); } }
         public T Others { get { return Proxy("Others", () => manager.ConnectionIds.Where(id => id != caller)); } }
-
-        public T AllExcept(params string[] excludeConnectionIds)
-        {
-            return Proxy("AllExcept", () => manager.ConnectionIds.Except(excludeConnectionIds));
-        }
 
         public T Client(string connectionId)
         {

@@ -159,12 +159,6 @@ namespace Microsoft.Diagnostics.Tracing
                 enabled[eventSource] = Tuple.Create(level, matchAnyKeyword);
         }
 
-        public void DisableEvents(EventSource eventSource)
-        {
-            lock (listeners)
-                enabled.Remove(eventSource);
-        }
-
         protected abstract void OnEventWritten(EventWrittenEventArgs eventData);
 
         public virtual void Dispose()

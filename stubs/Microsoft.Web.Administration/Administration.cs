@@ -1,7 +1,6 @@
 // Stand-in for Microsoft.Web.Administration, the managed view of an IIS server's configuration.
-// There is no IIS on this machine: a ServerManager sees the sites held in this process (none
-// unless added), configuration sections are plain attribute bags, and a method runs only the
-// action its element was given. Only the members the project calls are here.
+// There is no IIS on this machine: a ServerManager sees no sites, configuration sections are plain
+// attribute bags, and no element defines a method. Only the members the project calls are here.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -19,12 +18,8 @@ namespace Microsoft.Web.Administration
             get { return LocalSites; }
         }
 
-        /// <summary>Only this machine can be managed: any other server name is refused.</summary>
         public static ServerManager OpenRemote(string serverName)
         {
-            if (!string.Equals(serverName, Environment.MachineName, StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(serverName, "localhost", StringComparison.OrdinalIgnoreCase))
-                throw new UnauthorizedAccessException("Cannot connect to server " + serverName);
             return new ServerManager();
         }
 
@@ -67,29 +62,21 @@ namespace Microsoft.Web.Administration
 
     public class ConfigurationMethod
     {
-        private readonly Action<ConfigurationMethodInstance> action;
-
-        public ConfigurationMethod(string name, Action<ConfigurationMethodInstance> action)
+        /// <summary>No element defines a method, so none is made (nor an instance run).</summary>
+        private ConfigurationMethod()
         {
-            Name = name;
-            this.action = action;
         }
-
-        public string Name { get; private set; }
 
         public ConfigurationMethodInstance CreateInstance()
         {
-            return new ConfigurationMethodInstance(action);
+            return new ConfigurationMethodInstance();
         }
     }
 
     public class ConfigurationMethodInstance
     {
-        private readonly Action<ConfigurationMethodInstance> action;
-
-        internal ConfigurationMethodInstance(Action<ConfigurationMethodInstance> action)
+        internal ConfigurationMethodInstance()
         {
-            this.action = action;
             Input = new ConfigurationElement();
             Output = new ConfigurationElement();
         }
@@ -99,28 +86,14 @@ namespace Microsoft.Web.Administration
 
         public void Execute()
         {
-            action(this);
         }
     }
 
     public class ConfigurationMethodCollection
     {
-        private readonly Dictionary<string, ConfigurationMethod> items = new Dictionary<string, ConfigurationMethod>();
-
         public ConfigurationMethod this[string name]
         {
-            get
-            {
-                ConfigurationMethod m;
-                if (!items.TryGetValue(name, out m))
-                    throw new InvalidOperationException("Method " + name + " is not defined on this element");
-                return m;
-            }
-        }
-
-        public void Add(ConfigurationMethod method)
-        {
-            items[method.Name] = method;
+            get { throw new InvalidOperationException("Method " + name + " is not defined on this element"); }
         }
     }
 
@@ -152,11 +125,6 @@ namespace Microsoft.Web.Administration
     public class ConfigurationElementCollection : ConfigurationElement, IEnumerable<ConfigurationElement>
     {
         private readonly List<ConfigurationElement> items = new List<ConfigurationElement>();
-
-        public void Add(ConfigurationElement element)
-        {
-            items.Add(element);
-        }
 
         public IEnumerator<ConfigurationElement> GetEnumerator()
         {
