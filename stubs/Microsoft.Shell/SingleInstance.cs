@@ -1,3 +1,6 @@
+// Stand-in for Microsoft.Shell's SingleInstance (the WPF single-instance helper the client's App
+// uses; outside code, not served by any registry), compiled into the client (008): the first
+// instance holds a global named mutex, a later launch is told it is not the first.
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -1,20 +1,14 @@
-// Plain stand-in for the USB wall button controller (a HID device with a lamp per room; its
-// driver library is not in the code). Device arrival and removal are recognised from the
-// window's WM_DEVICECHANGE messages, but no controller is ever found here: creating one throws
-// ControllerNotFoundException, which the client reports and carries on without the button.
+// Plain stand-in for the USB wall button controller's device library (a HID device with a lamp per
+// room; the library is not in the code), compiled into the client (008). No controller is ever
+// found here: creating one throws ControllerNotFoundException, which the client reports and carries
+// on without the button; so no device notifications are asked for and no message is a controller's
+// arrival or removal.
 using System;
-using System.Runtime.InteropServices;
 
 namespace CalneVo.USBButtonController
 {
     public sealed class USBButtonController : IDisposable
     {
-        private const int WM_DEVICECHANGE = 0x0219;
-        private const int DBT_DEVICEARRIVAL = 0x8000;
-        private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
-        private const int DBT_DEVTYP_DEVICEINTERFACE = 5;
-        private static readonly Guid HidInterfaceClass = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
-
         public enum RoomID : byte
         {
             All = 0,
@@ -40,50 +34,21 @@ namespace CalneVo.USBButtonController
 
         public void Dispose() { }
 
-        /// <summary>True for the message that tells a device was plugged in.</summary>
+        /// <summary>True for the message that tells a controller was plugged in: none is, here.</summary>
         public static bool DeviceArrived(int msg, IntPtr wParam, IntPtr lParam)
         {
-            return msg == WM_DEVICECHANGE && wParam.ToInt64() == DBT_DEVICEARRIVAL;
+            return false;
         }
 
-        /// <summary>True for the message that tells a device was removed.</summary>
+        /// <summary>True for the message that tells this controller was removed: none is, here.</summary>
         public bool DeviceRemoveComplete(int msg, IntPtr wParam, IntPtr lParam)
         {
-            return msg == WM_DEVICECHANGE && wParam.ToInt64() == DBT_DEVICEREMOVECOMPLETE;
+            return false;
         }
 
-        /// <summary>Asks Windows to send the window device messages for HID devices.</summary>
+        /// <summary>The real library asks Windows for the controller's device messages; there is no controller to hear of here.</summary>
         public static void RegisterForDeviceNotifications(IntPtr hWnd, ref IntPtr notificationHandle, int flags)
         {
-            var filter = new DEV_BROADCAST_DEVICEINTERFACE
-            {
-                dbcc_size = Marshal.SizeOf(typeof(DEV_BROADCAST_DEVICEINTERFACE)),
-                dbcc_devicetype = DBT_DEVTYP_DEVICEINTERFACE,
-                dbcc_classguid = HidInterfaceClass,
-            };
-            IntPtr buffer = Marshal.AllocHGlobal(filter.dbcc_size);
-            try
-            {
-                Marshal.StructureToPtr(filter, buffer, false);
-                notificationHandle = RegisterDeviceNotification(hWnd, buffer, flags);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(buffer);
-            }
         }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct DEV_BROADCAST_DEVICEINTERFACE
-        {
-            public int dbcc_size;
-            public int dbcc_devicetype;
-            public int dbcc_reserved;
-            public Guid dbcc_classguid;
-            public short dbcc_name;
-        }
-
-        [DllImport("user32.dll", SetLastError = true)]
-        private static extern IntPtr RegisterDeviceNotification(IntPtr hRecipient, IntPtr notificationFilter, int flags);
     }
 }
