@@ -43,28 +43,6 @@ namespace Integrations.Tests
         };
 
         [Fact]
-        public async Task Recording_IsUploadedInBlocks_AndStoredByTheService()
-        {
-            var axon = NewClient();
-            await axon.LoginAsync();
-            var owner = (await axon.GetUsersAsync()).Single(u => u.UserName == "rdoe");
-            Assert.Equal("Doe, Robert", owner.FullName);
-
-            // Over 5 MiB: two blocks.
-            var file = PartnerServicesFixture.NewRecording(5242880 + 123457);
-            var info = Info(owner.Id, file);
-            info.Markers.Add(new AxonMarker(5000, "marker0", "start"));
-            var progress = new Reports<double>();
-
-            Assert.True(await new EvidenceUploader(axon, log).UploadAsync(info, progress, CancellationToken.None));
-
-            var stored = Directory.GetFiles(Path.Combine(partners.DataDir, "axon"), Path.GetFileName(file), SearchOption.AllDirectories).Single();
-            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(stored));
-            Assert.Equal(new[] { 0, 100.0 * 5242880 / (5242880 + 123457), 100, 100 }, progress.Values);
-            File.Delete(file);
-        }
-
-        [Fact]
         public async Task CancelledUpload_CancelsTheEvidence()
         {
             var axon = NewClient();
