@@ -75,13 +75,15 @@ namespace ServerJobs.Tests
             var client = server.SignIn(ServerFixture.Interviewer);
             var admin = server.SignIn(ServerFixture.Admin);
             var rec = server.Record(client);
+            client.LoginAsync(client.GetCurrentUserFromServer().Result).Wait();
             client.GetPlaybackFileAsync(rec).Wait();
             var traces = client.GetTracesForRecordingAsync(rec.RecordingID).Result.Select(t => t.FormattedMessage ?? t.Payload).ToList();
             Assert.Contains(traces, t => t.Contains("tart"));
             Assert.True(traces.Count >= 3, string.Join("\n", traces));
             Assert.Contains(admin.GetTracesAsync().Result, t => (t.Payload ?? "").Contains(ServerFixture.Interviewer));
-            var csv = admin.GetStringAsync("Report/Audit").Result;
-            Assert.Contains(ServerFixture.Interviewer, csv);
+            // The login is in the user's trail and in the audit report.
+            Assert.Contains(ServerFixture.Interviewer + " logged in", admin.GetStringAsync("Traces?userName=" + ServerFixture.Interviewer).Result);
+            Assert.Contains(ServerFixture.Interviewer + " logged in", admin.GetStringAsync("Report/Audit").Result);
             Assert.Equal(HttpStatusCode.Forbidden, Jobs.StatusOf(() => client.GetTracesAsync().Wait()));
         }
 

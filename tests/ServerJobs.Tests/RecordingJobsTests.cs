@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
 using CalneVo.Interview.WebClient.Exceptions;
@@ -38,8 +40,31 @@ namespace ServerJobs.Tests
             Assert.Equal(user.Id, login.UserID);
             Assert.Equal(ServerFixture.Interviewer, login.User.UserName);
             client.LogoutAsync(user.Id).Wait();
-            // A wrong password is not signed in.
+            // A wrong password is not signed in; no credentials get a Basic challenge.
             Assert.Equal(HttpStatusCode.Unauthorized, Jobs.StatusOf(() => server.SignIn(ServerFixture.Interviewer, "wrong")));
+            using (var anonymous = new HttpClient())
+            {
+                var challenge = anonymous.GetAsync(server.Url + "api/v1/User/current").Result;
+                Assert.Equal(HttpStatusCode.Unauthorized, challenge.StatusCode);
+                Assert.Equal("Basic", challenge.Headers.WwwAuthenticate.Single().Scheme);
+            }
+        }
+
+        [Fact]
+        public void RestartKeepsTheSignedInUser()
+        {
+            int id = server.SignIn(ServerFixture.Interviewer).GetCurrentUserFromServer().Result.Id;
+            int started = Regex.Matches(server.ServerLog, "WebApi Initialization complete").Count;
+            server.Restart();
+            Assert.Equal(started + 1, Regex.Matches(server.ServerLog, "WebApi Initialization complete").Count);
+            Assert.Equal(id, server.SignIn(ServerFixture.Interviewer).GetCurrentUserFromServer().Result.Id);
+        }
+
+        [Fact]
+        public void HelpPageListsTheApi()
+        {
+            using (var anonymous = new WebClient())
+                Assert.Contains("GET api/v1/User/current", anonymous.DownloadString(server.Url + "Help"));
         }
 
         [Fact]

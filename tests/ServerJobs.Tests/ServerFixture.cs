@@ -60,6 +60,15 @@ namespace ServerJobs.Tests
             }
         }
 
+        /// <summary>Stops the server and starts it again with server/start.sh, on the same folder and port.</summary>
+        public void Restart()
+        {
+            Run("bash", $"\"{repo}/server/stop.sh\" \"{dir}\"");
+            Assert.True(Run("bash", $"\"{repo}/server/start.sh\" -d \"{dir}\" {new Uri(Url).Port}") == 0, "server/start.sh failed");
+        }
+
+        public string ServerLog => File.ReadAllText(Path.Combine(dir, "logs", "server.log"));
+
         static void AddAccount(string name, string groups)
         {
             if (Run("id", name) != 0) Run("useradd", $"-M -G {groups} {name}");
