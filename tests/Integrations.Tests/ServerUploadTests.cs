@@ -133,7 +133,7 @@ namespace Integrations.Tests
             {
                 info.uploadService, info.uploadFormat, info.targetFilename, info.PartnerToken, info.UserId, info.EmailAddress, info.SubjectFirstName, info.SubjectLastName,
                 UserToken = validated.GetProperty("UserToken").GetString(),
-            }, "Obtelio", "Case O.mkv");
+            }, "Obtelio", "Case O.dvr-ms");
 
             var key = partners.S3Keys(partners.Setting("Obtelio.Bucket")).Single(k => k.EndsWith("/Case O.dvr-ms"));
             var mp4 = Directory.GetFiles(server.RecordingsDir, "*.mp4").Single();
