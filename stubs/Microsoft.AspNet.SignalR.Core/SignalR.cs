@@ -105,11 +105,10 @@ namespace Microsoft.AspNet.SignalR
         IHubConnectionContext<dynamic> Clients { get; }
     }
 
-    /// <summary>One call on a hub's clients: the hub, who it was sent to, the method and its arguments.</summary>
+    /// <summary>One call on a hub's clients: the hub, the method and its arguments.</summary>
     public class ClientInvocation
     {
         public string Hub { get; set; }
-        public string Target { get; set; }
         public string Method { get; set; }
         public object[] Args { get; set; }
     }
@@ -269,19 +268,19 @@ namespace Microsoft.AspNet.SignalR.Hubs
             this.caller = caller;
         }
 
-        public T All { get { return Proxy("All", () => manager.ConnectionIds); } }
-        public T Caller { get { return Proxy("Caller", () => new[] { caller }); } }
-        public T Others { get { return Proxy("Others", () => manager.ConnectionIds.Where(id => id != caller)); } }
+        public T All { get { return Proxy(() => manager.ConnectionIds); } }
+        public T Caller { get { return Proxy(() => new[] { caller }); } }
+        public T Others { get { return Proxy(() => manager.ConnectionIds.Where(id => id != caller)); } }
 
         public T Client(string connectionId)
         {
-            return Proxy("Client:" + connectionId, () => new[] { connectionId });
+            return Proxy(() => new[] { connectionId });
         }
 
-        private T Proxy(string target, Func<IEnumerable<string>> recipients)
+        private T Proxy(Func<IEnumerable<string>> recipients)
         {
             Action<string, object[]> send = (method, args) =>
-                manager.Send(new ClientInvocation { Hub = hub, Target = target, Method = method, Args = args }, recipients().ToList());
+                manager.Send(new ClientInvocation { Hub = hub, Method = method, Args = args }, recipients().ToList());
             if (typeof(T) == typeof(object))
                 return (T)(object)new DynamicClient(send);
             return (T)new TypedClient(typeof(T), send).GetTransparentProxy();

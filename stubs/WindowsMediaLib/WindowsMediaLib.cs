@@ -1,9 +1,9 @@
 // Stand-in for WindowsMediaLib, the managed wrapper of the Windows Media Format SDK that reads
 // DVR-MS (ASF) files. That framework is part of Windows and is not rebuilt: the reader opens the
 // file (a missing one fails as it would there) and offers one output per stream of the file, as
-// Debian's ffprobe reads them. An audio output carries the stream's WAVEFORMATEX (channels, rate,
-// sample size), with the DVD LPCM subtype where the samples are big-endian LPCM and the PCM
-// subtype otherwise. Only the members the project calls.
+// Debian's ffprobe reads them. An audio output carries a WAVEFORMATEX with the stream's channel
+// count, and the DVD LPCM subtype where the samples are big-endian LPCM, the PCM subtype otherwise.
+// Only the members the project calls.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -57,18 +57,18 @@ namespace WindowsMediaLib
             {
                 if (!File.Exists(pwszFilename))
                     throw new FileNotFoundException("Cannot open media file", pwszFilename);
-                var psi = new ProcessStartInfo("ffprobe", "-v error -show_entries stream=codec_type,codec_name,sample_rate,channels,bits_per_sample -of compact=p=0 \"" + pwszFilename + "\"")
+                var psi = new ProcessStartInfo("ffprobe", "-v error -show_entries stream=codec_type,codec_name,channels -of compact=p=0 \"" + pwszFilename + "\"")
                 {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                 };
                 using (var ffprobe = Process.Start(psi))
                 {
-                    string output = ffprobe.StandardOutput.ReadToEnd();
-                    ffprobe.WaitForExit();
-                    streams = output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                    // a line a stream: codec_name=pcm_s16le|codec_type=audio|channels=1
+                    streams = ffprobe.StandardOutput.ReadToEnd().Split('\n')
                         .Select(l => l.Trim().Split('|').Select(f => f.Split('=')).Where(f => f.Length == 2).ToDictionary(f => f[0], f => f[1]))
                         .Where(f => f.ContainsKey("codec_type")).ToArray();
+                    ffprobe.WaitForExit();
                 }
             }
 
@@ -79,8 +79,6 @@ namespace WindowsMediaLib
 
             public void GetOutputProps(int dwOutputNum, ref IWMOutputMediaProps ppOutput)
             {
-                if (dwOutputNum < 0 || dwOutputNum >= streams.Length)
-                    throw new ArgumentOutOfRangeException("dwOutputNum");
                 ppOutput = new OutputProps(streams[dwOutputNum]);
             }
         }
@@ -97,38 +95,24 @@ namespace WindowsMediaLib
                 this.stream = stream;
             }
 
-            bool IsAudio => stream["codec_type"] == "audio";
-
             public void GetMediaType(AMMediaType pType, ref int pcbType)
             {
-                int formatSize = IsAudio ? Marshal.SizeOf(typeof(WaveFormatEx)) : 0;
+                bool audio = stream["codec_type"] == "audio";
+                int formatSize = audio ? Marshal.SizeOf(typeof(WaveFormatEx)) : 0;
                 if (pType == null)
                 {
                     pcbType = Marshal.SizeOf(typeof(AMMediaType)) + formatSize;
                     return;
                 }
-                pType.majorType = IsAudio ? MediaType.Audio : stream["codec_type"] == "video" ? MediaType.Video : Guid.Empty;
-                if (!IsAudio)
+                pType.majorType = audio ? MediaType.Audio : stream["codec_type"] == "video" ? MediaType.Video : Guid.Empty;
+                if (!audio)
                     return;
                 string codec = stream["codec_name"];
-                int.TryParse(stream["sample_rate"], out int rate);
-                int.TryParse(stream["channels"], out int channels);
-                int.TryParse(stream["bits_per_sample"], out int bits);
-                if (bits == 0) bits = 16;
                 pType.subType = codec == "pcm_dvd" || (codec.StartsWith("pcm_") && codec.EndsWith("be")) ? LPCM : PCM;
                 pType.formatType = FormatType.WaveEx;
-                var format = new WaveFormatEx
-                {
-                    wFormatTag = 1,
-                    nChannels = (short)channels,
-                    nSamplesPerSec = rate,
-                    wBitsPerSample = (short)bits,
-                    nBlockAlign = (short)(channels * bits / 8),
-                    nAvgBytesPerSec = rate * channels * bits / 8,
-                };
                 pType.formatSize = formatSize;
                 pType.formatPtr = Marshal.AllocCoTaskMem(formatSize);
-                Marshal.StructureToPtr(format, pType.formatPtr, false);
+                Marshal.StructureToPtr(new WaveFormatEx { wFormatTag = 1, nChannels = short.Parse(stream["channels"]) }, pType.formatPtr, false);
             }
         }
     }

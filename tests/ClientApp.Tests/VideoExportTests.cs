@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -9,49 +11,36 @@ using Xunit;
 
 namespace ClientApp.Tests
 {
-    public class VideoExportTests
+    public class VideoExportTests : IDisposable
     {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "clientapp-tests-" + Guid.NewGuid().ToString("N"));
+
+        public VideoExportTests() { Directory.CreateDirectory(dir); }
+        public void Dispose() { Directory.Delete(dir, true); }
+
         // The export dialog's large-file choices, with the exporters CreateVideoExporter makes for
         // them: MOVLargeConvert (half-size QuickTime movie) and MOVLargeUpload (MP4, video copied).
         // Both keep every frame from the start of the recording.
         [Fact]
         public async Task LargeConvertHalvesTheFrame_AndLargeUploadKeepsEveryFrame()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "clientapp-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                string source = Path.Combine(dir, "rec.mkv");
-                Run("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -ac 2 -t 4 "
-                    + $"-c:v libx264 -preset fast -bf 3 -g 30 -pix_fmt yuv420p -c:a pcm_s16le \"{source}\"");
+            string source = Path.Combine(dir, "rec.mkv");
+            Run("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -ac 2 -t 4 "
+                + $"-c:v libx264 -preset fast -bf 3 -g 30 -pix_fmt yuv420p -c:a pcm_s16be \"{source}\"");
 
-                string mov = Path.Combine(dir, "large.mov"), mp4 = Path.Combine(dir, "upload.mp4");
-                using (var exporter = new MOVVideoExporter(MOVExportMode.HalfSize, null, false))
-                    await exporter.ExportVideoAsync(source, mov, true, 4000, CancellationToken.None, null);
-                using (var exporter = new MOVVideoExporter(MOVExportMode.ForUpload, null, false))
-                    await exporter.ExportVideoAsync(source, mp4, true, 4000, CancellationToken.None, null);
+            string mov = Path.Combine(dir, "large.mov"), mp4 = Path.Combine(dir, "upload.mp4");
+            using (var exporter = new MOVVideoExporter(MOVExportMode.HalfSize, null, false))
+                await exporter.ExportVideoAsync(source, mov, true, 4000, CancellationToken.None, null);
+            using (var exporter = new MOVVideoExporter(MOVExportMode.ForUpload, null, false))
+                await exporter.ExportVideoAsync(source, mp4, true, 4000, CancellationToken.None, null);
 
-                var large = Video(mov);
-                Assert.Equal("160", large["width"]);
-                Assert.InRange(int.Parse(large["nb_frames"]), 115, 125);
-                var upload = Video(mp4);
-                Assert.Equal("320", upload["width"]);
-                Assert.Equal("120", upload["nb_frames"]);
-                Assert.Equal(0.0, double.Parse(upload["start_time"], System.Globalization.CultureInfo.InvariantCulture), 2);
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
-        }
-
-        // A recording as the room's recorder writes it: MPEG-2 video and PCM audio in a .dvr-ms.
-        static string Recording(string dir, int seconds)
-        {
-            string source = Path.Combine(dir, "rec.dvr-ms");
-            Run("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=640x360:rate=30000/1001 -f lavfi -i sine=frequency=440:sample_rate=48000 "
-                + $"-t {seconds} -c:v mpeg2video -b:v 2M -c:a pcm_s16le -f asf \"{source}\"");
-            return source;
+            var large = Video(mov);
+            Assert.Equal("160", large["width"]);
+            Assert.InRange(int.Parse(large["nb_frames"]), 115, 125);
+            var upload = Video(mp4);
+            Assert.Equal("320", upload["width"]);
+            Assert.Equal("120", upload["nb_frames"]);
+            Assert.Equal(0.0, double.Parse(upload["start_time"], CultureInfo.InvariantCulture), 2);
         }
 
         // The MOVCompatible choice: the exporter CreateVideoExporter makes from the settings, whose
@@ -59,28 +48,19 @@ namespace ClientApp.Tests
         [Fact]
         public async Task CompatibleExport_HasTheSettingsBitRates()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "clientapp-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                string source = Recording(dir, 4), mov = Path.Combine(dir, "compatible.mov");
-                // the client's Settings.Default (internal to the client), read as its settings base
-                var settings = (System.Configuration.ApplicationSettingsBase)typeof(CalneVo.Interview.AudioExport.WAVAudioExporter).Assembly
-                    .GetType("CalneVo.Interview.Properties.Settings").GetProperty("Default").GetValue(null);
-                int videoBitRate = (int)settings["ExportVideoBitRate"], audioBitRate = (int)settings["ExportAudioBitRate"];
-                using (var exporter = new MOVVideoExporter(null, false, videoBitRate, (VideoProfileEnum)settings["ExportVideoProfile"], (DecoderLevelEnum)settings["ExportVideoLevel"],
-                    (int)settings["ExportVideoTargetCRF"], (double)settings["ExportVideoScaleFactor"], (int)settings["ExportVideoBufferFactor"], audioBitRate, (int)settings["ExportAudioChannels"]))
-                    await exporter.ExportVideoAsync(source, mov, false, 4000, CancellationToken.None, null);
+            string source = Recording(4), mov = Path.Combine(dir, "compatible.mov");
+            // the client's Settings.Default (internal to the client), read as its settings base
+            var settings = (System.Configuration.ApplicationSettingsBase)typeof(CalneVo.Interview.AudioExport.WAVAudioExporter).Assembly
+                .GetType("CalneVo.Interview.Properties.Settings").GetProperty("Default").GetValue(null);
+            int videoBitRate = (int)settings["ExportVideoBitRate"], audioBitRate = (int)settings["ExportAudioBitRate"];
+            using (var exporter = new MOVVideoExporter(null, false, videoBitRate, (VideoProfileEnum)settings["ExportVideoProfile"], (DecoderLevelEnum)settings["ExportVideoLevel"],
+                (int)settings["ExportVideoTargetCRF"], (double)settings["ExportVideoScaleFactor"], (int)settings["ExportVideoBufferFactor"], audioBitRate, (int)settings["ExportAudioChannels"]))
+                await exporter.ExportVideoAsync(source, mov, false, 4000, CancellationToken.None, null);
 
-                var rates = Run("ffprobe", $"-v error -show_entries stream=codec_type,bit_rate -of csv=p=0 \"{mov}\"")
-                    .Split('\n').Where(l => l.Contains(",")).ToDictionary(l => l.Split(',')[0], l => int.Parse(l.Split(',')[1]));
-                Assert.InRange(rates["video"], 20000, videoBitRate * 1.2);
-                Assert.InRange(rates["audio"], audioBitRate * 0.8, audioBitRate * 1.2);
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            var rates = Run("ffprobe", $"-v error -show_entries stream=codec_type,bit_rate -of csv=p=0 \"{mov}\"")
+                .Split('\n').Where(l => l.Contains(",")).ToDictionary(l => l.Split(',')[0], l => int.Parse(l.Split(',')[1]));
+            Assert.InRange(rates["video"], 20000, videoBitRate * 1.2);
+            Assert.InRange(rates["audio"], audioBitRate * 0.8, audioBitRate * 1.2);
         }
 
         // The export dialog's chunk sizes (DoExport with a chunk size): pieces that overlap by 10 s
@@ -88,32 +68,31 @@ namespace ClientApp.Tests
         [Fact]
         public async Task ChunkedExport_PiecesReachTheEndOfTheRecording()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "clientapp-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                string source = Recording(dir, 40);
-                double durationMS = DurationMS(source);
-                var written = new System.Collections.Generic.List<string>();
-                int pieces;
-                using (var exporter = new MOVVideoExporter(MOVExportMode.ForUpload, null, false))
-                    pieces = await ChunkedExport.ExportChunksAsync(exporter, source, Path.Combine(dir, "Interview 1"), ".mp4", 2, durationMS, CancellationToken.None, null, f => { }, written.Add);
+            string source = Recording(40);
+            double durationMS = DurationMS(source);
+            var written = new List<string>();
+            int pieces;
+            using (var exporter = new MOVVideoExporter(MOVExportMode.ForUpload, null, false))
+                pieces = await ChunkedExport.ExportChunksAsync(exporter, source, Path.Combine(dir, "Interview 1"), ".mp4", 2, durationMS, CancellationToken.None, null, f => { }, written.Add);
 
-                // each piece after the first starts 10 s before the previous one ended
-                Assert.Equal(pieces, written.Count);
-                double end = written.Sum(DurationMS) - 10000 * (pieces - 1);
-                Assert.InRange(end, durationMS - 1000, durationMS + 1000);
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            // each piece after the first starts 10 s before the previous one ended
+            Assert.Equal(pieces, written.Count);
+            Assert.InRange(written.Sum(DurationMS) - 10000 * (pieces - 1), durationMS - 1000, durationMS + 1000);
+        }
+
+        // A recording as the room's recorder writes it: MPEG-2 video and PCM audio in a .dvr-ms.
+        string Recording(int seconds)
+        {
+            string source = Path.Combine(dir, "rec.dvr-ms");
+            Run("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=640x360:rate=30000/1001 -f lavfi -i sine=frequency=440:sample_rate=48000 "
+                + $"-t {seconds} -c:v mpeg2video -b:v 2M -c:a pcm_s16le -f asf \"{source}\"");
+            return source;
         }
 
         static double DurationMS(string file) =>
-            double.Parse(Run("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{file}\""), System.Globalization.CultureInfo.InvariantCulture) * 1000;
+            double.Parse(Run("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{file}\""), CultureInfo.InvariantCulture) * 1000;
 
-        static System.Collections.Generic.Dictionary<string, string> Video(string file)
+        static Dictionary<string, string> Video(string file)
         {
             return Run("ffprobe", $"-v error -select_streams v:0 -count_packets -show_entries stream=width,nb_frames,start_time -of default=nw=1 \"{file}\"")
                 .Split('\n').Where(l => l.Contains("=")).ToDictionary(l => l.Split('=')[0], l => l.Split('=')[1].Trim());

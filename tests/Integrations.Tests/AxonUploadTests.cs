@@ -53,7 +53,7 @@ namespace Integrations.Tests
             cancelled.Cancel();
 
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-                new EvidenceUploader(axon, log).UploadAsync(Info(owner.Id, file), new Reports<double>(), cancelled.Token));
+                new EvidenceUploader(axon, log).UploadAsync(Info(owner.Id, file), new Progress<double>(), cancelled.Token));
 
             Assert.Empty(Directory.Exists(Path.Combine(partners.DataDir, "axon"))
                 ? Directory.GetFiles(Path.Combine(partners.DataDir, "axon"), Path.GetFileName(file), SearchOption.AllDirectories) : new string[0]);

@@ -199,11 +199,4 @@ http {{
 
     [CollectionDefinition("partner services")]
     public class PartnerServicesCollection : ICollectionFixture<PartnerServicesFixture> { }
-
-    /// <summary>Progress reports as a hub client receives them, in order.</summary>
-    public class Reports<T> : IProgress<T>
-    {
-        public readonly List<T> Values = new List<T>();
-        public void Report(T value) { lock (Values) Values.Add(value); }
-    }
 }

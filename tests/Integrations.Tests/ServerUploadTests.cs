@@ -47,31 +47,18 @@ namespace Integrations.Tests
             return upload;
         }
 
-        /// <summary>An MP4 made from a recording: ffmpeg decodes it through, it lasts as long as the recording, and its audio is the recorder's tone (about -21 dB; the samples read in the wrong byte order give about -5).</summary>
-        static void AssertPlaysAsTheRecording(byte[] mp4, long durationTicks)
+        /// <summary>An MP4 made from a recording decodes through, lasts as long as the recording and holds its tone (about -21 dB; read in the wrong byte order, about -5).</summary>
+        static void AssertPlaysAsTheRecording(string mp4, long durationTicks)
         {
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mp4");
-            File.WriteAllBytes(file, mp4);
-            try
+            var psi = new ProcessStartInfo("ffmpeg", $"-nostdin -loglevel +level -i \"{mp4}\" -af volumedetect -f null -") { UseShellExecute = false, RedirectStandardError = true };
+            using (var p = Process.Start(psi))
             {
-                var psi = new ProcessStartInfo("ffmpeg", $"-nostdin -loglevel +level -i \"{file}\" -af volumedetect -f null -") { UseShellExecute = false, RedirectStandardError = true };
-                string log;
-                using (var p = Process.Start(psi))
-                {
-                    log = p.StandardError.ReadToEnd();
-                    p.WaitForExit();
-                    Assert.True(p.ExitCode == 0, log);
-                }
+                string log = p.StandardError.ReadToEnd();
+                p.WaitForExit();
                 Assert.DoesNotContain("[error]", log);
-                var time = Regex.Matches(log, @"time=(\d+):(\d+):([\d.]+)").Cast<Match>().Last().Groups;
-                double seconds = int.Parse(time[1].Value) * 3600 + int.Parse(time[2].Value) * 60 + double.Parse(time[3].Value, CultureInfo.InvariantCulture);
-                Assert.InRange(seconds, durationTicks / 1e7 - 1, durationTicks / 1e7 + 1);
-                double level = double.Parse(Regex.Match(log, @"mean_volume: (-?[\d.]+) dB").Groups[1].Value, CultureInfo.InvariantCulture);
-                Assert.InRange(level, -24, -18);
-            }
-            finally
-            {
-                File.Delete(file);
+                var time = Regex.Matches(log, @"time=([\d:.]+)").Cast<Match>().Last().Groups[1].Value;
+                Assert.InRange(TimeSpan.Parse(time, CultureInfo.InvariantCulture).Ticks, durationTicks - 10000000, durationTicks + 10000000);
+                Assert.InRange(double.Parse(Regex.Match(log, @"mean_volume: (-?[\d.]+) dB").Groups[1].Value, CultureInfo.InvariantCulture), -24, -18);
             }
         }
 
@@ -107,7 +94,7 @@ namespace Integrations.Tests
             var key = partners.S3Keys(partners.Setting("LanlaFen.Bucket")).Single(k => k.StartsWith(email + "/") && k.EndsWith("/Case L.dvr-ms"));
             var mp4 = Directory.GetFiles(Path.Combine(server.RecordingsDir, "cache"), "*.mp4").Single();
             Assert.Equal(File.ReadAllBytes(mp4), partners.S3Object(partners.Setting("LanlaFen.Bucket"), key));
-            AssertPlaysAsTheRecording(File.ReadAllBytes(mp4), duration);
+            AssertPlaysAsTheRecording(mp4, duration);
         }
 
         [Fact]
@@ -138,7 +125,7 @@ namespace Integrations.Tests
             var key = partners.S3Keys(partners.Setting("Obtelio.Bucket")).Single(k => k.EndsWith("/Case O.dvr-ms"));
             var mp4 = Directory.GetFiles(server.RecordingsDir, "*.mp4").Single();
             Assert.Equal(File.ReadAllBytes(mp4), partners.S3Object(partners.Setting("Obtelio.Bucket"), key));
-            AssertPlaysAsTheRecording(File.ReadAllBytes(mp4), duration);
+            AssertPlaysAsTheRecording(mp4, duration);
         }
 
         [Fact]

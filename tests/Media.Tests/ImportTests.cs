@@ -44,7 +44,7 @@ namespace Media.Tests
 
         static byte[][] SourceInTwoChunks()
         {
-            var bytes = File.ReadAllBytes(TestMedia.WaspMkv);
+            var bytes = File.ReadAllBytes(TestMedia.Mkv);
             int half = bytes.Length / 2;
             return new[] { bytes.Take(half).ToArray(), bytes.Skip(half).ToArray() };
         }
@@ -65,14 +65,14 @@ namespace Media.Tests
         [Fact]
         public void Finder_ListsCardRecordings_WithTheirStatus()
         {
-            AddRecording("good", Metadata("good", 4000), SourceInTwoChunks());
+            AddRecording("good", Metadata("good", 6000), SourceInTwoChunks());
             AddRecording("nochunks", Metadata("nochunks", 4000));
             AddRecording("badjson", "{ not json", new byte[] { 1, 2, 3 });
             AddRecording("noduration", Metadata("noduration", 0), new byte[] { 1, 2, 3 });
 
             Assert.Equal(ImportedFileStatusEnum.OK, Find("good").Status);
             Assert.Equal(2, Find("good").DataFiles.Count);
-            Assert.Equal(TimeSpan.FromSeconds(4), Find("good").Duration);
+            Assert.Equal(TimeSpan.FromSeconds(6), Find("good").Duration);
             Assert.Equal(ImportedFileStatusEnum.ErrorNoDataFiles, Find("nochunks").Status);
             Assert.Equal(ImportedFileStatusEnum.ErrorCorruptMetatdata, Find("badjson").Status);
             Assert.Equal(ImportedFileStatusEnum.ErrorCorruptData, Find("noduration").Status);
@@ -81,7 +81,7 @@ namespace Media.Tests
         [Fact]
         public async Task ImportJob_OnTheImporterQueue_JoinsRecontainersAndTranscodes()
         {
-            AddRecording("rec1", Metadata("rec1", 4000), SourceInTwoChunks());
+            AddRecording("rec1", Metadata("rec1", 6000), SourceInTwoChunks());
             var importer = new RecordingImporter(repository);
             importer.StartQueue();
             try
@@ -91,8 +91,8 @@ namespace Media.Tests
 
                 Assert.Equal("completed", await RunOnImporter(importer, job));
 
-                Assert.InRange(TestMedia.DurationMS(job.RecontaineredFile), 3800, 4200);
-                Assert.InRange(TestMedia.DurationMS(job.TranscodedFile), 3500, 4500);
+                Assert.InRange(TestMedia.DurationMS(job.RecontaineredFile), 5800, 6200);
+                Assert.InRange(TestMedia.DurationMS(job.TranscodedFile), 5500, 6500);
                 Assert.True(File.Exists(job.TargetBaseName + ".json"));
             }
             finally

@@ -13,12 +13,10 @@ namespace Media.Tests
         static readonly Lazy<string> dir = new Lazy<string>(Make);
 
         public static string Dir => dir.Value;
-        /// <summary>H.264 and 16-bit big-endian PCM (LPCM) in Matroska, as a card's recording holds them, 6 s, a little over 1 MB.</summary>
+        /// <summary>H.264 and 16-bit big-endian PCM (LPCM) in Matroska, as a WASP card's recording holds them, 6 s, a little over 1 MB.</summary>
         public static string Mkv => Path.Combine(Dir, "src.mkv");
         /// <summary>MPEG-2 video and PCM in WTV, 4 s.</summary>
         public static string Wtv => Path.Combine(Dir, "src.wtv");
-        /// <summary>H.264 and big-endian PCM in Matroska, as a WASP recorder writes, 4 s.</summary>
-        public static string WaspMkv => Path.Combine(Dir, "wasp.mkv");
         /// <summary>H.264 and AAC in MP4, 1 s, a chunk as a portable device records it.</summary>
         public static string Mp4 => Path.Combine(Dir, "src.mp4");
 
@@ -37,7 +35,6 @@ namespace Media.Tests
             const string av = "-f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -ac 2";
             Ffmpeg($"{av} -t 6 -c:v libx264 -preset ultrafast -c:a pcm_s16be \"{Path.Combine(d, "src.mkv")}\"");
             Ffmpeg($"{av} -t 4 -c:v mpeg2video -b:v 2M -c:a pcm_s16le \"{Path.Combine(d, "src.wtv")}\"");
-            Ffmpeg($"{av} -t 4 -c:v libx264 -preset ultrafast -c:a pcm_s16be \"{Path.Combine(d, "wasp.mkv")}\"");
             Ffmpeg($"{av} -t 1 -c:v libx264 -preset ultrafast -c:a aac \"{Path.Combine(d, "src.mp4")}\"");
             return d;
         }

@@ -5,16 +5,13 @@ using System.Threading.Tasks;
 
 namespace CalneVo.Interview.VideoExport
 {
-    /// <summary>
-    /// The chunked export of a recording (the export dialog's chunk sizes): numbered pieces of at
-    /// most chunkSizeMB, each after the first starting 10 s before the previous one ended, until
-    /// the pieces reach the end of the recording.
-    /// </summary>
+    /// <summary>The client's chunked export (DoExport with a chunk size).</summary>
     public static class ChunkedExport
     {
         /// <summary>
-        /// Writes baseName_001.ext, baseName_002.ext, ...; chunkStarting is told each piece's
-        /// name before it is written, chunkWritten once it is complete. Returns the piece count.
+        /// Writes baseName2_001.ext, _002, ... of at most chunkSizeMB until they reach the end of
+        /// the recording; chunkStarting gets each name before the piece is written, chunkWritten
+        /// once it is complete. Returns the piece count.
         /// </summary>
         public static async Task<int> ExportChunksAsync(IChunkedVideoExporter chunkedExporter, string exportFilePath, string baseName2, string extension,
             int chunkSizeMB, double durationMS, CancellationToken cancel, IProgress<int> progress, Action<string> chunkStarting, Action<string> chunkWritten)
@@ -41,9 +38,7 @@ namespace CalneVo.Interview.VideoExport
                 // 600000 ms moves the start to 590000 ms.
                 chunkStartPosMS = chunkStartPosMS + chunkInfo.Duration - chunkOverlapMS;
                 chunkWritten(fileName);
-
-                // The chunk just written ended one overlap after the next start: another is
-                // needed while that end is short of the recording's end.
+                // the piece just written ended one overlap after the next start
             } while (chunkStartPosMS + chunkOverlapMS < durationMS);
             return fileCounter;
         }
