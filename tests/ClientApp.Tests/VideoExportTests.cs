@@ -64,20 +64,57 @@ namespace ClientApp.Tests
         }
 
         // The export dialog's chunk sizes (DoExport with a chunk size): pieces that overlap by 10 s
-        // until they reach the end of the recording.
+        // until they reach the end of the recording, with no piece that only repeats the overlap.
+        // A recorder's .dvr-ms goes through the MOV exporter, a card's Matroska file (H.264 and
+        // big-endian PCM) through the MKV exporter that CreateVideoExporter picks for it.
         [Fact]
         public async Task ChunkedExport_PiecesReachTheEndOfTheRecording()
         {
-            string source = Recording(40);
-            double durationMS = DurationMS(source);
-            var written = new List<string>();
-            int pieces;
             using (var exporter = new MOVVideoExporter(MOVExportMode.ForUpload, null, false))
-                pieces = await ChunkedExport.ExportChunksAsync(exporter, source, Path.Combine(dir, "Interview 1"), ".mp4", 2, durationMS, CancellationToken.None, null, f => { }, written.Add);
+                await AssertPiecesCover(exporter, Recording(40), 2);
+            string mkv = Path.Combine(dir, "card.mkv");
+            Run("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=640x480:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -ac 2 -t 40 "
+                + $"-c:v libx264 -preset fast -pix_fmt yuv420p -c:a pcm_s16be \"{mkv}\"");
+            using (var exporter = new MKVVideoExporter(ErrorLog.ErrorLogger.GetLogger(), false))
+                await AssertPiecesCover(exporter, mkv, 4);
+        }
 
-            // each piece after the first starts 10 s before the previous one ended
-            Assert.Equal(pieces, written.Count);
-            Assert.InRange(written.Sum(DurationMS) - 10000 * (pieces - 1), durationMS - 1000, durationMS + 1000);
+        async Task AssertPiecesCover(IChunkedVideoExporter exporter, string source, int chunkSizeMB)
+        {
+            double durationMS = DurationMS(source);
+            var measured = new MeasuredExporter(exporter);
+            int pieces = await ChunkedExport.ExportChunksAsync(measured, source, Path.Combine(dir, "Interview " + chunkSizeMB), ".mov", chunkSizeMB, durationMS, CancellationToken.None, null, f => { }, f => { });
+
+            Assert.Equal(pieces, measured.Pieces.Count);
+            // the starts as the exporters write them, to a tenth of a second
+            var starts = measured.Pieces.Select(p => Math.Round(p.Item1 / 100, MidpointRounding.AwayFromZero) * 100).ToList();
+            for (int i = 0; i < pieces; i++)
+            {
+                double end = starts[i] + measured.Pieces[i].Item2;
+                Assert.True(measured.Pieces[i].Item2 > 10000, $"piece {i + 1} only repeats the overlap");
+                // each piece after the first starts 10 s before the previous one ended, and the last reaches the end
+                if (i + 1 < pieces)
+                    Assert.InRange(end - starts[i + 1], 9950, 10050);
+                else
+                    Assert.InRange(end, durationMS - 100, durationMS + 1000);
+            }
+        }
+
+        /// <summary>Hands each piece on to the exporter and keeps its start and measured length.</summary>
+        class MeasuredExporter : IChunkedVideoExporter
+        {
+            readonly IChunkedVideoExporter exporter;
+            public readonly List<Tuple<double, double>> Pieces = new List<Tuple<double, double>>();
+            public MeasuredExporter(IChunkedVideoExporter exporter) { this.exporter = exporter; }
+
+            public async Task<ChunkInfo> ExportVideoChunkAsync(string videoFile, double startOffsetMS, int chunkSizeMB, string outputFile, double fullDurationMS, CancellationToken cancel, IProgress<int> progress, ChunkedExportFlags flags = 0)
+            {
+                var info = await exporter.ExportVideoChunkAsync(videoFile, startOffsetMS, chunkSizeMB, outputFile, fullDurationMS, cancel, progress, flags);
+                Pieces.Add(Tuple.Create(startOffsetMS, info.Duration));
+                return info;
+            }
+
+            public void Dispose() { }
         }
 
         // A recording as the room's recorder writes it: MPEG-2 video and PCM audio in a .dvr-ms.

@@ -24,6 +24,8 @@ namespace CalneVo.Interview.VideoExport
                 fileCounter += 1;
                 string fileName = Path.ChangeExtension($"{baseName2}_{fileCounter.ToString("D3")}", extension);
                 chunkStarting(fileName);
+                // the start as the exporters write it, to a tenth of a second
+                chunkStartPosMS = Math.Round(chunkStartPosMS / 100, MidpointRounding.AwayFromZero) * 100;
 
                 // Do the chunked export
                 var chunkInfo = await chunkedExporter.ExportVideoChunkAsync(exportFilePath,
@@ -38,8 +40,9 @@ namespace CalneVo.Interview.VideoExport
                 // 600000 ms moves the start to 590000 ms.
                 chunkStartPosMS = chunkStartPosMS + chunkInfo.Duration - chunkOverlapMS;
                 chunkWritten(fileName);
-                // the piece just written ended one overlap after the next start
-            } while (chunkStartPosMS + chunkOverlapMS < durationMS);
+                // the piece just written ended one overlap after the next start; the pieces
+                // reach the end once it is less than that tenth of a second away
+            } while (chunkStartPosMS + chunkOverlapMS + 100 < durationMS);
             return fileCounter;
         }
     }

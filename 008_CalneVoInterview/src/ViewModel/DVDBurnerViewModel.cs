@@ -331,6 +331,7 @@ namespace CalneVo.Interview.ViewModel
                     IsRemotePlayable = recording.IsRemotePlayable,
                     IsRemuxable = recording.IsRemuxable,
                     CanExportLargeConversion = recording.CanExportLargeConversion,
+                    CanExportLargeMP4 = recording.CanExportLargeMP4,
                     CanExportSpannedDvd = true,
                     SupportedSpannedDVDOptions = GetSpannedDVDOptions(recording),
                     CanExportAuthoredDvd = recording.CanExportAuthoredDvd && DVDVideoBurningEnabled,
