@@ -24,9 +24,7 @@ namespace ClientApp.Tests
         [Fact]
         public async Task LargeConvertHalvesTheFrame_AndLargeUploadKeepsEveryFrame()
         {
-            string source = Path.Combine(dir, "rec.mkv");
-            Run("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -ac 2 -t 4 "
-                + $"-c:v libx264 -preset fast -bf 3 -g 30 -pix_fmt yuv420p -c:a pcm_s16be \"{source}\"");
+            string source = CardRecording(4);
 
             string mov = Path.Combine(dir, "large.mov"), mp4 = Path.Combine(dir, "upload.mp4");
             using (var exporter = new MOVVideoExporter(MOVExportMode.HalfSize, null, false))
@@ -72,11 +70,8 @@ namespace ClientApp.Tests
         {
             using (var exporter = new MOVVideoExporter(MOVExportMode.ForUpload, null, false))
                 await AssertPiecesCover(exporter, Recording(40), 2);
-            string mkv = Path.Combine(dir, "card.mkv");
-            Run("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=640x480:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -ac 2 -t 40 "
-                + $"-c:v libx264 -preset fast -pix_fmt yuv420p -c:a pcm_s16be \"{mkv}\"");
             using (var exporter = new MKVVideoExporter(ErrorLog.ErrorLogger.GetLogger(), false))
-                await AssertPiecesCover(exporter, mkv, 4);
+                await AssertPiecesCover(exporter, CardRecording(40), 4);
         }
 
         async Task AssertPiecesCover(IChunkedVideoExporter exporter, string source, int chunkSizeMB)
@@ -123,6 +118,15 @@ namespace ClientApp.Tests
             string source = Path.Combine(dir, "rec.dvr-ms");
             Run("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=640x360:rate=30000/1001 -f lavfi -i sine=frequency=440:sample_rate=48000 "
                 + $"-t {seconds} -c:v mpeg2video -b:v 2M -c:a pcm_s16le -f asf \"{source}\"");
+            return source;
+        }
+
+        // A card's recording as its import leaves it: H.264 and big-endian PCM in Matroska.
+        string CardRecording(int seconds)
+        {
+            string source = Path.Combine(dir, "card.mkv");
+            Run("ffmpeg", "-v error -nostdin -y -f lavfi -i testsrc=size=320x240:rate=30 -f lavfi -i sine=frequency=440:sample_rate=48000 -ac 2 "
+                + $"-t {seconds} -c:v libx264 -preset fast -bf 3 -g 30 -pix_fmt yuv420p -c:a pcm_s16be \"{source}\"");
             return source;
         }
 

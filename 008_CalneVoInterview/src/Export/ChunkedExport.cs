@@ -17,6 +17,8 @@ namespace CalneVo.Interview.VideoExport
             int chunkSizeMB, double durationMS, CancellationToken cancel, IProgress<int> progress, Action<string> chunkStarting, Action<string> chunkWritten)
         {
             const int chunkOverlapMS = 10000;
+            // the exporters write each start to a tenth of a second
+            const int startResolutionMS = 100;
             double chunkStartPosMS = 0;
             int fileCounter = 0;
             do
@@ -24,8 +26,8 @@ namespace CalneVo.Interview.VideoExport
                 fileCounter += 1;
                 string fileName = Path.ChangeExtension($"{baseName2}_{fileCounter.ToString("D3")}", extension);
                 chunkStarting(fileName);
-                // the start as the exporters write it, to a tenth of a second
-                chunkStartPosMS = Math.Round(chunkStartPosMS / 100, MidpointRounding.AwayFromZero) * 100;
+                // the start as the exporters write it
+                chunkStartPosMS = Math.Round(chunkStartPosMS / startResolutionMS, MidpointRounding.AwayFromZero) * startResolutionMS;
 
                 // Do the chunked export
                 var chunkInfo = await chunkedExporter.ExportVideoChunkAsync(exportFilePath,
@@ -41,8 +43,8 @@ namespace CalneVo.Interview.VideoExport
                 chunkStartPosMS = chunkStartPosMS + chunkInfo.Duration - chunkOverlapMS;
                 chunkWritten(fileName);
                 // the piece just written ended one overlap after the next start; the pieces
-                // reach the end once it is less than that tenth of a second away
-            } while (chunkStartPosMS + chunkOverlapMS + 100 < durationMS);
+                // reach the end once it is less than one start step away
+            } while (chunkStartPosMS + chunkOverlapMS + startResolutionMS < durationMS);
             return fileCounter;
         }
     }
