@@ -6,31 +6,11 @@ namespace CalneVo.Interview.MVVM
     /// <summary>
     /// A command that runs a delegate; CanExecute is asked again whenever WPF re-queries commands.
     /// </summary>
-    public class RelayCommand : ICommand
+    public class RelayCommand : RelayCommand<object>
     {
-        private readonly Action execute;
-        private readonly Func<bool> canExecute;
-
         public RelayCommand(Action execute, Func<bool> canExecute = null)
+            : base(execute == null ? null : new Action<object>(_ => execute()), canExecute == null ? null : new Predicate<object>(_ => canExecute()))
         {
-            this.execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            this.canExecute = canExecute;
-        }
-
-        public event EventHandler CanExecuteChanged
-        {
-            add { CommandManager.RequerySuggested += value; }
-            remove { CommandManager.RequerySuggested -= value; }
-        }
-
-        public bool CanExecute(object parameter)
-        {
-            return canExecute == null || canExecute();
-        }
-
-        public void Execute(object parameter)
-        {
-            execute();
         }
     }
 
