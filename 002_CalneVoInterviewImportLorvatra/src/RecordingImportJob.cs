@@ -175,6 +175,7 @@ namespace CalneVo.Interview.Import.Lorvatra
                 // The temp folder is removed on every path. Errors are ignored so they cannot
                 // replace the event already raised.
                 try { Directory.Delete(tempDir, true); } catch { }
+                try { if (device != null && device.IsConnected) device.Disconnect(); } catch { }
             }
         }
 
