@@ -41,15 +41,15 @@ namespace Interview.SmoothStreamingServiceClient
             public string InternalErrorStr { get; set; }
 
             /// <summary>
-            /// Returns null unless the setter was called with a value, even if InternalErrorStr was
-            /// set by deserialization.
+            /// Returns null when InternalErrorStr holds no value, whether it was set by the setter or
+            /// by deserialization.
             /// </summary>
             [XmlIgnore]
             public uint? InternalError 
             {
                 get
                 {
-                    if (internalError.HasValue == false)
+                    if (String.IsNullOrEmpty(InternalErrorStr))
                     {
                         return null;
                     }
