@@ -41,8 +41,8 @@ namespace Interview.SmoothStreamingServiceClient
         }
 
         /// <summary>
-        /// A "/" is added only when the directory contains no slash anywhere, e.g. "live" gives
-        /// "live/x.isml", while "a/b" gives "a/bx.isml".
+        /// A "/" is added when the directory does not already end in one, e.g. "live" gives
+        /// "live/x.isml", and "a/b" gives "a/b/x.isml".
         /// </summary>
         protected static string MakePublishingPointPath(string publishingPointName, string publishingPointDir)
         {
@@ -50,7 +50,7 @@ namespace Interview.SmoothStreamingServiceClient
             if (!String.IsNullOrEmpty(publishingPointDir))
             {
                 fileName = publishingPointDir;
-                if (publishingPointDir.LastIndexOf('/') == -1)
+                if (publishingPointDir.LastIndexOf('/') != publishingPointDir.Length - 1)
                 {
                     fileName += "/";
                 }
