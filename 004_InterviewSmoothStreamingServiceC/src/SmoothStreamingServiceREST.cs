@@ -242,7 +242,8 @@ namespace Interview.SmoothStreamingServiceClient
             /*
              * Try to set publishing point state to IDLE, before deleting it
              */
-            UpdatePublishingPointState(publishingPointName, PublishingPointStates.Idle);
+            if (PublishingPointExists(publishingPointName))
+                UpdatePublishingPointState(publishingPointName, PublishingPointStates.Idle);
 
             Uri deleteUri = MakePublishingPointUri(client.BaseAddress, publishingPointName, "settings");
 
