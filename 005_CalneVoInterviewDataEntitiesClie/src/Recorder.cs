@@ -156,23 +156,23 @@ namespace CalneVo.Interview.Data.Entities.Client.Portable.Models
         #region BackingFileDuration
 
         /// <summary>
-        /// These three are get-only auto-properties with no setter or initializer. They keep the
-        /// default of 0 unless a constructor or deserializer writes the backing field.
+        /// These three are plain auto-properties with no initializer. They keep the
+        /// default of 0 unless a constructor or deserializer sets them.
         /// </summary>
         public int BackingFileDuration
-        { get; }
+        { get; set; }
         #endregion  
                   
         #region MinBackingFiles
 
         public int MinBackingFiles
-        { get; }
+        { get; set; }
         #endregion  
                   
         #region MaxBackingFiles
 
         public int MaxBackingFiles
-        { get; }
+        { get; set; }
         #endregion  
                 
         #region MicrophonesMuted
