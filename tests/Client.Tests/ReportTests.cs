@@ -64,6 +64,13 @@ namespace Client.Tests
             var rows = doc.DocumentNode.SelectNodes("//table[@class='bookmarksTable']/tr[td]")
                 .Select(r => r.SelectSingleNode("td[1]").InnerText + " " + r.SelectSingleNode("td[2]").InnerText);
             Assert.Equal(new[] { "0:00:05 Start", "0:01:05 Says \"no\"" }, rows.Select(HtmlEntity.DeEntitize));
+
+            // Typed text stays text: markup in it becomes no element of the report.
+            var recording = RecordingWithBookmarks();
+            recording.Notes = "<script>alert(1)</script> & <b>bold</b>";
+            doc.LoadHtml(generator.Generate(recording));
+            Assert.Null(doc.DocumentNode.SelectSingleNode("//script|//b"));
+            Assert.Equal(recording.Notes, HtmlEntity.DeEntitize(doc.DocumentNode.SelectSingleNode("//p[@class='notes']").InnerText));
         }
 
         [Fact]

@@ -182,7 +182,7 @@ namespace CalneVo.Interview.DataExporters {
         private void AddParagraph(HtmlNode body, string text, string cssClass = "") {
             var doc = body.OwnerDocument;
             var node = doc.CreateElement("p");
-            node.AppendChild(doc.CreateTextNode(text));
+            node.AppendChild(doc.CreateTextNode(HtmlDocument.HtmlEncode(text)));
             body.AppendChild(node);
 
             if (!String.IsNullOrEmpty(cssClass)) {
