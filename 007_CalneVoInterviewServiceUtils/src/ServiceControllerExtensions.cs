@@ -34,7 +34,7 @@ namespace CalneVo.Interview.ServiceUtils
             }
             // With no running dependents, this controller is its own leaf, so a service without
             // running dependents restarts itself.
-            if (!hasDependencies && !controllers.Contains(controller))
+            if (!hasDependencies && !controllers.Exists(c => string.Equals(c.ServiceName, controller.ServiceName, System.StringComparison.OrdinalIgnoreCase)))
             {
                 controllers.Add(controller);
             }
