@@ -89,8 +89,8 @@ namespace CalneVo.Interview.Integrations.AxonEvidence
                     var uploadFormats = await client.GetAsync<List<UploadFormat>>(String.Format("Integrations/Common/SupportedFormats/{0}", selectedRecording.RecordingID));
                     dialogVm.SetUploadFormats(uploadFormats.ToList());
                     // Preselects the native format with reviewers' notes. If it is not offered,
-                    // Find returns null and nothing is preselected.
-                    dialogVm.SelectedUploadFormat = dialogVm.UploadFormats.Find(i => i.format == UploadFormatEnum.NativeFormatWithReviewersNotes);
+                    // the first offered format is preselected.
+                    dialogVm.SelectedUploadFormat = dialogVm.UploadFormats.Find(i => i.format == UploadFormatEnum.NativeFormatWithReviewersNotes) ?? dialogVm.UploadFormats.FirstOrDefault();
                     // An empty list is treated like a failed request, so the user sees the error
                     // message and the dialog is skipped.
                     if (dialogVm.UploadFormats.Count == 0)

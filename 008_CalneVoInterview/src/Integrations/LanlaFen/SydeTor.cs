@@ -4,6 +4,7 @@ using CalneVo.Interview.MVVM;
 using CalneVo.Interview.Services;
 using CalneVo.Interview.ViewModel;
 using System;
+using System.Linq;
 using System.Windows;
 
 namespace CalneVo.Interview.Integrations.LanlaFen
@@ -112,9 +113,9 @@ namespace CalneVo.Interview.Integrations.LanlaFen
                 // without asking for sign-in.
                 var uploadFormats = await GetSupportedUploadFormatsAsync(selectedRecording.RecordingID);
                 vm1.SetUploadFormats(uploadFormats);
-                // Mp4 is preselected only if the service offers it; otherwise SelectedUploadFormat
-                // stays null until the user picks one.
-                vm.SelectedUploadFormat = vm.UploadFormats.Find(i => i.format == UploadFormatEnum.Mp4);
+                // Mp4 is preselected. If the service does not offer it, the first offered format
+                // is used.
+                vm.SelectedUploadFormat = vm.UploadFormats.Find(i => i.format == UploadFormatEnum.Mp4) ?? vm.UploadFormats.FirstOrDefault();
                 // An empty list is treated as an error so the user gets the same message as for a
                 // failed request.
                 if (vm.UploadFormats.Count == 0) throw new Exception("Empty list");

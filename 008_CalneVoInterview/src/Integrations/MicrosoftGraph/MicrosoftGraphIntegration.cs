@@ -171,8 +171,8 @@ namespace CalneVo.Interview.Integrations.MicrosoftGraph
       try
       {
         vm.SetUploadFormats( (await client.GetAsync<List<UploadFormat>>($"Integrations/Common/SupportedFormats/{rvm.RecordingID}")).ToList() );
-        // WAV is preselected. This is null if the server does not offer it.
-        vm.SelectedUploadFormat = vm.UploadFormats.Find( i => i.format == UploadFormatEnum.Wav );
+        // WAV is preselected. If the server does not offer it, the first offered format is used.
+        vm.SelectedUploadFormat = vm.UploadFormats.Find( i => i.format == UploadFormatEnum.Wav ) ?? vm.UploadFormats.FirstOrDefault();
         // An empty list is handled like a failed request, so the dialog is never shown.
         if (vm.UploadFormats.Count == 0)
           throw new Exception("Empty list");
@@ -247,8 +247,8 @@ namespace CalneVo.Interview.Integrations.MicrosoftGraph
             {
               if( !(rvm.OperationCanceller?.IsCancellationRequested ?? false) )
               {
-                this.errorLog.WriteErrorMessage( ur.statusMsg ?? "Unexpected error" );
-                this.dialogService.ShowMessageBox( (ur.statusMsg ?? "Unexpected error") + "\n\n" + ErrorGuidance, "Error", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK );
+                this.errorLog.WriteErrorMessage( ur?.statusMsg ?? "Unexpected error" );
+                this.dialogService.ShowMessageBox( (ur?.statusMsg ?? "Unexpected error") + "\n\n" + ErrorGuidance, "Error", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK );
               }
               else
               {

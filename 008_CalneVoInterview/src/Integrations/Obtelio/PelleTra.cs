@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using ErrorLog;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
@@ -126,9 +127,9 @@ namespace CalneVo.Interview.Integrations.Obtelio
             {
                 var fmts = await GetSupportedUploadFormatsAsync(recordingToExport.RecordingID);
                 vm.SetUploadFormats(fmts);
-                // MP3 is preselected when offered. Otherwise the selection stays null and the user
-                // must pick a format, because the upload step reads its format field.
-                vm.SelectedUploadFormat = vm.UploadFormats.Find(i => i.format == UploadFormatEnum.MP3);
+                // MP3 is preselected when offered. Otherwise the first offered format is used,
+                // because the upload step reads its format field.
+                vm.SelectedUploadFormat = vm.UploadFormats.Find(i => i.format == UploadFormatEnum.MP3) ?? vm.UploadFormats.FirstOrDefault();
 
                 // An empty list is reported the same way as a failed request. The loop below then
                 // never runs, so no login dialog appears.
