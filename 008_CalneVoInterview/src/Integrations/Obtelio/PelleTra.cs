@@ -257,8 +257,8 @@ namespace CalneVo.Interview.Integrations.Obtelio
                             }
                             else
                             {
-                                errorLog.WriteErrorMessage(uploadResult.statusMsg ?? "Unexpected error");
-                                dialogService.ShowMessageBox((uploadResult.statusMsg ?? "Unexpected error") + "\n\n" + ErrorGuidance, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                                errorLog.WriteErrorMessage(uploadResult?.statusMsg ?? "Unexpected error");
+                                dialogService.ShowMessageBox((uploadResult?.statusMsg ?? "Unexpected error") + "\n\n" + ErrorGuidance, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                             }
                         }
                     }
