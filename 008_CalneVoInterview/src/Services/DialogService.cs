@@ -447,6 +447,9 @@ namespace CalneVo.Interview.Services
 			}
 			WinInterop.SetActiveWindow(openFileDlgHWND);
 
+            // The child holds its own copy of the write end; the parent's copy is closed so the
+            // stream ends when the child exits.
+            WinInterop.CloseHandle(outputWriteStream);
             var cliOutStream = new Microsoft.Win32.SafeHandles.SafeFileHandle(outputReadStream, true);
             var reader = new StreamReader(new FileStream(cliOutStream, FileAccess.Read, 4096, false), Console.OutputEncoding, true, 4096);
 
