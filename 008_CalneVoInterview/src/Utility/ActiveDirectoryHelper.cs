@@ -22,7 +22,7 @@ namespace CalneVo.Interview.Utility
             {
                 using (var entryAd = new DirectoryEntry("LDAP://<SID=" + sid.Value + ">"))
                 {
-                    currentGuidValue = new Guid(entryAd.NativeGuid);
+                    currentGuidValue = entryAd.Guid;
                 }
             }
             catch
@@ -121,9 +121,8 @@ namespace CalneVo.Interview.Utility
                 context = new PrincipalContext(ContextType.Domain, domain);
             }
 
-            // FindByIdentity returns null when there is no match, and in that case this line
-            // throws.
-            return UserPrincipal.FindByIdentity(context, IdentityType.Sid, identity.User.ToString()).Guid;
+            // FindByIdentity returns null when there is no match, and null is returned then.
+            return UserPrincipal.FindByIdentity(context, IdentityType.Sid, identity.User.ToString())?.Guid;
         }
     }
 }
