@@ -97,7 +97,7 @@ namespace CalneVo.Interview.View
 			var sender_ = (CheckBox) sender;
 			// Toggles the checkbox by hand; an indeterminate state goes to false, and the click is
 			// consumed so the default toggle does not run as well.
-			sender_.IsChecked = sender_.IsChecked == null ? default : !sender_.IsChecked;
+			sender_.IsChecked = sender_.IsChecked == null ? false : !sender_.IsChecked;
 			e.Handled = true;
 		}
     }
