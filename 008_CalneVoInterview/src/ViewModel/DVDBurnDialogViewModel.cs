@@ -713,7 +713,7 @@ namespace CalneVo.Interview.ViewModel
         private void FillWriteSpeedCombo()
         {
             // The list is cleared for every writer change so speeds from the previous drive never
-            // remain; SelectedWriteSpeed itself is only replaced when speeds can be set.
+            // remain; SelectedWriteSpeed is cleared when speeds cannot be set.
             DVDWriteSpeeds.Clear();
 
             if (CanSetWriteSpeed)
@@ -731,6 +731,11 @@ namespace CalneVo.Interview.ViewModel
                 SelectedWriteSpeed = (DVDWriteSpeeds.FirstOrDefault());
                 // The create command depends on SelectedWriteSpeed, so WPF is asked to re-query
                 // CanExecute now rather than on the next user input.
+                CommandManager.InvalidateRequerySuggested();
+            }
+            else
+            {
+                SelectedWriteSpeed = null;
                 CommandManager.InvalidateRequerySuggested();
             }
 
