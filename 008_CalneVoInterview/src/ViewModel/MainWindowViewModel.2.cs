@@ -372,7 +372,10 @@ namespace CalneVo.Interview.ViewModel
 				case ExportFileType.Mp4:
 					return ".mov";
 				case ExportFileType.TranscodedMP4:
+				case ExportFileType.SimpleMp4:
 					return ".mp4";
+				case ExportFileType.TranscodedMpg:
+					return ".mpg";
 				case ExportFileType.ArchiveAudio:
 					return ".audio.ts";
 				case ExportFileType.Mpg:
