@@ -203,7 +203,7 @@ namespace CalneVo.Interview.ViewModel
             catch (SimpleHttpRequestException e)
             {
                 // 429 means the recording was stopped too soon after it started. Any other HTTP
-                // failure is caught here and shown to nobody, because this catch handles it and
+                // failure is caught here and logged and shown with the generic message, because
                 // the general catch below never sees it.
                 if (e.StatusCode == (HttpStatusCode)429)
                 {
@@ -211,6 +211,8 @@ namespace CalneVo.Interview.ViewModel
                     var title = (string)Application.Current.FindResource("RecordingStoppedTooSoonTitle");
                     dialogService.ShowMessageBox(msg, title, MessageBoxButton.OK);
                 }
+                else
+                    WriteExceptionAndShowMessageBox(e, "Could not stop recording");
             }
             catch (Exception e)
             {
