@@ -649,7 +649,10 @@ namespace CalneVo.Interview.ViewModel
                 }
 
                 // When the mode matches none of the branches, exportTask stays null.
-                await exportTask;
+                if (exportTask != null)
+                {
+                    await exportTask;
+                }
             }
             catch (SimpleHttpRequestException err)
             {
@@ -668,6 +671,11 @@ namespace CalneVo.Interview.ViewModel
                     dialogService.ShowMessageBox($"Server error: {err.Message}. Recording cannot be exported", "Error", MessageBoxButton.OK, MessageBoxImage.Stop);
                     return;
                 }
+            }
+            catch (Exception e)
+            {
+                errorLog.WriteException(e);
+                dialogService.ShowMessageBox($"Error: {e.Message}. Recording cannot be exported", "Error", MessageBoxButton.OK, MessageBoxImage.Stop);
             }
             finally
             {
