@@ -237,10 +237,6 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
                 }
                 throw;
             }
-            catch (Exception)
-            {
-                
-            }
 
             await _unitOfWork.BookmarkRepository.LoadRelatedEntitiesAsync(entity);
             entity.AcceptChanges();
