@@ -93,7 +93,28 @@ namespace CalneVo.Interview.Data.WebApi.Controllers.Integrations
                 // A null Duration becomes 0. The value is divided by 10000 to give milliseconds,
                 // so 50,000,000 gives 5000.
                 timeMS = recording.Duration.GetValueOrDefault() / 10000d;
-                await ConvertToMp4Async(sourceFilePath, cachedExportFilePath, timeMS, cancellationToken, progress);
+                // The export is written to a per-call temporary file and moved into the cache
+                // only once it has completed.
+                string tempExportFilePath = Path.Combine(cachePath, recording.AuthenticationCode + "." + Guid.NewGuid().ToString("N") + ".tmp.mp4");
+                try
+                {
+                    await ConvertToMp4Async(sourceFilePath, tempExportFilePath, timeMS, cancellationToken, progress);
+                    try
+                    {
+                        File.Move(tempExportFilePath, cachedExportFilePath);
+                    }
+                    catch (IOException) when (File.Exists(cachedExportFilePath))
+                    {
+                        // Another request finished the same conversion first; its file is used.
+                    }
+                }
+                finally
+                {
+                    if (File.Exists(tempExportFilePath))
+                    {
+                        File.Delete(tempExportFilePath);
+                    }
+                }
             }
             else
             {
