@@ -136,9 +136,8 @@ namespace CalneVo.Interview.Data.WebApi.Controllers.Integrations.MicrosoftGraph
 
                 // determine the target filename (to be used to upload a renamed file to the upload service)
                 targetFilename = String.Format("Interview {0} ({1})", recording.RecordingID.ToString(), recording.DateRecorded.ToString("s").Replace(":", ""));
-                // Only an exact empty string keeps the generated name. A null targetFilename
-                // replaces it, so the name becomes just the extension.
-                if (uploadInfo.targetFilename != String.Empty)
+                // A null or empty targetFilename keeps the generated name.
+                if (!String.IsNullOrEmpty(uploadInfo.targetFilename))
                 {
                     targetFilename = uploadInfo.targetFilename;
                 }
