@@ -141,9 +141,9 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
                 // Null when the recorder is not held in memory, which is reported as not found.
                 if (rec != null)
                 {
-                    // The mute is applied through the incoming object; only the mirrored flag on
-                    // the next line updates the in-memory recorder.
-                    await recorder.SetMicrophonesMuted(recorder.MicrophonesMuted);
+                    // The mute is applied through the in-memory recorder, and its flag is
+                    // mirrored on the next line.
+                    await rec.SetMicrophonesMuted(recorder.MicrophonesMuted);
 
                     // set recording interview room mute status:
                     rec.MicrophonesMuted = recorder.MicrophonesMuted;
