@@ -497,9 +497,6 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
                 }
                 throw;
             }
-            catch (Exception)
-            {
-            }
 
             // Let clients know about the update (e.g. list of permitted users may have changed...)
             Hub.Clients.All.recordingUpdate(recid);
@@ -566,9 +563,6 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
                 }
                 throw;
             }
-            catch (Exception)
-            {
-            }
 
             // Let clients know about the update (e.g. list of permitted users may have changed...)
             Hub.Clients.All.recordingUpdate(recid);
@@ -620,9 +614,6 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
                     return Conflict();
                 }
                 throw;
-            }
-            catch (Exception)
-            {
             }
             
             // Let clients know about the update (e.g. list of permitted users may have changed...)
