@@ -115,9 +115,9 @@ namespace CalneVo.Interview.Data.WebApi.Controllers
             }
             catch(UpdateException ueX)
             {
-                // A failed insert counts as a conflict only when no row with this id exists
-                // afterwards; otherwise the exception is rethrown.
-                if (_unitOfWork.UserRepository.Find(entity.Id) == null)
+                // A failed insert counts as a conflict only when a row with this id already
+                // exists; otherwise the exception is rethrown.
+                if (_unitOfWork.UserRepository.Find(entity.Id) != null)
                 {
                     return Conflict();
                 }
