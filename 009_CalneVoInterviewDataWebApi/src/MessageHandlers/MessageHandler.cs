@@ -29,6 +29,12 @@ namespace CalneVo.Interview.Data.WebApi.MessageHandlers
             var clientDisplayName = GetClientDisplayName(HttpContext.Current.Request.UserHostName);
             var endpoint = Regex.Replace(request.RequestUri.AbsoluteUri, @"^.*\/api\/v1\/", "");
 
+            // Printable bodies are buffered first so logging and model binding can both read them.
+            if (endpoint != "batch" && CommonLoggingWebRequestHandler.IsPrintable(request.Content))
+            {
+                await request.Content.LoadIntoBufferAsync();
+            }
+
             // Not awaited: async void logging runs alongside the pipeline, and its exceptions
             // cannot be caught here.
             LogRequest(logger, corrId, isBatched, userAgent, clientDisplayName, endpoint, request);
@@ -115,10 +121,11 @@ namespace CalneVo.Interview.Data.WebApi.MessageHandlers
 
             // if we have an authenicate result header, log the authenticate result value
             var authenticateResult = AuthenticateResult.Success;
-            if (request.Headers.TryGetValues("IVWR-AUTHENTICATE-RESULT", out IEnumerable<string> values))
+            if (request.Headers.TryGetValues("IVWR-AUTHENTICATE-RESULT", out IEnumerable<string> values)
+                && Enum.TryParse(values.FirstOrDefault(), out AuthenticateResult parsedResult))
             {
-                // Enum.Parse throws if the header value is not an AuthenticateResult name.
-                authenticateResult = (AuthenticateResult)Enum.Parse(typeof(AuthenticateResult), values.FirstOrDefault());
+                // A header value that is not an AuthenticateResult name leaves the result as Success.
+                authenticateResult = parsedResult;
             }
             // The authentication failure reason is appended only to 401 responses.
             if (response.StatusCode == HttpStatusCode.Unauthorized && authenticateResult != AuthenticateResult.Success)
