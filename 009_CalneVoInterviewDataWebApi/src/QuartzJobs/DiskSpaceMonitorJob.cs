@@ -84,18 +84,24 @@ namespace CalneVo.Interview.Data.WebApi.QuartzJobs
                     if (recordersToStop.Count > 0 && !stoppingRecordings)
                     {
                         stoppingRecordings = true;
-                        // The async lambda makes ForEach return before the stops finish, so the
-                        // flag is cleared at once and the stops are not awaited or caught here.
-                        recordersToStop.ForEach(async r =>
+                        // Each stop is awaited in turn, and the flag is cleared once all stops
+                        // have finished.
+                        try
                         {
-                            using (AsyncScopedLifestyle.BeginScope(container))
+                            foreach (var r in recordersToStop)
                             {
-                                var recorderControllerHelper = container.GetInstance<RecordersControllerHelper>();
+                                using (AsyncScopedLifestyle.BeginScope(container))
+                                {
+                                    var recorderControllerHelper = container.GetInstance<RecordersControllerHelper>();
 
-                                await recorderControllerHelper.ForceStopRecording(r);
+                                    await recorderControllerHelper.ForceStopRecording(r);
+                                }
                             }
-                        });
-                        stoppingRecordings = false;
+                        }
+                        finally
+                        {
+                            stoppingRecordings = false;
+                        }
                     }
                 }
             }
