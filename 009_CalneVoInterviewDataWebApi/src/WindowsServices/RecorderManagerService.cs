@@ -27,11 +27,11 @@ namespace CalneVo.Interview.Data.WebApi.WindowsServices
     /// </summary>
     public class RecorderManagerService
     {
-        private AsyncLock myLock = new AsyncLock();
+        private static AsyncLock myLock = new AsyncLock();
         private ILog logger = Common.Logging.LogManager.GetLogger(WebApiConfig.LOG_GENERAL);
         /// <summary>
-        /// Static, so all instances share one list, while myLock is per instance and only
-        /// serializes callers of the same instance.
+        /// Static, so all instances share one list, and myLock is static too, so it
+        /// serializes callers across all instances.
         /// </summary>
         private static List<Recorder> recorders = new List<Recorder>();
 
@@ -58,7 +58,7 @@ namespace CalneVo.Interview.Data.WebApi.WindowsServices
         public int AutoStopWarningPeriodMinutes { get { return autoStopWarningPeriodMinutes; } }
         public int AutoStopAfterDurationMinutes { get { return autoStopAfterDurationMinutes; } }
 
-        bool initialized = false;
+        static bool initialized = false;
         /// <summary>
         /// Builds the recorder once; force rebuilds it. Clear then Add leaves exactly one entry.
         /// </summary>
