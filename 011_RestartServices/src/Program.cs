@@ -28,14 +28,21 @@ namespace RestartServices
         }
 
         /// <summary>
-        /// Every installed service is started, including those that were not running before the
-        /// stop pass.
+        /// A start is attempted for every installed service, including those that were not running
+        /// before the stop pass; a service that cannot be started is reported and skipped.
         /// </summary>
         private static void StartService(ServiceController sc)
         {
             Console.WriteLine("Starting " + sc.ServiceName);
-            sc.Start();
-            sc.WaitForStatus(ServiceControllerStatus.Running);
+            try
+            {
+                sc.Start();
+                sc.WaitForStatus(ServiceControllerStatus.Running);
+            }
+            catch (InvalidOperationException e)
+            {
+                Console.WriteLine("{0} service could not be started: {1}", sc.ServiceName, e.Message);
+            }
         }
 
         static void Main(string[] args)
