@@ -315,6 +315,13 @@ namespace CalneVo.Interview.DVD
                             status.discStatus = DiscStatus.Waiting;
                             await Task.Run(() => discCreator.WaitForBlankSingleLayerDVD(linkedCts.Token, false));
 
+                            if (skipNext)
+                            {
+                                logger.WriteInfoMessage("Skipping disc {0}", status.currDisc);
+                                CleanupDirectoriesInBackground(new[] { volume.ImageSourceDir, volume.TempDir });
+                                continue;
+                            }
+
 							if (TaskCancelled(linkedCts.Token))
 								throw new OperationCanceledException();
                             
