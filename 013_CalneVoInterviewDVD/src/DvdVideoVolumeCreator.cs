@@ -155,9 +155,9 @@ namespace CalneVo.Interview.DVD
                     throw new ApplicationException("Could not calculate disc count from video (could not parse size/duration)");
 
                 sizekB = long.Parse(match.Groups[1].Value);
-                // An 'm' suffix is scaled by 1000 so sizes stay in kB, e.g. "4mB" gives 4000 kB.
+                // An 'm' suffix is scaled by 1024 so sizes stay in kB, e.g. "4mB" gives 4096 kB.
                 if (char.Parse(match.Groups[2].Value) == 'm')
-                    sizekB *= 1000;
+                    sizekB *= 1024;
 
                 var spanHours = int.Parse(match.Groups[3].Value);
                 var spanMinutes = int.Parse(match.Groups[4].Value);
@@ -166,7 +166,7 @@ namespace CalneVo.Interview.DVD
                 var spanTotalSeconds = spanSeconds + 60 * (spanMinutes + 60 * spanHours);
 
                 //if there is enough capacity in current disc, to store addition volume as well then merge it with current volume
-                if (totalDiscs > 1 && 1000L * (prevSizekB + sizekB) < usableDiscCapacityBytes)
+                if (totalDiscs > 1 && 1024L * (prevSizekB + sizekB) < usableDiscCapacityBytes)
                 {
                     --totalDiscs;
 

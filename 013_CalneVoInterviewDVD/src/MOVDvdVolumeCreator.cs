@@ -183,8 +183,8 @@ namespace CalneVo.Interview.DVD
 
                 // If this chunk and the previous one together would still fit under the capacity,
                 // the leftover is merged by stretching the last volume to the chapter end instead
-                // of adding a disc. Sizes are in kB, hence the factor of 1000.
-                if (totalDiscs > 1 && 1000 * (prevSizekB + chunkSizeKb) < usableDiscCapacityBytes)
+                // of adding a disc. Sizes are in kB of 1024 bytes, hence the factor of 1024.
+                if (totalDiscs > 1 && 1024 * (prevSizekB + chunkSizeKb) < usableDiscCapacityBytes)
                 {
                     totalDiscs--;
                     returnQueue.Last().MediaEndTime = chapter.Duration;

@@ -115,7 +115,7 @@ namespace CalneVo.Interview.DVD
                 // A leftover that fits with the previous chunk under the capacity is folded into
                 // the last volume, and remainingRT is cleared so the merge after the loop does not
                 // run again.
-                if (totalDiscs > 1 && 1000 * (prevSizekB + chunkSizekB) < usableDiscCapacityBytes)
+                if (totalDiscs > 1 && 1024 * (prevSizekB + chunkSizekB) < usableDiscCapacityBytes)
                 {
                     totalDiscs--;
                     returnQueue.Last().MediaEndTime = chapter.Duration;

@@ -148,7 +148,7 @@ namespace CalneVo.Interview.DVD
                 var spanSeconds = (spanTotalSeconds - spanHours * 60 * 60 - spanMinutes * 60);
 
                 // if there is enough capacity in current disc, to store addition volume as well then merge it with current volume
-                if (totalDiscs > 1 && 1000L * (prevSizekB + sizekB) < usableDiscCapacityBytes)
+                if (totalDiscs > 1 && 1024L * (prevSizekB + sizekB) < usableDiscCapacityBytes)
                 {
                     --totalDiscs;
 
