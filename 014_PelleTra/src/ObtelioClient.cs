@@ -245,9 +245,8 @@ namespace PelleTra
                 {
                     throw new ObtelioClientException(ar.message);
                 }
-                // Stored in the field only: unlike the UserToken setter, no uToken header is added
-                // here.
-                userToken = ar.results.token;
+                // Set through the UserToken setter so the uToken header is added as well.
+                UserToken = ar.results.token;
             }
             return userToken;
         }
