@@ -105,49 +105,55 @@ namespace CalneVo.Interview.StreamBufferSrcInfo
 
 			WMUtils.WMCreateSyncReader(IntPtr.Zero, Rights.Playback, out wmReader);
 			wmReader.Open(filePath);
-
-			int outputs = 0;
-			wmReader.GetOutputCount(ref outputs);
-
-			bool done = false;
-			IWMOutputMediaProps pProps = null;
-			// The first non-video output carrying a WaveEx format decides the result; if none
-			// does, the defaults of 2 channels and LPCM are returned.
-			for (int n = 0; n < outputs; n++)
+			try
 			{
-				wmReader.GetOutputProps(n, ref pProps);
+				int outputs = 0;
+				wmReader.GetOutputCount(ref outputs);
 
-				AMMediaType mediaType = null;
-				int iMediaTypeSize = 0;
-				pProps.GetMediaType(mediaType, ref iMediaTypeSize);
-				mediaType = new AMMediaType();
-				// GetMediaType is called twice: first with a null type to learn the total size,
-				// then with a buffer whose format block is that total minus the fixed AMMediaType
-				// header.
-				mediaType.formatSize = iMediaTypeSize - Marshal.SizeOf(typeof(AMMediaType));
-				pProps.GetMediaType(mediaType, ref iMediaTypeSize);
-
-				if (mediaType.majorType != MediaType.Video)
+				bool done = false;
+				IWMOutputMediaProps pProps = null;
+				// The first non-video output carrying a WaveEx format decides the result; if none
+				// does, the defaults of 2 channels and LPCM are returned.
+				for (int n = 0; n < outputs; n++)
 				{
-					if (mediaType.formatType == FormatType.WaveEx)
+					wmReader.GetOutputProps(n, ref pProps);
+
+					AMMediaType mediaType = null;
+					int iMediaTypeSize = 0;
+					pProps.GetMediaType(mediaType, ref iMediaTypeSize);
+					mediaType = new AMMediaType();
+					// GetMediaType is called twice: first with a null type to learn the total size,
+					// then with a buffer whose format block is that total minus the fixed AMMediaType
+					// header.
+					mediaType.formatSize = iMediaTypeSize - Marshal.SizeOf(typeof(AMMediaType));
+					pProps.GetMediaType(mediaType, ref iMediaTypeSize);
+
+					if (mediaType.majorType != MediaType.Video)
 					{
-						// On the WaveEx path, only this one subtype GUID maps to LPCM; every other
-						// WaveEx audio subtype is reported as PCM.
-						info.encoding = mediaType.subType == new Guid("e06d8032-db46-11cf-b4d1-00805f6cbbea") ? AudioEncoding.LPCM : AudioEncoding.PCM;
-						var createdWaveFormatEx = new WaveFormatEx();
-						Marshal.PtrToStructure<WaveFormatEx>(mediaType.formatPtr, createdWaveFormatEx);
-						info.channels = ((WindowsMediaLib.Defs.WaveFormat)createdWaveFormatEx).nChannels;
-						done = true;
+						if (mediaType.formatType == FormatType.WaveEx)
+						{
+							// On the WaveEx path, only this one subtype GUID maps to LPCM; every other
+							// WaveEx audio subtype is reported as PCM.
+							info.encoding = mediaType.subType == new Guid("e06d8032-db46-11cf-b4d1-00805f6cbbea") ? AudioEncoding.LPCM : AudioEncoding.PCM;
+							var createdWaveFormatEx = new WaveFormatEx();
+							Marshal.PtrToStructure<WaveFormatEx>(mediaType.formatPtr, createdWaveFormatEx);
+							info.channels = ((WindowsMediaLib.Defs.WaveFormat)createdWaveFormatEx).nChannels;
+							done = true;
+						}
+
 					}
 
-				}
+					WMUtils.FreeWMMediaType(mediaType);
 
-				WMUtils.FreeWMMediaType(mediaType);
-
-				if (done)
-				{
-					break;
+					if (done)
+					{
+						break;
+					}
 				}
+			}
+			finally
+			{
+				wmReader.Close();
 			}
 
 			return info;

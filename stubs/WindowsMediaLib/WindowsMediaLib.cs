@@ -30,6 +30,7 @@ namespace WindowsMediaLib
         void Open(string pwszFilename);
         void GetOutputCount(ref int pcOutputs);
         void GetOutputProps(int dwOutputNum, ref IWMOutputMediaProps ppOutput);
+        void Close();
     }
 
     public static class WMUtils
@@ -80,6 +81,11 @@ namespace WindowsMediaLib
             public void GetOutputProps(int dwOutputNum, ref IWMOutputMediaProps ppOutput)
             {
                 ppOutput = new OutputProps(streams[dwOutputNum]);
+            }
+
+            public void Close()
+            {
+                streams = new Dictionary<string, string>[0];
             }
         }
 
