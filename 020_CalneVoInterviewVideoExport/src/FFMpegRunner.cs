@@ -73,7 +73,7 @@ namespace CalneVo.Interview.VideoExport
         }
 
         /// <summary>
-        /// Later lines overwrite earlier ones, so the final progress block wins. A line without '='
+        /// Later numeric lines overwrite earlier ones, so the final usable value wins. A line without '='
         /// throws IndexOutOfRangeException on vals[1] only when its text is one of the two keys.
         /// </summary>
         async Task CollectStatisticsAsync()
@@ -84,10 +84,10 @@ namespace CalneVo.Interview.VideoExport
                 {
                     string line = await sr.ReadLineAsync();
                     string[] vals = line.Split('=');
-                    if (vals[0] == "out_time_ms")
-                        Duration = long.Parse(vals[1]) / 1000d;
-                    else if (vals[0] == "total_size")
-                        SizeKb = (int)(long.Parse(vals[1]) / 1024);
+                    if (vals[0] == "out_time_ms" && long.TryParse(vals[1], out long ms))
+                        Duration = ms / 1000d;
+                    else if (vals[0] == "total_size" && long.TryParse(vals[1], out long bytes))
+                        SizeKb = (int)(bytes / 1024);
                 }
             }
         }

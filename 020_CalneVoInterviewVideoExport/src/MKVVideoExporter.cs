@@ -191,10 +191,10 @@ namespace CalneVo.Interview.VideoExport
                 {
                     string line = await sr.ReadLineAsync();
                     string[] vals = line.Split('=');
-                    if (vals[0] == "out_time_ms")
-                        chunkResults.Duration = long.Parse(vals[1]) / 1000d;
-                    else if (vals[0] == "total_size")
-                        chunkResults.SizeKb = (int)(long.Parse(vals[1]) / 1024);
+                    if (vals[0] == "out_time_ms" && long.TryParse(vals[1], out long ms))
+                        chunkResults.Duration = ms / 1000d;
+                    else if (vals[0] == "total_size" && long.TryParse(vals[1], out long bytes))
+                        chunkResults.SizeKb = (int)(bytes / 1024);
                 }
             }
 
