@@ -43,8 +43,9 @@ namespace CalneVo.Interview.VideoExport
 
         public async Task ExportVideoAsync(string inputFile, string outputFile, bool hashSourceFile, double? duration, CancellationToken cancelToken, IProgress<int> progress)
         {
-            // Hash is set only on this path. Otherwise it keeps any value from an earlier export
-            // on the same instance.
+            // Hash is set only on this path. Otherwise it stays cleared, so no value from an earlier
+            // export on the same instance remains.
+            Hash = null;
             if (hashSourceFile)
                 Hash = await fileHelper.CopyFileAndHashSrcAsync(inputFile, outputFile, cancelToken, progress);
             else
