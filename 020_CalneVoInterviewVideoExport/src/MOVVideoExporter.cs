@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -208,6 +209,7 @@ namespace CalneVo.Interview.VideoExport
             string args1 = "";
             string args2 = "";
             bool isH264AVC = false;
+            useIntermediateFormat = false;
 
             switch (inExt)
             {
@@ -303,7 +305,7 @@ namespace CalneVo.Interview.VideoExport
             }
 
             //ss should always be a stream-level parameter for each input file to make sure we select the same offsets for audio and video
-            args1 = string.Concat(args1, " -ss ", (startOffsetMS / 1000.0).ToString("0.#"));
+            args1 = string.Concat(args1, " -ss ", (startOffsetMS / 1000.0).ToString("0.######", CultureInfo.InvariantCulture));
                       
 
             String statsFile = "progress.txt";
@@ -364,7 +366,7 @@ namespace CalneVo.Interview.VideoExport
                         // as H.264 requires; -2 makes the height follow the aspect ratio, also
                         // rounded to even. With a factor of 0.5 and a 1920-wide source:
                         // trunc(960/2)*2 = 960.
-                        String videofilter = string.Format("scale=trunc(iw*{0}/2)*2:-2",this.videoScaleFactor); //resize for hi res videos, note the w/2 is needed to preserve aspect ratio
+                        String videofilter = string.Format(CultureInfo.InvariantCulture, "scale=trunc(iw*{0}/2)*2:-2",this.videoScaleFactor); //resize for hi res videos, note the w/2 is needed to preserve aspect ratio
 
                         // The buffer size is videoBitRate times videoBufferFactor, so the defaults
                         // give 160000 * 8 = 1280000. Output is forced to 30000/1001 fps with a

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -7,6 +8,9 @@ using CalneVo.Interview.FileExporter;
 using CalneVo.Interview.VideoExport;
 using ErrorLog;
 using Xunit;
+
+// One case sets the culture of every thread for a while, so no two tests here run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Media.Tests
 {
@@ -40,6 +44,22 @@ namespace Media.Tests
             Assert.Contains(progress.Values, p => p >= 90);
             // the LPCM source's tone, read big-endian
             Assert.InRange(TestMedia.MeanVolumeDb(output), -27, -18);
+
+            // A piece that starts 1.5 s in, on a machine whose culture writes decimal commas.
+            var piece = Path.Combine(outDir, "piece.mp4");
+            var culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var exporter = new MOVVideoExporter(MOVExportMode.Standard, null, false))
+                    await exporter.ExportVideoChunkAsync(TestMedia.Mkv, 1500, 100, piece, TestMedia.SourceDurationMS, CancellationToken.None, null);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+            }
+            // The copied video starts at the keyframe at or before 1.5 s.
+            Assert.InRange(TestMedia.DurationMS(piece), TestMedia.SourceDurationMS - 1700, TestMedia.SourceDurationMS + 200);
         }
 
         [Fact]
