@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -180,7 +181,7 @@ namespace CalneVo.Interview.VideoExport
             // -ss before -i seeks the input; the start offset is in seconds to one decimal, so
             // 12345 ms gives "12.3".
             string inputArgs = String.Format("-fflags +genpts -ss {0} -acodec {1} -vcodec mpeg2video -vsync 0 -f {2} -i \"{3}\"",
-                (startOffsetMS / 1000.0).ToString("0.#"), 
+                (startOffsetMS / 1000.0).ToString("0.#", CultureInfo.InvariantCulture), 
                 audioInfo.encoding == AudioEncoding.AAC_LOAS_LATM ? "pcm_s16be" : "pcm_s16le",
                 inputFormat, 
                 inFile);
@@ -267,7 +268,7 @@ namespace CalneVo.Interview.VideoExport
                 string audioCodec = hasLPCM ? "pcm_s16be" : "pcm_s16le";
                 // ffprobe prints one start_time per stream of the 60 s sample; the first line
                 // minus the second gives the offset between them.
-                string inputArgs = $"\"{ffmpegExe}\" -y -loglevel quiet -fflags +genpts -acodec {audioCodec} -f {inputFormat} -ss {(startOffsetMS / 1000.0).ToString("0.#")} -i \"{file}\" -t {60} -async 1 -acodec {audioCodec} -vcodec mjpeg -f nut - | \"{ffprobeExe}\" -v 0 -of compact=p=0:nk=1 -show_entries stream=start_time -";
+                string inputArgs = $"\"{ffmpegExe}\" -y -loglevel quiet -fflags +genpts -acodec {audioCodec} -f {inputFormat} -ss {(startOffsetMS / 1000.0).ToString("0.#", CultureInfo.InvariantCulture)} -i \"{file}\" -t {60} -async 1 -acodec {audioCodec} -vcodec mjpeg -f nut - | \"{ffprobeExe}\" -v 0 -of compact=p=0:nk=1 -show_entries stream=start_time -";
 
                 string msg = String.Format("FFMpeg command line: {0}", inputArgs);
                 logger.WriteDebugMessage(msg);
