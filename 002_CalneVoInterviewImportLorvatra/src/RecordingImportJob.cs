@@ -91,6 +91,7 @@ namespace CalneVo.Interview.Import.Lorvatra
             if (File.Exists(targetVideoFilename)) File.Delete(targetVideoFilename);
             var chunkFileNames = new List<string>();
             MediaDevice device = null;
+            bool imported = false;
 
             string tempDir = Path.Combine(this.recordingFileDir, Path.GetFileNameWithoutExtension(targetMetadataFilename) + "_tmp");
 
@@ -145,6 +146,7 @@ namespace CalneVo.Interview.Import.Lorvatra
                 {
                     File.Move(chunkFileNames[0], targetVideoFilename);
                 }
+                imported = true;
 
                 // The recording is deleted from the device only after the local video file exists.
                 if (deleteAfterImport) rec.DeleteFilesFromMedia(device, logger);
@@ -167,7 +169,8 @@ namespace CalneVo.Interview.Import.Lorvatra
             catch (Exception ex)
             {
                 logger.WriteException(ex);
-                CleanupFailedImport(targetMetadataFilename);
+                if (!imported)
+                    CleanupFailedImport(targetMetadataFilename);
                 OnImportFailed(new Exception("Error importing recording: " + ex.Message));
             }
             finally

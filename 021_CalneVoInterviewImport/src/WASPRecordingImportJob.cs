@@ -92,6 +92,7 @@ namespace CalneVo.Interview.Import
         internal void ImportInternal()
         {
             var targetMetadataFilePath = string.Format("{0}.json", TargetBaseName);
+            bool transcoded = false;
 
             try
             {
@@ -155,6 +156,8 @@ namespace CalneVo.Interview.Import
                         CancelToken,
                         progressMonitor);
 
+                    transcoded = true;
+
                     // Source files are deleted only after a successful transcode.
                     if (DeleteSourceAfterImport)
                     {
@@ -174,7 +177,8 @@ namespace CalneVo.Interview.Import
             {
                 logger.WriteDebugMessage("WASPRecordingImportJob.ImportInternal - Exeception caught");
                 logger.WriteException(ex);
-                CleanupFailedImport(targetMetadataFilePath);
+                if (!transcoded)
+                    CleanupFailedImport(targetMetadataFilePath);
                 OnImportFailed(ex);
             }
         }
@@ -226,7 +230,7 @@ namespace CalneVo.Interview.Import
                 foreach (string file in chunkFiles)
                 {
                     logger.WriteDebugMessage(string.Format("   {0}", file));
-                    using (FileStream readStream = new FileStream(file, System.IO.FileMode.Open))
+                    using (FileStream readStream = new FileStream(file, System.IO.FileMode.Open, FileAccess.Read))
                     {
                         if (!isFirstFile)
                         {
@@ -265,7 +269,7 @@ namespace CalneVo.Interview.Import
             foreach (string file in chunkFiles)
             {
                 logger.WriteDebugMessage(string.Format("   {0}", file));
-                using (FileStream readStream = new FileStream(file, System.IO.FileMode.Open))
+                using (FileStream readStream = new FileStream(file, System.IO.FileMode.Open, FileAccess.Read))
                 {
                     if (!isFirstFile)
                     {
