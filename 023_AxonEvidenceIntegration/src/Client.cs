@@ -56,17 +56,18 @@ namespace AxonEvidenceIntegration
         /// </summary>
         public async Task LoginAsync()
         {
-            var formContent = new FormUrlEncodedContent(new[]
+            var formFields = new[]
             {
                 new KeyValuePair<string, string>("grant_type", "client_credentials"),
                 new KeyValuePair<string, string>("partner_id", PartnerID),
                 new KeyValuePair<string, string>("client_id", ClientID),
                 new KeyValuePair<string, string>("client_secret", ClientSecret),
-            });
+            };
 
-            // The same form content object is posted on every retry attempt.
+            // A new form content object is built from the same fields on every retry attempt.
             var response = await retryPolicy.ExecuteAsync(async () =>
             {
+                var formContent = new FormUrlEncodedContent(formFields);
                 var r = await httpClient.PostAsync("api/oauth2/token", formContent);
                 // A 400 or 401 throws AxonEvidenceException, which the retry policy does not
                 // handle, so it fails at once. Other error codes become HttpRequestException and
