@@ -65,6 +65,7 @@ namespace CalneVo.Interview.WPFMediaKitExtensions.Controls
         {
             m_ignorePropertyChangedCallback = true;
             MediaPosition = value;
+            m_ignorePropertyChangedCallback = false;
         }
 
         private void PlayerSetMediaPosition()
