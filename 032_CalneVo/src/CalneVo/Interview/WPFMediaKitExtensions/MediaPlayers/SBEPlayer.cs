@@ -272,7 +272,7 @@ namespace CalneVo.Interview.WPFMediaKitExtensions.MediaPlayers
             {
                 Marshal.ReleaseComObject(m_sbeMediaSeeking);
             }
-            if (null != m_mediaSeeking)
+            if (null != m_mediaSeeking && !object.ReferenceEquals(m_mediaSeeking, m_graph))
             {
                 Marshal.ReleaseComObject(m_mediaSeeking);
             }
@@ -1146,9 +1146,17 @@ namespace CalneVo.Interview.WPFMediaKitExtensions.MediaPlayers
             byte[] array = null;
             clsLookupAccountName.LookupAccountName(WindowsIdentity.GetCurrent().Name, out array);
             IntPtr[] ppSIDs = new IntPtr[1];
-            // A single SID is passed, the one for the account running the process.
-            ppSIDs[0] = Marshal.UnsafeAddrOfPinnedArrayElement(array, 0);
-            hr = sbInit.SetSIDs(1, ppSIDs);
+            GCHandle sidHandle = GCHandle.Alloc(array, GCHandleType.Pinned);
+            try
+            {
+                // A single SID is passed, the one for the account running the process.
+                ppSIDs[0] = sidHandle.AddrOfPinnedObject();
+                hr = sbInit.SetSIDs(1, ppSIDs);
+            }
+            finally
+            {
+                sidHandle.Free();
+            }
             DsError.ThrowExceptionForHR(hr);
         }
 
