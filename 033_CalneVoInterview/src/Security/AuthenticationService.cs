@@ -323,7 +323,8 @@ namespace CalneVo.Interview.Security
             }
             else
             {
-                if (grpCtxt.ContextType != ContextType.Domain)
+                if (grpCtxt.ContextType != ContextType.Domain ||
+                    !userDomainName.Equals(grpCtxt.Name, StringComparison.InvariantCultureIgnoreCase))
                 {
                     userCtxt = new PrincipalContext(ContextType.Domain, userDomainName);
                 }
