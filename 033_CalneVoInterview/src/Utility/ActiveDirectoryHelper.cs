@@ -26,9 +26,9 @@ namespace CalneVo.Interview.Utility
                 // needed; the bind happens on first property access inside the try.
                 using (var userObject = new DirectoryEntry(@"LDAP://<SID=" + sid.Value + ">"))
                 {
-                    // NativeGuid is the objectGUID as hex text in byte order, which the
-                    // Guid(string) constructor reads as a 32-digit form.
-                    objectGuid = new Guid(userObject.NativeGuid);
+                    // Guid gives the objectGUID in its proper field order, unlike the
+                    // byte-order hex text of NativeGuid.
+                    objectGuid = userObject.Guid;
                 }
             }
             catch { };
@@ -127,8 +127,8 @@ namespace CalneVo.Interview.Utility
                 context = new PrincipalContext(ContextType.Domain, domain);
             }
             var user = UserPrincipal.FindByIdentity(context, IdentityType.Sid, identity.User.ToString());
-            // FindByIdentity returns null when no account matches, and this line dereferences it.
-            return user.Guid;
+            // FindByIdentity returns null when no account matches, and null is returned then.
+            return user != null ? user.Guid : null;
         }
     }
 }
