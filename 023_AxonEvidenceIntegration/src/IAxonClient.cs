@@ -19,6 +19,11 @@ namespace AxonEvidenceIntegration
         public string Id { get; set; }
     }
 
+    /// <summary>
+    /// Calls to the evidence service. The expected order is LoginAsync, then CreateEvidenceAsync,
+    /// then AttachFileAsync, UploadFileBlockAsync and CompleteFileAsync for each file, and finally
+    /// CompleteEvidenceAsync or CancelEvidenceAsync.
+    /// </summary>
     public interface IAxonClient
     {
         string ClientSecret { get; set; }
@@ -35,6 +40,10 @@ namespace AxonEvidenceIntegration
         Task<int> GetEvidenceAsync();
         Task<IList<AxonUser>> GetUsersAsync();
         Task LoginAsync();
+        /// <summary>
+        /// Returns whether the block was accepted. Each block is identified by fileId and
+        /// blockIndex.
+        /// </summary>
         Task<bool> UploadFileBlockAsync(EvidenceSession session, string fileId, int blockIndex, byte[] data);
     }
 
