@@ -57,8 +57,6 @@ namespace Interview.SmoothStreamingServiceClient
                 }
                 set
                 {
-                    internalError = value;
-
                     if (value.HasValue)
                     {
                         // Setting null leaves the previous InternalErrorStr in place.
@@ -66,8 +64,6 @@ namespace Interview.SmoothStreamingServiceClient
                     }
                 }
             }
-            [XmlIgnore]
-            private uint? internalError;
 
             public override string ToString()
             {

@@ -128,7 +128,7 @@ namespace CalneVo.Interview.Utility
             }
             var user = UserPrincipal.FindByIdentity(context, IdentityType.Sid, identity.User.ToString());
             // FindByIdentity returns null when no account matches, and null is returned then.
-            return user != null ? user.Guid : null;
+            return user?.Guid;
         }
     }
 }
