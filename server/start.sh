@@ -21,11 +21,11 @@ export MONO_IOMAP=all
 export PATH="$repo/stubs/bin:$PATH"
 
 echo "Building the site..."
-dotnet build "$repo/009_CalneVoInterviewDataWebApi/CalneVo.Interview.Data.WebApi.csproj" -v:q -nologo >"$dir/build.log" 2>&1 \
+dotnet build "$repo/CalneVo.Interview.Data.WebApi/CalneVo.Interview.Data.WebApi.csproj" -v:q -nologo >"$dir/build.log" 2>&1 \
   || { tail -20 "$dir/build.log"; echo "build failed (see $dir/build.log)"; exit 1; }
 
 # The site: Global.asax, Web.config, views, content and bin/, with this folder's paths set.
-src="$repo/009_CalneVoInterviewDataWebApi/src"
+src="$repo/CalneVo.Interview.Data.WebApi/src"
 rm -rf "$site"
 mkdir -p "$site/App_Data" "$site/Areas/HelpPage" "$dir/Recordings" "$dir/logs" "$run/nginx"
 cp -r "$src/Global.asax" "$src/Web.config" "$src/Views" "$src/Content" "$src/bin" "$site/"
