@@ -78,11 +78,10 @@ namespace RestartServices
                 Console.WriteLine("Not restarting services");
                 return;
             }
-            // This is the same list object, so Reverse reorders it in place; the stop pass is
-            // already finished, so only the start order changes, with W3SVC first.
-            var servicesListOrdered = servicesList;
-            servicesListOrdered.Reverse();
-            servicesListOrdered.ForEach(s =>
+            // Reverse reorders the list in place; the stop pass is already finished, so only the
+            // start order changes, with W3SVC first.
+            servicesList.Reverse();
+            servicesList.ForEach(s =>
             {
                 var sc = ServiceController.GetServices().FirstOrDefault(sc1 => sc1.ServiceName == s);
                 if (null != sc) StartService(sc);

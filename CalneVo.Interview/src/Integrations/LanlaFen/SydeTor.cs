@@ -108,11 +108,10 @@ namespace CalneVo.Interview.Integrations.LanlaFen
 
             try
             {
-                var vm1 = vm;
                 // Formats are fetched before any dialog opens, so a failure here ends the command
                 // without asking for sign-in.
                 var uploadFormats = await GetSupportedUploadFormatsAsync(selectedRecording.RecordingID);
-                vm1.SetUploadFormats(uploadFormats);
+                vm.SetUploadFormats(uploadFormats);
                 // Mp4 is preselected. If the service does not offer it, the first offered format
                 // is used.
                 vm.SelectedUploadFormat = vm.UploadFormats.Find(i => i.format == UploadFormatEnum.Mp4) ?? vm.UploadFormats.FirstOrDefault();
