@@ -17,7 +17,7 @@ namespace CalneVo.Interview.VideoExport
             int chunkSizeMB, double durationMS, CancellationToken cancel, IProgress<int> progress, Action<string> chunkStarting, Action<string> chunkWritten)
         {
             const int chunkOverlapMS = 10000;
-            // the exporters write each start to a tenth of a second
+            // the Matroska and MPEG exporters write a start to a tenth of a second
             const int startResolutionMS = 100;
             double chunkStartPosMS = 0;
             int fileCounter = 0;
@@ -26,7 +26,7 @@ namespace CalneVo.Interview.VideoExport
                 fileCounter += 1;
                 string fileName = Path.ChangeExtension($"{baseName2}_{fileCounter.ToString("D3")}", extension);
                 chunkStarting(fileName);
-                // the start as the exporters write it
+                // the start as every exporter writes it
                 chunkStartPosMS = Math.Round(chunkStartPosMS / startResolutionMS, MidpointRounding.AwayFromZero) * startResolutionMS;
 
                 // Do the chunked export
