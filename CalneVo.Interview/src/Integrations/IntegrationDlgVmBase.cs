@@ -80,6 +80,12 @@ namespace CalneVo.Interview.Integrations
             RaisePropertyChanged(() => UploadFormats);
         }
 
+        /// <summary>Selects the preferred format, or the first offered one when it is not offered.</summary>
+        public void SelectUploadFormat(UploadFormatEnum preferred)
+        {
+            SelectedUploadFormat = uploadFormats.Find(i => i.format == preferred) ?? uploadFormats.FirstOrDefault();
+        }
+
         /// <summary>Messages for the whole object: none, the fields carry their own.</summary>
         public string Error
         {

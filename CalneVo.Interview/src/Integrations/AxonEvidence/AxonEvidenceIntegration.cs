@@ -90,7 +90,7 @@ namespace CalneVo.Interview.Integrations.AxonEvidence
                     dialogVm.SetUploadFormats(uploadFormats.ToList());
                     // Preselects the native format with reviewers' notes. If it is not offered,
                     // the first offered format is preselected.
-                    dialogVm.SelectedUploadFormat = dialogVm.UploadFormats.Find(i => i.format == UploadFormatEnum.NativeFormatWithReviewersNotes) ?? dialogVm.UploadFormats.FirstOrDefault();
+                    dialogVm.SelectUploadFormat(UploadFormatEnum.NativeFormatWithReviewersNotes);
                     // An empty list is treated like a failed request, so the user sees the error
                     // message and the dialog is skipped.
                     if (dialogVm.UploadFormats.Count == 0)

@@ -4,7 +4,6 @@ using CalneVo.Interview.MVVM;
 using CalneVo.Interview.Services;
 using CalneVo.Interview.ViewModel;
 using System;
-using System.Linq;
 using System.Windows;
 
 namespace CalneVo.Interview.Integrations.LanlaFen
@@ -114,7 +113,7 @@ namespace CalneVo.Interview.Integrations.LanlaFen
                 vm.SetUploadFormats(uploadFormats);
                 // Mp4 is preselected. If the service does not offer it, the first offered format
                 // is used.
-                vm.SelectedUploadFormat = vm.UploadFormats.Find(i => i.format == UploadFormatEnum.Mp4) ?? vm.UploadFormats.FirstOrDefault();
+                vm.SelectUploadFormat(UploadFormatEnum.Mp4);
                 // An empty list is treated as an error so the user gets the same message as for a
                 // failed request.
                 if (vm.UploadFormats.Count == 0) throw new Exception("Empty list");

@@ -172,7 +172,7 @@ namespace CalneVo.Interview.Integrations.MicrosoftGraph
       {
         vm.SetUploadFormats( (await client.GetAsync<List<UploadFormat>>($"Integrations/Common/SupportedFormats/{rvm.RecordingID}")).ToList() );
         // WAV is preselected. If the server does not offer it, the first offered format is used.
-        vm.SelectedUploadFormat = vm.UploadFormats.Find( i => i.format == UploadFormatEnum.Wav ) ?? vm.UploadFormats.FirstOrDefault();
+        vm.SelectUploadFormat( UploadFormatEnum.Wav );
         // An empty list is handled like a failed request, so the dialog is never shown.
         if (vm.UploadFormats.Count == 0)
           throw new Exception("Empty list");

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Windows;
 using ErrorLog;
 using CalneVo.Interview.Data.Entities.Client.Portable.Models;
@@ -129,7 +128,7 @@ namespace CalneVo.Interview.Integrations.Obtelio
                 vm.SetUploadFormats(fmts);
                 // MP3 is preselected when offered. Otherwise the first offered format is used,
                 // because the upload step reads its format field.
-                vm.SelectedUploadFormat = vm.UploadFormats.Find(i => i.format == UploadFormatEnum.MP3) ?? vm.UploadFormats.FirstOrDefault();
+                vm.SelectUploadFormat(UploadFormatEnum.MP3);
 
                 // An empty list is reported the same way as a failed request. The loop below then
                 // never runs, so no login dialog appears.
