@@ -729,15 +729,14 @@ namespace CalneVo.Interview.ViewModel
                 // With no speeds reported this yields null, which keeps the create command
                 // disabled for a physical writer.
                 SelectedWriteSpeed = (DVDWriteSpeeds.FirstOrDefault());
-                // The create command depends on SelectedWriteSpeed, so WPF is asked to re-query
-                // CanExecute now rather than on the next user input.
-                CommandManager.InvalidateRequerySuggested();
             }
             else
             {
                 SelectedWriteSpeed = null;
-                CommandManager.InvalidateRequerySuggested();
             }
+            // The create command depends on SelectedWriteSpeed, so WPF is asked to re-query
+            // CanExecute now rather than on the next user input.
+            CommandManager.InvalidateRequerySuggested();
 
             // Raised on every writer change, including when speeds cannot be set, so the speed
             // selector is disabled for ISO writers and for drives without blank media.
