@@ -200,19 +200,13 @@ namespace CalneVo.Interview.ViewModel
                 if (!IsPopupShowing())
                     DoEditRecording(GetRecording(durableRecording.RecordingID), durableRecording, false);
             }
-            catch (SimpleHttpRequestException e)
+            catch (SimpleHttpRequestException e) when (e.StatusCode == (HttpStatusCode)429)
             {
                 // 429 means the recording was stopped too soon after it started. Any other HTTP
-                // failure is caught here and logged and shown with the generic message, because
-                // the general catch below never sees it.
-                if (e.StatusCode == (HttpStatusCode)429)
-                {
-                    var msg = (string)Application.Current.FindResource("RecordingStoppedTooSoon");
-                    var title = (string)Application.Current.FindResource("RecordingStoppedTooSoonTitle");
-                    dialogService.ShowMessageBox(msg, title, MessageBoxButton.OK);
-                }
-                else
-                    WriteExceptionAndShowMessageBox(e, "Could not stop recording");
+                // failure goes to the general catch below.
+                var msg = (string)Application.Current.FindResource("RecordingStoppedTooSoon");
+                var title = (string)Application.Current.FindResource("RecordingStoppedTooSoonTitle");
+                dialogService.ShowMessageBox(msg, title, MessageBoxButton.OK);
             }
             catch (Exception e)
             {
