@@ -148,8 +148,8 @@ namespace CalneVo.Interview.VideoExport
             }
 
             // The offset is measured before splitting, so a chunk under 60 s fails here before any
-            // long ffmpeg run starts.
-            double vidStreamOffsetSec = await GetVidStreamOffsetSeconds(inputFile, inputFormat, hasLPCM, cancelToken, startOffsetMS, durationMS);
+            // long ffmpeg run starts; a whole export (no chunk size) of a short recording goes on.
+            double vidStreamOffsetSec = await GetVidStreamOffsetSeconds(inputFile, inputFormat, hasLPCM, cancelToken, startOffsetMS, chunkSizeMB > 0 ? durationMS : null);
             cancelToken.ThrowIfCancellationRequested();
 
             // The split's wall-clock time sets the remux time estimate, which drives remux

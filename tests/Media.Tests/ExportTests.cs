@@ -85,6 +85,12 @@ namespace Media.Tests
             Assert.InRange(TestMedia.DurationMS(output), 3000, 5000);
             // the little-endian PCM of the WTV recording
             Assert.InRange(TestMedia.MeanVolumeDb(output), -27, -18);
+
+            // the whole recording, under a minute, with its duration given as the client's export passes it
+            var withDuration = Path.Combine(outDir, "whole.mpg");
+            using (var exporter = new MPGVideoExporter(logger, false))
+                await exporter.ExportVideoAsync(TestMedia.Wtv, withDuration, false, 4000, CancellationToken.None, null);
+            Assert.InRange(TestMedia.DurationMS(withDuration), 3000, 5000);
         }
 
         [Fact]
