@@ -113,12 +113,13 @@ namespace CalneVo.Interview.DVD
                 remainingRT -= chunkDurationRT;
 
                 // A leftover that fits with the previous chunk under the capacity is folded into
-                // the last volume, and remainingRT is cleared so the merge after the loop does not
-                // run again.
+                // the last volume, whose file is exported again to the chapter end, and
+                // remainingRT is cleared so the merge after the loop does not run again.
                 if (totalDiscs > 1 && 1024 * (prevSizekB + chunkSizekB) < usableDiscCapacityBytes)
                 {
                     totalDiscs--;
                     returnQueue.Last().MediaEndTime = chapter.Duration;
+                    await ExportMergedVolume(returnQueue.Last(), chapter, cancel, progress);
                     logger.WriteInfoMessage("Merged leftover volume of duration {0} and size {1} kB into volume {2}", durationFormatted, chunkSizekB, totalDiscs);
                     remainingRT = 0;
                     break;
@@ -138,10 +139,11 @@ namespace CalneVo.Interview.DVD
                 prevSizekB = chunkSizekB;
             } while (remainingRT > 0);
             // Only reached after ChunkTooSmallException leaves time uncovered. The last volume is
-            // extended to the chapter end and the leftover size is not known.
+            // extended to the chapter end, its file exported again, and the leftover size is not known.
             if (remainingRT > 0)
             {
                 returnQueue.Last().MediaEndTime = chapter.Duration;
+                await ExportMergedVolume(returnQueue.Last(), chapter, cancel, progress);
                 logger.WriteInfoMessage("Merged leftover volume of duration {0} and size {1} kB into volume {2}", FormatReferenceTime(remainingRT), "<unknown>", returnQueue.Count);
             }
             returnQueue.ToList().ForEach(v => logger.WriteInfoMessage("Volume: {0}, {1}, start={2} ({3}), end={4} ({5}), duration={6} ({7}), sizeKb={8}, sourceDuraitonRT={9}", 
@@ -149,6 +151,16 @@ namespace CalneVo.Interview.DVD
             logger.WriteInfoMessage("Discs in set: {0}", returnQueue.Count);
             return returnQueue;
         }
+        /// <summary>
+        /// Exports the volume's .mpg again from its start to the end of the recording, with no size
+        /// cap, so the leftover merged into it is on the disc.
+        /// </summary>
+        private Task<ChunkInfo> ExportMergedVolume(VolumeInfo vol, DVDChapter chapter, CancellationToken cancel, IProgress<int> progress)
+        {
+            return exporter.ExportVideoChunkAsync(chapter.srcFile, ReferenceTimeToMilliseconds(vol.MediaStartTime), -1,
+                Directory.GetFiles(vol.ImageSourceDir, "*.mpg").Single(), ReferenceTimeToMilliseconds(chapter.Duration), cancel, progress, ChunkedExportFlags.None);
+        }
+
         /// <summary>
         /// Reference-time units equal TimeSpan ticks (100 ns), so the value converts directly.
         /// </summary>

@@ -127,6 +127,22 @@ namespace Dvd.Tests
         }
 
         [Fact]
+        public async Task SpannedMpg_LeftoverMergedIntoTheLastDisc_ItsMpgRunsToTheEnd()
+        {
+            var creator = Creator(DVDFormats.MpgDVD, 20 * 1048576);
+            // a one-microphone recording: the first part fills a disc, the leftover fits beside it
+            string source = Media.Make(Path.Combine(dir, "rec.dvr-ms"), 155, "-c:v mpeg2video -s 160x120 -b:v 200k -c:a pcm_s16le -ar 48000 -ac 1 -f asf");
+
+            var result = await Burn(creator, source, 155, CancellationToken.None);
+
+            Assert.True(result.ResultCode == DVDResultCode.Success, result.ErrorMessage);
+            Assert.Equal(new[] { "Interview 1_disc-1.iso" }, Isos());
+            string part = Path.Combine(dir, "rec_01.mpg");
+            File.WriteAllBytes(part, Media.IsoFile(Path.Combine(dir, "iso", "Interview 1_disc-1.iso"), "/rec_01.mpg"));
+            Assert.InRange(Media.DurationSec(part), 150, 160);
+        }
+
+        [Fact]
         public async Task DvdVideo_SkipWhileAuthoringFirstDisc_OnlySecondDiscIsWritten()
         {
             var creator = Creator(DVDFormats.DVDVideo, 1000000);

@@ -41,6 +41,10 @@ namespace Dvd.Tests
             }
         }
 
+        /// <summary>The file's duration in seconds, as ffprobe reads it.</summary>
+        public static double DurationSec(string file) =>
+            double.Parse(Run("ffprobe", $"-v error -show_entries format=duration -of csv=p=0 \"{file}\"").Trim(), System.Globalization.CultureInfo.InvariantCulture);
+
         /// <summary>The paths in the image (Rock Ridge names where it has them, else ISO 9660 names without ";1").</summary>
         public static string[] IsoFiles(string iso) =>
             Run("isoinfo", $"-R -f -i \"{iso}\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(f => f.Split(';')[0]).ToArray();
