@@ -61,6 +61,29 @@ namespace Integrations.Tests
         }
 
         [Fact]
+        public async Task ReadOnlyRecording_IsUploaded()
+        {
+            var axon = NewClient();
+            await axon.LoginAsync();
+            var owner = (await axon.GetUsersAsync()).First();
+            var file = PartnerServicesFixture.NewRecording(1000);
+            File.SetAttributes(file, FileAttributes.ReadOnly);
+            // root may write a file whatever its mode says, so the file is made immutable as well
+            Assert.Equal(0, PartnerServicesFixture.Run("chattr", $"+i \"{file}\""));
+            try
+            {
+                Assert.True(await new EvidenceUploader(axon, log).UploadAsync(Info(owner.Id, file), new Progress<double>(), CancellationToken.None));
+            }
+            finally
+            {
+                PartnerServicesFixture.Run("chattr", $"-i \"{file}\"");
+                File.Delete(file);
+            }
+
+            Assert.Single(Directory.GetFiles(Path.Combine(partners.DataDir, "axon"), Path.GetFileName(file), SearchOption.AllDirectories));
+        }
+
+        [Fact]
         public async Task WrongClientSecret_IsRefused()
         {
             var e = await Assert.ThrowsAsync<AxonEvidenceException>(() => NewClient("not-the-secret").LoginAsync());

@@ -145,7 +145,7 @@ http {{
             }
         }
 
-        static int Run(string file, string args) => Run(new ProcessStartInfo(file, args));
+        internal static int Run(string file, string args) => Run(new ProcessStartInfo(file, args));
 
         static void Check(int exitCode, string what)
         {
