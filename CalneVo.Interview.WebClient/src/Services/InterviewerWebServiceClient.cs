@@ -116,8 +116,12 @@ namespace CalneVo.Interview.Services
             logger = logger_;
             httpHandler = new LoggingWebRequestHandler(logger);
             httpHandler.UseDefaultCredentials = false;
+            // Only an untrusted root (a self-signed server certificate) is let through; a name
+            // mismatch or any other chain problem still fails.
             if ((serviceUri.Scheme == "https") && ignoreUntrustedCert)
-                httpHandler.ServerCertificateValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) => { return true; };
+                httpHandler.ServerCertificateValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    policyErrors == SslPolicyErrors.None ||
+                    (policyErrors == SslPolicyErrors.RemoteCertificateChainErrors && cetChain != null && cetChain.ChainStatus.All(status => status.Status == X509ChainStatusFlags.UntrustedRoot));
             client = new HttpClient(httpHandler);
             client.BaseAddress = new Uri(baseAddress);
             client.Timeout = new TimeSpan(0, 5, 0);
