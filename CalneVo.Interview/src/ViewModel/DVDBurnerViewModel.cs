@@ -348,17 +348,29 @@ namespace CalneVo.Interview.ViewModel
                     if (dlgVM.IsCancelled == true)
                     { return; }
 
-                    if (dlgVM.DVDType == DVDBurnDialogViewModel.DVDTypes.AuthoredDVD)
+                    try
                     {
-                        await BurnDVDVideo(recording, dlgVM);
+                        if (dlgVM.DVDType == DVDBurnDialogViewModel.DVDTypes.AuthoredDVD)
+                        {
+                            await BurnDVDVideo(recording, dlgVM);
+                        }
+                        else if (dlgVM.DVDType == DVDBurnDialogViewModel.DVDTypes.DataDVD)
+                        {
+                            await BurnDataDVD(recording, dlgVM);
+                        }
+                        else
+                        {
+                            await BurnSpannedDVD(recording, dlgVM);
+                        }
                     }
-                    else if (dlgVM.DVDType == DVDBurnDialogViewModel.DVDTypes.DataDVD)
+                    catch (Exception ex)
                     {
-                        await BurnDataDVD(recording, dlgVM);
-                    }
-                    else
-                    {
-                        await BurnSpannedDVD(recording, dlgVM);
+                        // A failure before the burn's own try (creating the export, a remote
+                        // source, no writer) ends the burn as failed, so the burner is released;
+                        // one after it has already been reported and cleaned up.
+                        errorLog.WriteException(ex);
+                        if (IsBurning)
+                            await OnDVDBurnError(ex.Message);
                     }
                 });
 
@@ -1377,9 +1389,8 @@ namespace CalneVo.Interview.ViewModel
             // After any finished or failed burn, later burns are no longer treated as the first
             // one.
             IsFirstDVD = false;
-            // This assumes a canceller exists. Every path that reaches here has created one before
-            // calling OnDVDBurnComplete.
-            burnCanceller.Dispose();
+            // A burn that failed before its canceller was created has none to dispose.
+            burnCanceller?.Dispose();
             burnCanceller = null;
             burnJob = null;
             IsBurning = CanSkip = false;
@@ -1414,9 +1425,9 @@ namespace CalneVo.Interview.ViewModel
             string title = string.Empty;
             string message = string.Empty;
             MessageBoxImage img = MessageBoxImage.None;
-            // A successful burn leaves this as InProgress, so success writes InProgress to the
-            // export. Only cancellation and failure write a final status.
-            ExportStatus updateExportStatus = ExportStatus.InProgress;
+            // A successful burn leaves this as Success; cancellation and failure set their own
+            // final status below.
+            ExportStatus updateExportStatus = ExportStatus.Success;
 
             switch (result.ResultCode)
             {
