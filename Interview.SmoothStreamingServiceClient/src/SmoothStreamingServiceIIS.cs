@@ -222,18 +222,21 @@ namespace Interview.SmoothStreamingServiceClient
 
         public override void ShutdownPublishingPoint(string publishingPointName)
         {
-            DoPublishingPointCommand(publishingPointName, PublishingPointCommand.Shutdown);
+            if (!DoPublishingPointCommand(publishingPointName, PublishingPointCommand.Shutdown))
+                throw new PublishingPointNotFoundException(String.Format("Publishing point '{0}' not found", publishingPointName));
         }
 
         public override void StartPublishingPoint(string publishingPointName)
         {
-            DoPublishingPointCommand(publishingPointName, PublishingPointCommand.Start);
+            if (!DoPublishingPointCommand(publishingPointName, PublishingPointCommand.Start))
+                throw new PublishingPointNotFoundException(String.Format("Publishing point '{0}' not found", publishingPointName));
         }
 
 
         public override void StopPublishingPoint(string publishingPointName)
         {
-            DoPublishingPointCommand(publishingPointName, PublishingPointCommand.Stop);
+            if (!DoPublishingPointCommand(publishingPointName, PublishingPointCommand.Stop))
+                throw new PublishingPointNotFoundException(String.Format("Publishing point '{0}' not found", publishingPointName));
         }
 
         /// <summary>
@@ -244,7 +247,8 @@ namespace Interview.SmoothStreamingServiceClient
 
         /// <summary>
         /// Returns true only when a point named publishingPointName + ".isml" was found and its
-        /// method ran; errors are swallowed and give false.
+        /// method ran, false when no such point is listed; an error reaches the caller wrapped in
+        /// a SmoothStreamingServiceClientException.
         /// </summary>
         private bool DoPublishingPointCommand(string publishingPointName, PublishingPointCommand cmd)
         {
@@ -282,6 +286,7 @@ namespace Interview.SmoothStreamingServiceClient
             }
             catch (Exception e)
             {
+                throw new SmoothStreamingServiceClientException(String.Format("Publishing point command {0} failed for '{1}'", cmd, publishingPointName), e);
             }
 
             return false;
