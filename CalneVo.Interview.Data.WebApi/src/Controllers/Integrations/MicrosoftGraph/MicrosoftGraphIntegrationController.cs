@@ -195,8 +195,8 @@ namespace CalneVo.Interview.Data.WebApi.Controllers.Integrations.MicrosoftGraph
 
                 GraphServiceClient graphServiceClient = null;
 
-                // Only Integrated mode builds a Graph client. In Production and OfflineDemo it
-                // stays null, so only the OfflineDemo branch below avoids using it.
+                // Integrated mode (Production is the same value) builds a Graph client. In
+                // OfflineDemo it stays null, and the OfflineDemo branch below does not use it.
                 if (integrationMode == IntegrationMode.Integrated)
                 {
                     // actual authentication
